@@ -1,0 +1,6 @@
+namespace Peldevio.Konfig
+{
+    public class ExaktDeviceSource
+    {
+    }
+}

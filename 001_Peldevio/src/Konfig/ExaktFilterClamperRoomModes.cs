@@ -1,0 +1,18 @@
+using Peldevio.ossExaktXml;
+
+namespace Peldevio.Konfig
+{
+    public class ExaktFilterClamperRoomModes : ExaktFilterClamperBell
+    {
+        public ExaktFilterClamperRoomModes(FilterBell aDefault)
+        {
+            iMinFrequencyHz = aDefault.FrequencyHz - 2;
+            iMaxFrequencyHz = aDefault.FrequencyHz + 2;
+            iMinGainDb = aDefault.GainDb < 0 ? aDefault.GainDb * 2 : -50;
+            iMaxGainDb = 0;
+            var maxBandwidthOcts = BandwidthOctsQConverter.QToBandwidthOcts(aDefault.Q);
+            iMinQ = BandwidthOctsQConverter.BandwidthOctsToQ(maxBandwidthOcts * 1.1);
+            iMaxQ = BandwidthOctsQConverter.BandwidthOctsToQ(maxBandwidthOcts * 0.9);
+        }
+    }
+}

@@ -1,0 +1,211 @@
+/*
+ * Works out whether the internet can be reached by fetching a known text file over HTTP and
+ * sorting the outcome into Online, Offline, AuthenticationRequired or NoDns. A check runs once on
+ * construction and again on every Refresh, each time on a thread-pool task. A check also runs
+ * synchronously whenever the network manager reports a changed adapter list. Each check aborts the
+ * request before it and stores its result under iLock. ConnectionStatusChanged is raised only when
+ * the status differs from the last one.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Peldevio.Konfig
+{
+    internal class Ncsi : INcsi, IDisposable
+    {
+        private const string kNcsiServer = "http://connectivity.example/Ncsi.txt";
+        private const string kNcsiServerHostname = "connectivity.example";
+        private const string kNcsiServerIpAddress = "203.0.113.167";
+        private const uint kRetryTime = 10000;
+
+        /// <summary>
+        /// Guards iStatus and iWebRequest, which checks on different threads and Dispose all touch.
+        /// </summary>
+        private readonly object iLock;
+        private readonly INetworkManager iNetworkManager;
+        private readonly Action<Action> iRefreshAction;
+
+        private HttpWebRequest iWebRequest;
+        private ENetworkConnectivityStatus iStatus;
+
+        private EventHandler<EventArgs> iConnectionStatusChanged;
+
+        public Ncsi(INetworkManager aNetworkManager)
+            : this (kNcsiServer, aNetworkManager)
+        { }
+
+        public Ncsi(string aUri, INetworkManager aNetworkManager)
+        {
+            iLock = new object();
+            iStatus = ENetworkConnectivityStatus.Offline;
+
+            iNetworkManager = aNetworkManager;
+            // This handler runs the check on the thread that raised the event, so that thread
+            // waits for the HTTP request and any DNS lookup.
+            iNetworkManager.AdapterListChanged += (o, e) =>
+            {
+                CheckStatus(aUri);
+            };
+
+            // Runs a check on a new task and calls the given callback once it has finished; both
+            // the constructor and Refresh go through this.
+            iRefreshAction = (done) =>
+            {
+                Task.Factory.StartNew(() =>
+                {
+                    CheckStatus(aUri);
+                    done();
+                });
+            };
+            Refresh(() => { });
+        }
+
+        public void Dispose()
+        {
+            lock (iLock)
+            {
+                // Aborting the in-flight request makes its pending GetResponse throw, so a check
+                // in progress ends early.
+                if (iWebRequest != null)
+                {
+                    iWebRequest.Abort();
+                }
+            }
+        }
+
+        public void Refresh(Action aRefreshDone)
+        {
+            iRefreshAction(aRefreshDone);
+        }
+
+        public ENetworkConnectivityStatus Status
+        {
+            get
+            {
+                lock (iLock)
+                {
+                    return iStatus;
+                }
+            }
+        }
+
+        public event EventHandler<EventArgs> ConnectionStatusChanged
+        {
+            add
+            {
+                iConnectionStatusChanged += value;
+                // The new handler is called at once, so a subscriber learns the current status
+                // without waiting for a change.
+                value(this, EventArgs.Empty);
+            }
+            remove
+            {
+                iConnectionStatusChanged -= value;
+            }
+        }
+
+        private void CheckStatus(string aUri)
+        {
+            // Offline is the result unless a later step proves otherwise, for example when the DNS
+            // lookup throws a SocketException.
+            ENetworkConnectivityStatus status = ENetworkConnectivityStatus.Offline;
+
+            try
+            {
+                HttpWebRequest request = WebRequest.Create(aUri) as HttpWebRequest;
+                // Redirects are not followed, so the response is the server's own reply and not
+                // the content of a redirect target.
+                request.AllowAutoRedirect = false;
+                // Only the newest request is kept; the older one is aborted so overlapping checks
+                // do not both stay in flight.
+                lock (iLock)
+                {
+                    if (iWebRequest != null)
+                    {
+                        // cancel any previously issued web request
+                        iWebRequest.Abort();
+                    }
+                    iWebRequest = request;
+                }
+
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                {
+                    // Online needs both a 200 status and a body that passes ValidNcsiFile; any
+                    // other response leaves the status Offline.
+                    if (response.StatusCode == HttpStatusCode.OK)
+                    {
+                        using (var streamReader = new StreamReader(response.GetResponseStream()))
+                        {
+                            string contents = streamReader.ReadToEnd();
+                            if (ValidNcsiFile(contents))
+                            {
+                                status = ENetworkConnectivityStatus.Online;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (WebException e)
+            {
+                HttpWebResponse errorResponse = e.Response as HttpWebResponse;
+                // A failed request whose response carries 302 Found is taken to mean the network
+                // wants a sign-in first.
+                if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.Found)
+                {
+                    status = ENetworkConnectivityStatus.AuthenticationRequired;
+                }
+                else
+                {
+                    // For any other failure the host name is resolved. If the fixed address is
+                    // missing from the results, the status is NoDns. If the fixed address is among
+                    // them, the status stays Offline.
+                    try
+                    {
+                        IPAddress[] ipAddresses = Dns.GetHostEntry(kNcsiServerHostname).AddressList;
+                        if (!ipAddresses.Contains(IPAddress.Parse(kNcsiServerIpAddress)))
+                        {
+                            status = ENetworkConnectivityStatus.NoDns;
+                        }
+                    }
+                    catch (SocketException)
+                    {
+                        // DNS lookup failed
+                    }
+                }
+            }
+
+            bool statusChanged = false;
+            lock (iLock)
+            {
+                // Comparing and writing under one lock means two checks with the same result
+                // cannot both see a change. The event is raised after the lock is released, so
+                // handlers on other threads that read Status are not blocked.
+                statusChanged = iStatus != status;
+                iStatus = status;
+
+                UserLog.WriteLine("Checking internet connection: " + status);
+            }
+
+            if (statusChanged && iConnectionStatusChanged != null)
+            {
+                iConnectionStatusChanged(this, EventArgs.Empty);
+            }
+        }
+
+        private bool ValidNcsiFile(string aContents)
+        {
+            // Splits at the first space only. "abc NCSI" gives ["abc", "NCSI"] and passes. "NCSI"
+            // alone gives one part and fails. "abc NCSI x" gives ["abc", "NCSI x"] and also fails.
+            string[] values = aContents.Split(new char[] { ' ' }, 2);
+            if (values.Count() == 2 && values[1] == "NCSI")
+            {
+                return true;
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Peldevio.ossExaktReprog
+{
+    public interface IConsole
+    {
+        void WriteLine(String aText);
+    }
+}

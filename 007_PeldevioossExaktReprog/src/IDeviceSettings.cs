@@ -1,0 +1,22 @@
+using System;
+
+using Peldevio.ossExaktXml.DeviceSettingsV1;
+
+
+namespace Peldevio.ossExaktReprog
+{
+    public interface IDeviceSettings
+    {
+        String Id { get; }
+
+        Entity[] Hardware { get; }
+
+        Bitstream Bitstream { get; }
+
+        String FirmwareXml { get; }
+
+        String CrossoverXml { get; }
+
+        String EqXml { get; }
+    }
+}

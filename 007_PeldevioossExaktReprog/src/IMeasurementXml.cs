@@ -1,0 +1,8 @@
+namespace Peldevio.ossExaktReprog
+{
+    public interface IMeasurementXml
+    {
+        string Xml { get; }
+        string RootPath { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Peldevio.ossExaktReprog
+{
+    public interface ITask : IDisposable
+    {
+        void Run(IConsole aConsole);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Peldevio.ossExaktReprog
+{
+    public class TaskFailedException : Exception
+    {
+        public TaskFailedException()
+        {
+        }
+    }
+}
