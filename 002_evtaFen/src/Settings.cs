@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using CyreTro.Os.App;
 using ohLog;
+using ohLog.Interfaces;
+using ohLog.Helpers.Moderator;
 using CyreTro.Xen;
 using CyreTro.Xen.Storage;
 

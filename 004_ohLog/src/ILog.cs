@@ -12,6 +12,7 @@ namespace ohLog
 	{
 		//	Writes the [args] to the log
 		void		Write(String aValue);
+		void		Write(String aValue, Exception aException);
 		ILog		With(string aKey, Object aValue);
 		
 		//	Retrieves the [iLogPrepender]

@@ -1,8 +1,8 @@
 using System;
 
 
-using Peldevio.ossExaktXml.DeviceSettingsV1;
-using Peldevio.ossExaktXml.DeviceListV1;
+using static Peldevio.ossExaktXml.DeviceSettingsV1;
+using static Peldevio.ossExaktXml.DeviceListV1;
 
 namespace Peldevio.ossExaktReprog
 {

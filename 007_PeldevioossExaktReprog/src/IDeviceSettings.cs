@@ -1,6 +1,6 @@
 using System;
 
-using Peldevio.ossExaktXml.DeviceSettingsV1;
+using static Peldevio.ossExaktXml.DeviceSettingsV1;
 
 
 namespace Peldevio.ossExaktReprog

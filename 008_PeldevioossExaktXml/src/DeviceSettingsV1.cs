@@ -37,7 +37,8 @@ namespace Peldevio.ossExaktXml
         {
             Main,
             Fallback,
-            FallbackInMain
+            FallbackInMain,
+            Exaktbin
         }
     }
 }

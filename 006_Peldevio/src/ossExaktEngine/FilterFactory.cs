@@ -1,5 +1,5 @@
 using Peldevio.ossExaktXml;
-using Peldevio.ossExaktXml.SpeakerDesignV2;
+using static Peldevio.ossExaktXml.SpeakerDesignV2;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -84,4 +84,18 @@ namespace Peldevio.ossExaktOptimisation
             return filter;
         }
     }
+
+    // Sources of a speaker with no design xml: its drive units radiate flat
+    public class RoomModeSourcesFlat : RoomModeSourcesMetrics
+    {
+        public RoomModeSourcesFlat(ISpeakerXform aSpeakerXform, string aSpeakerMetrics)
+            : base(aSpeakerXform, aSpeakerMetrics)
+        {
+        }
+
+        protected override IFilter CreateFilter(SpeakerMetricsV1.DriveUnit aMetricsDriveUnit)
+        {
+            return new Peldevio.ossExaktEngine.FilterGain(0);
+        }
+    }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Peldevio.ossExaktEngine;
 using Peldevio.ossExaktXml;
+using FilterBell = Peldevio.ossExaktEngine.FilterBell;
 
 namespace Peldevio.ossExaktOptimisation
 {
