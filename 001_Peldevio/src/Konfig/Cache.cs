@@ -13,12 +13,6 @@ namespace Peldevio.Konfig
         Task<ICacheItem> Fetch(string aKey, Uri aUri, Action<Int64, Int64> aProgress, byte [] aValidateMd5);
     }
 
-    public interface IEncryptionProvider
-    {
-        ICryptoTransform Encryptor { get; }
-        ICryptoTransform Decryptor { get; }
-    }
-
     public class Cache : ICache
     {
         private object iLock;

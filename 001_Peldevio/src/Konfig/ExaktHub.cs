@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Peldevio.ossExaktCompatibility;
 using Peldevio.ossExaktReprog;
 using CyreTro.Net.ControlPoint.Proxies;

@@ -8,7 +8,7 @@ using CyreTro.Net.ControlPoint;
 
 namespace Peldevio.Konfig
 {
-    public class ExaktReprogDevice : IDevice, IDisposable
+    public class ExaktReprogDevice : Peldevio.ossExaktReprog.IDevice, IDisposable
     {
         private readonly ProxyExakt iProxyExakt;
         private readonly bool iPersist;

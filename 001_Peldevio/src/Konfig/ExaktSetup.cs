@@ -10,16 +10,6 @@ using Peldevio.ossExaktCompatibility;
 
 namespace Peldevio.Konfig
 {
-    interface IExaktSetup : IDisposable
-    {
-        void SetListener(IExaktSetupListener aListener);
-        void DeviceMessage(string aName, JObject aJson);
-        void StartSpeakerTest(JObject aJson);
-        void StopSpeakerTest();
-        void OfflineRefresh();
-        void FeedRefresh();
-    }
-
     class ExaktSetup : IExaktSetup
     {
         public ExaktSetup(IExaktHub aHub, ExaktCompatabilityFeed aExaktCompatibilityFeed, IExaktFirmwareCache aCache, AssetManagerFeed aAssetManagerFeed, IUpdateListener aUpdateListener, INcsi aNcsi)

@@ -8,6 +8,7 @@ using Peldevio.ossExaktReprog;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace Peldevio.Konfig
 {
