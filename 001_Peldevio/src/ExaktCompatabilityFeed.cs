@@ -31,11 +31,13 @@ Peldevio.Konfig
         private ExaktCompatabilityWrapper iCompatability;
         private Feed iFeed;
 
-        public const string kDefaultUpdatesUrl =
-            "http://static.exaktfeed.example/exaktV2/attributesV3.json";
+        // The environment variables KONFIG_EXAKT_FEED and KONFIG_EXAKT_DEV_FEED replace these
+        // addresses, e.g. with a local server's.
+        public static readonly string kDefaultUpdatesUrl =
+            Environment.GetEnvironmentVariable("KONFIG_EXAKT_FEED") ?? "http://static.exaktfeed.example/exaktV2/attributesV3.json";
 
-        public const string kDeveloperUpdatesUrl =
-            "http://static.exaktfeed.example/exaktV2/devattributes.json";
+        public static readonly string kDeveloperUpdatesUrl =
+            Environment.GetEnvironmentVariable("KONFIG_EXAKT_DEV_FEED") ?? "http://static.exaktfeed.example/exaktV2/devattributes.json";
 
         public
         ExaktCompatabilityFeed(

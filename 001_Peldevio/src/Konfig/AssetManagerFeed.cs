@@ -58,7 +58,8 @@ namespace Peldevio.Konfig
         }
 
         private const string kCacheKey = "KonfigAssets";
-        public const string kDefaultUpdatesUrl = "http://static.assetfeed.example/konfig/assets.json";
+        // The environment variable KONFIG_ASSET_FEED replaces this address.
+        public static readonly string kDefaultUpdatesUrl = Environment.GetEnvironmentVariable( "KONFIG_ASSET_FEED" ) ?? "http://static.assetfeed.example/konfig/assets.json";
 
         private const string kKonfigAsset = "konfig";
 

@@ -107,6 +107,17 @@ namespace Peldevio.Konfig
                         
                         try
                         {
+                            if (aValidateMd5 != null)
+                            {
+                                using (var stream = iStorage.OpenRead(tempKey))
+                                using (var md5 = MD5.Create())
+                                {
+                                    if (!aValidateMd5.SequenceEqual(md5.ComputeHash(stream)))
+                                    {
+                                        throw new InvalidDataException("Download of " + aUri + " does not match its MD5");
+                                    }
+                                }
+                            }
                             using (tempStream = iStorage.OpenRead(tempKey))
                             {
                                 using (Stream f = iStorage.OpenWrite(aKey))

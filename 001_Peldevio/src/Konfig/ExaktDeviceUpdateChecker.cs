@@ -6,7 +6,6 @@ namespace Peldevio.Konfig
 
     using Peldevio.ossExaktCompatibility;
 
-    using ohnet;
 
     internal class ExaktDeviceUpdateChecker
     {

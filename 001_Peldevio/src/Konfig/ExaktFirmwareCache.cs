@@ -88,7 +88,7 @@ namespace Peldevio.Konfig
 
         public Task<ICacheItem> Artifact(string aUri)
         {
-            return iCache.Fetch(new Uri(aUri));
+            return iCache.Fetch(new Uri(aUri), null, null);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 
 using Peldevio;
-using Peldevio.ProductSupport;
 
 namespace Peldevio.Konfig
 {

@@ -17,8 +17,9 @@ namespace Peldevio.Konfig
 {
     internal class Ncsi : INcsi, IDisposable
     {
-        private const string kNcsiServer = "http://connectivity.example/Ncsi.txt";
-        private const string kNcsiServerHostname = "connectivity.example";
+        // The environment variable KONFIG_NCSI_URI replaces this address, e.g. with
+        // http://127.0.0.1:<port>/Ncsi.txt; the DNS check then looks up that address's host.
+        private static readonly string kNcsiServer = Environment.GetEnvironmentVariable("KONFIG_NCSI_URI") ?? "http://connectivity.example/Ncsi.txt";
         private const string kNcsiServerIpAddress = "203.0.113.167";
         private const uint kRetryTime = 10000;
 
@@ -134,9 +135,14 @@ namespace Peldevio.Konfig
 
                 using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 {
-                    // Online needs both a 200 status and a body that passes ValidNcsiFile; any
-                    // other response leaves the status Offline.
-                    if (response.StatusCode == HttpStatusCode.OK)
+                    // Online needs both a 200 status and a body that passes ValidNcsiFile. A 302
+                    // Found (not followed, so it arrives here) means the network wants a sign-in
+                    // first. Any other response leaves the status Offline.
+                    if (response.StatusCode == HttpStatusCode.Found)
+                    {
+                        status = ENetworkConnectivityStatus.AuthenticationRequired;
+                    }
+                    else if (response.StatusCode == HttpStatusCode.OK)
                     {
                         using (var streamReader = new StreamReader(response.GetResponseStream()))
                         {
@@ -160,13 +166,19 @@ namespace Peldevio.Konfig
                 }
                 else
                 {
-                    // For any other failure the host name is resolved. If the fixed address is
-                    // missing from the results, the status is NoDns. If the fixed address is among
-                    // them, the status stays Offline.
+                    // For any other failure the host name is resolved. If the fixed address (or
+                    // the host itself, when it is an IP address) is missing from the results, the
+                    // status is NoDns. If it is among them, the status stays Offline.
                     try
                     {
-                        IPAddress[] ipAddresses = Dns.GetHostEntry(kNcsiServerHostname).AddressList;
-                        if (!ipAddresses.Contains(IPAddress.Parse(kNcsiServerIpAddress)))
+                        string host = new Uri(aUri).Host;
+                        IPAddress expected;
+                        if (!IPAddress.TryParse(host, out expected))
+                        {
+                            expected = IPAddress.Parse(kNcsiServerIpAddress);
+                        }
+                        IPAddress[] ipAddresses = Dns.GetHostEntry(host).AddressList;
+                        if (!ipAddresses.Contains(expected))
                         {
                             status = ENetworkConnectivityStatus.NoDns;
                         }

@@ -115,7 +115,8 @@ namespace Peldevio.Konfig
 
     public class VersionInfoReader : IDisposable
     {
-        public const string kDefaultUpdatesUrl = "https://updates.example/VersionInfo/LatestVersionInfoV2.json";
+        // The environment variable KONFIG_DEVICE_FEED replaces this address.
+        public static readonly string kDefaultUpdatesUrl = Environment.GetEnvironmentVariable("KONFIG_DEVICE_FEED") ?? "https://updates.example/VersionInfo/LatestVersionInfoV2.json";
 
         public VersionInfoReader(uint aUpdateInterval, VersionInfo.EUpdateType aUpdateTypes, IFirmwareCache aCache, ICacheStorage aCacheStorage)
         {
