@@ -123,7 +123,13 @@ namespace ohAutoUpdate
         // Starts the downloaded installer; false when it could not be started.
         public static bool Install(string aPath, string aArguments = "")
         {
-            try { return Process.Start(new ProcessStartInfo(aPath, aArguments) { UseShellExecute = true }) != null; }
+            try
+            {
+                // A download carries no execute permission off Windows.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start("chmod", "+x \"" + aPath + "\"").WaitForExit();
+                return Process.Start(new ProcessStartInfo(aPath, aArguments) { UseShellExecute = true }) != null;
+            }
             catch (Exception e) when (e is Win32Exception || e is InvalidOperationException || e is System.IO.FileNotFoundException) { return false; }
         }
 

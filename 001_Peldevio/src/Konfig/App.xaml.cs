@@ -1,6 +1,7 @@
 /*
  * The start: the program is composed by Model.Start on the dispatcher's invoker, then the main
- * window shows the main page in its browser control.
+ * window shows the main page in its browser control, and the update dialog follows the
+ * application updater.
  */
 using System.Windows;
 using CefSharp.Wpf;
@@ -22,6 +23,7 @@ namespace Peldevio.Konfig
             window.Grid.Children.Add(browser);
             new ViewerBrowser(browser, iModel.MainPageUri);
             window.Show();
+            new UpdateWindow(window, Properties.Resources.Icon, Properties.Resources.IconLarge, iModel.AutoUpdaterViewModel);
         }
 
         protected override void OnExit(ExitEventArgs e)

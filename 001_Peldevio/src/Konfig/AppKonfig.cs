@@ -33,6 +33,7 @@ namespace Peldevio.Konfig
             AppLog = new Log(appenders);
             Preferences = new Preferences(new evtaFen.Settings(AppLog, String.Empty, "Preferences.json"));
             Migrator = new Migrator();
+            AutoUpdater = new AutoUpdater(this);
         }
 
         // The data folder of a normal start: the user's local application data.
@@ -73,6 +74,7 @@ namespace Peldevio.Konfig
 
         public void Dispose()
         {
+            AutoUpdater.Dispose();
             Preferences.Dispose();
             iLogAppender.Dispose();
             Instance = null;

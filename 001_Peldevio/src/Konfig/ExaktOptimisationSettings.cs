@@ -8,11 +8,8 @@ using System.Xml;
 
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
-using CyreTro.Av.ExaktItems;
 using CyreTro.Xapp;
-using Peldevio.ossExaktXml.Reprog;
 
-using Peldevio.Product.PerspectiveControllers.Topology;
 
 namespace Peldevio.Konfig
 {

@@ -46,6 +46,14 @@ namespace Peldevio.Konfig
             PageServer.SharedFolder = views;
             MainPage = new MainPage(Path.Combine(views, "Main"));
             PageServer.Add(MainPage);
+            SettingsPage = new SettingsPage(Path.Combine(views, "Settings"), new SettingsControllerFactoryBasic(Preferences, UpdatingManager));
+            PageServer.Add(SettingsPage);
+
+            AutoUpdaterViewModel = new AutoUpdaterViewModel(aApp.AutoUpdater, Preferences, aInvoker);
+            if (Preferences.AppCheckForUpdates)
+            {
+                aApp.AutoUpdater.CheckForUpdates();
+            }
         }
 
         public IInvoker Invoker { get; private set; }
@@ -55,6 +63,8 @@ namespace Peldevio.Konfig
         public HttpServer HttpServer { get; private set; }
         public PageServer PageServer { get; private set; }
         public MainPage MainPage { get; private set; }
+        public SettingsPage SettingsPage { get; private set; }
+        public AutoUpdaterViewModel AutoUpdaterViewModel { get; private set; }
 
         public string MainPageUri
         {
@@ -79,6 +89,7 @@ namespace Peldevio.Konfig
         public void Dispose()
         {
             PageServer.Dispose();
+            SettingsPage.Dispose();
             HttpServer.Dispose();
             iNetworkAdapterList.Dispose();
             iApp.Dispose();

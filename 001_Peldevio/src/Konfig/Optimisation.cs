@@ -1,7 +1,6 @@
 using System;
 
 using Peldevio.ossExaktXml;
-using Peldevio.ossExaktXml.Reprog;
 
 namespace Peldevio.Konfig
 {
@@ -30,7 +29,7 @@ namespace Peldevio.Konfig
     [System.Xml.Serialization.XmlType("Optimisation")]
     public class Optimisation : Versioned<Optimisation>
     {
-        public static new int GetVersion(string aXml)
+        public static int GetVersion(string aXml)
         {
             if (String.IsNullOrEmpty(aXml))
             {

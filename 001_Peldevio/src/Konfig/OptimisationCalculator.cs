@@ -47,7 +47,7 @@ namespace Peldevio.Konfig
             // Room mode optimisation
             IEnumerable<IRoomModeSources> roomModesSpeakers = allSpeakerData.Select(s =>
             {
-                string speakerXml = s.speaker.DesignXml(iCache);
+                string speakerXml = s.exaktOptimiserSpeaker.DesignXml(iCache);
                 if (string.IsNullOrEmpty(speakerXml))
                 {
                     return new Peldevio.ossExaktOptimisation.RoomModeSourcesFlat(s.actualXform, s.metricsXml) as IRoomModeSources;
@@ -96,7 +96,7 @@ namespace Peldevio.Konfig
             }).ToArray();
 
             // TOF optimisation
-            ret.TimeOfFlightOptimisations = allSpeakerData.Where(s => s.speaker.SupportsTimeOfFlight).Select(s =>
+            ret.TimeOfFlightOptimisations = allSpeakerData.Where(s => s.exaktOptimiserSpeaker.SupportsTimeOfFlight).Select(s =>
             {
                 TimeOfFlightOutputsV1 outs = optimiser.OptimiseTimeOfFlight(s.actualXform, aParameters.ListeningPosition.ToVector(), s.metricsXml);
 
@@ -109,12 +109,12 @@ namespace Peldevio.Konfig
             }).ToArray();
 
             // Speaker delay optimisation
-            var speakerPeakerDelayInfo = allSpeakerData.Where(s => s.speaker.SupportsSpeakerDelay).Select(s
-                => new Optimiser.SpeakerDelayInfo(s.actualXform, s.metricsXml, s.speaker.FilterDelays));
+            var speakerPeakerDelayInfo = allSpeakerData.Where(s => s.exaktOptimiserSpeaker.SupportsSpeakerDelay).Select(s
+                => new Optimiser.SpeakerDelayInfo(s.actualXform, s.metricsXml, s.exaktOptimiserSpeaker.FilterDelays));
 
             var speakerDelays = optimiser.OptimiseSpeakerDelay(speakerPeakerDelayInfo, aParameters.ListeningPosition.ToVector());
 
-            ret.SpeakerDelayOptimisations = allSpeakerData.Where(s => s.speaker.SupportsSpeakerDelay).Select((s, i) =>
+            ret.SpeakerDelayOptimisations = allSpeakerData.Where(s => s.exaktOptimiserSpeaker.SupportsSpeakerDelay).Select((s, i) =>
             {
                 // access the element at index i because we are iterating through the same collection as optimiser.OptimiseSpeakerDelay
                 var delays = speakerDelays.ElementAt(i);

@@ -14,7 +14,7 @@ namespace Peldevio.Konfig
 		/// <summary>Gets the version associated with a configuration XML document.</summary>
 		/// <param name="aXml">The serialised configuration XML.</param>
 		/// <returns>The configuration object's version.</returns>
-		public static new int GetVersion(string aXml)
+		public static int GetVersion(string aXml)
 		{
 			if (string.IsNullOrEmpty(aXml))
 			{

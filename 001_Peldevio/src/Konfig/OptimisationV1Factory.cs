@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using Peldevio.ossExaktXml;
-using Peldevio.ossExaktXml.Extensions;
-using Peldevio.Exakt2;
 
 namespace Peldevio.Konfig
 {

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Peldevio.ossExaktXml;
-using Peldevio.ossExaktXml.Extensions;
-using Peldevio.Exakt2;
 
 namespace Peldevio.Konfig
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Peldevio.ossExaktXml;
-using Peldevio.Product;
-using Peldevio.Exakt2;
 
 namespace Peldevio.Konfig
 {

@@ -1,6 +1,5 @@
 using System;
 using Peldevio.ossExaktXml;
-using Peldevio.Exakt2;
 
 namespace Peldevio.Konfig
 {
