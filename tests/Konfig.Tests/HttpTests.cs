@@ -28,6 +28,12 @@ namespace Konfig.Tests
                 return client.DownloadString(aUri);
         }
 
+        static bool Answers(string aUri)
+        {
+            try { Get(aUri); return true; }
+            catch (WebException e) { return e.Response != null; }
+        }
+
         [Fact]
         public void HttpFrameworkAnswersGetOnLoopback()
         {
@@ -37,6 +43,9 @@ namespace Konfig.Tests
             {
                 framework.Start();
                 string uri = framework.GetUri(new[] { "hello", "a", "b" });
+                // Start listens on another thread: wait until it answers.
+                for (int i = 0; i < 100 && !Answers(uri); i++)
+                    System.Threading.Thread.Sleep(50);
                 Assert.StartsWith("http://127.0.0.1:", uri);
                 Assert.Equal("hello a/b", Get(uri));
                 Assert.Equal("hello a/b", Get(uri));

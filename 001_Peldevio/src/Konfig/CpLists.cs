@@ -222,6 +222,31 @@ namespace Peldevio.Konfig
             }
         }
 
+        /// <summary>
+        /// Null unless the product has the Exakt attribute.
+        /// </summary>
+        public IExaktHub Hub
+        {
+            get
+            {
+                lock (iLock)
+                {
+                    return iHub;
+                }
+            }
+        }
+
+        public string Attributes
+        {
+            get
+            {
+                lock (iLock)
+                {
+                    return iProxyProduct.Attributes;
+                }
+            }
+        }
+
         public IEnumerable<IExaktDevice> ExaktDeviceList
         {
             get
@@ -270,8 +295,8 @@ namespace Peldevio.Konfig
         /// Raised without detail for any room, name or image change, so listeners read the
         /// properties again.
         /// </summary>
-        public EventHandler<EventArgs> Changed;
-        public EventHandler<EventArgs> ExaktDeviceListChanged;
+        public event EventHandler<EventArgs> Changed;
+        public event EventHandler<EventArgs> ExaktDeviceListChanged;
 
         void ProductRoomChanged(object sender, EventArgs e)
         {

@@ -11,7 +11,6 @@ using System.Xml;
 using CyreTro.Net.ControlPoint;
 using CyreTro.Net.Core;
 
-using libReprog;
 
 namespace Peldevio.Konfig
 {
