@@ -210,45 +210,34 @@ namespace Konfig.Tests
             }
         }
 
-#if KONFIG_NCSI
-        // Out of the build until Ncsi.cs joins it (it needs INetworkManager and INcsi from
-        // NetworkManager.cs and ENetworkConnectivityStatus from device.cs; Ncsi is internal, so the
-        // tests also need InternalsVisibleTo). Then drop this #if.
-        class NetworkManager : INetworkManager
-        {
-            public IAdapterList AdapterList { get { return null; } }
-            public void SetSubnet(uint aSubnet) { }
-            public event EventHandler<EventArgs> AdapterListChanged;
-        }
-
         [Fact]
         public void NcsiGivesOnlineOfflineAndAuthenticationRequired()
         {
             // The check made on construction gives the status; Offline is also the status before
             // any check, so for it a Refresh is waited for as well.
-            Action<string, ENetworkConnectivityStatus> check = (aUri, aExpected) =>
-            {
-                using (var ncsi = new Ncsi(aUri, new NetworkManager()))
-                using (var done = new ManualResetEventSlim())
-                {
-                    if (aExpected == ENetworkConnectivityStatus.Offline)
-                    {
-                        ncsi.Refresh(done.Set);
-                        Assert.True(done.Wait(20000));
-                    }
-                    WaitFor(() => ncsi.Status == aExpected);
-                }
-            };
+            using (var program = new TestProgram())
             using (var server = new Server())
             {
+                Action<string, ENetworkConnectivityStatus> check = (aUri, aExpected) =>
+                {
+                    using (var ncsi = new Ncsi(aUri, program.Model))
+                    using (var done = new ManualResetEventSlim())
+                    {
+                        if (aExpected == ENetworkConnectivityStatus.Offline)
+                        {
+                            ncsi.Refresh(done.Set);
+                            Assert.True(done.Wait(20000));
+                        }
+                        WaitFor(() => ncsi.Status == aExpected);
+                    }
+                };
                 server.Files["ncsi.txt"] = Utf8("Connectivity NCSI");
                 server.Redirects.Add("portal.txt");
                 check(server.Uri("ncsi.txt"), ENetworkConnectivityStatus.Online);
                 check(server.Uri("portal.txt"), ENetworkConnectivityStatus.AuthenticationRequired);
                 check(server.Uri("missing.txt"), ENetworkConnectivityStatus.Offline);
+                check("http://127.0.0.1:9/ncsi.txt", ENetworkConnectivityStatus.Offline);
             }
-            check("http://127.0.0.1:9/ncsi.txt", ENetworkConnectivityStatus.Offline);
         }
-#endif
     }
 }

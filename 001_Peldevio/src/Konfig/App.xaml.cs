@@ -23,7 +23,7 @@ namespace Peldevio.Konfig
             window.Grid.Children.Add(browser);
             new ViewerBrowser(browser, iModel.MainPageUri);
             window.Show();
-            new UpdateWindow(window, Properties.Resources.Icon, Properties.Resources.IconLarge, iModel.AutoUpdaterViewModel);
+            new UpdateWindow(window, Peldevio.Konfig.Properties.Resources.Icon, Peldevio.Konfig.Properties.Resources.IconLarge, iModel.AutoUpdaterViewModel);
         }
 
         protected override void OnExit(ExitEventArgs e)

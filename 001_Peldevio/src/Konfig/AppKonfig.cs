@@ -23,7 +23,7 @@ namespace Peldevio.Konfig
             Instance = this;
             iAssembly = typeof(AppKonfig).Assembly;
             DataPath = aDataPath;
-            AppPath = Path.GetDirectoryName(iAssembly.Location);
+            AppPath = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(DataPath);
             AppFolder.LocalApplicationStorage = DataPath;
 

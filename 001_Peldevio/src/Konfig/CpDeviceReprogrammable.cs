@@ -124,12 +124,15 @@ namespace Peldevio.Konfig
             }
         }
 
+        /// <summary>
+        /// Empty unless the player is in main mode with Exakt.
+        /// </summary>
         public string ExaktLinkVersion
         {
             get
             {
                 var main = Main;
-                return main == null ? String.Empty : main.ExaktLinkVersion;
+                return main == null || main.Hub == null ? String.Empty : main.ExaktLinkVersion;
             }
         }
 

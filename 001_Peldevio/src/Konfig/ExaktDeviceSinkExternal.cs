@@ -27,7 +27,7 @@ namespace Peldevio.Konfig
             .Select((e) => e.PcasNumber())
             .ToArray());
         iIsSpeaker = (iDeviceSettings.Hardware.Where(e => !string.IsNullOrEmpty(e.ParentSerial)).Any() && iPcas != new Pcas("865"));
-        iFallback = (iDeviceSettings.Bitstream != Bitstream.Exaktbin);
+        iFallback = (iDeviceSettings.Bitstream != DeviceSettingsV1.Bitstream.Exaktbin);
         if (!iFallback && !string.IsNullOrEmpty(iDeviceSettings.EqXml))
         {
             // grab optimisation xml

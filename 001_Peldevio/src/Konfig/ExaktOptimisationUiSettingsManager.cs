@@ -32,13 +32,15 @@ namespace Peldevio.Konfig
     public class ExaktOptimisationUiSettingsManager : IExaktOptimisationUiSettingsManager
     {
         private readonly object iLock;
+        private readonly Preferences iPreferences;
         private List<ExaktOptimisationUiSettings> iSettings;
 
-        public ExaktOptimisationUiSettingsManager()
+        public ExaktOptimisationUiSettingsManager(Preferences aPreferences)
         {
             iLock = new object();
+            iPreferences = aPreferences;
 
-            string json = Model.Instance.Preferences.OptimisationUiSettings;
+            string json = iPreferences.OptimisationUiSettings;
             using (TextReader reader = new StringReader(json))
             {
                 iSettings = JsonConvert.DeserializeObject<List<ExaktOptimisationUiSettings>>(json);
@@ -70,7 +72,7 @@ namespace Peldevio.Konfig
 
                 iSettings.Add(new ExaktOptimisationUiSettings(aSettings));
 
-                Model.Instance.Preferences.OptimisationUiSettings = JsonConvert.SerializeObject(iSettings);
+                iPreferences.OptimisationUiSettings = JsonConvert.SerializeObject(iSettings);
             }
         }
     }

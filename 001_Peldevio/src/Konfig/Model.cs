@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using CyreTro.Net.Core;
 using CyreTro.Xapp;
+using Peldevio.ossExaktCompatibility;
 
 namespace Peldevio.Konfig
 {
@@ -16,6 +17,7 @@ namespace Peldevio.Konfig
 
         private readonly AppKonfig iApp;
         private readonly NetworkAdapterList iNetworkAdapterList;
+        private readonly Ncsi iNcsi;
 
         // The start of the program, for the window and for tests alike: the application, the
         // migration of an old installation's data, then the model.
@@ -39,15 +41,39 @@ namespace Peldevio.Konfig
             AdapterList = new AdapterList(iNetworkAdapterList.Adapters(), Preferences.Network);
             iNetworkAdapterList.Changed += (s, e) => SetSubnet(AdapterList.Current);
             HttpServer = new HttpServer();
+            iNcsi = new Ncsi(this);
+
+            // Feeds: the master feed gives the addresses of the others; each keeps its last
+            // content for offline use, and downloads are cached under the data folder.
+            var feedStorage = new CacheStorageFile(Path.Combine(aApp.DataPath, "FeedCache"));
+            Cache = new Cache(new CacheStorageFile(Path.Combine(aApp.DataPath, "FileCache")));
+            FirmwareCache = new FirmwareCache(aApp.DataPath);
+            ExaktFirmwareCache = new ExaktFirmwareCache(ExaktCompatabilityFeed.kDefaultUpdatesUrl, Cache);
+            FeedManager = new FeedManager(kFeedUpdateInterval, Preferences, feedStorage);
+            ExaktCompatabilityFeed = new ExaktCompatabilityFeed(kFeedUpdateInterval, ExaktUpdateTypes, feedStorage);
+            AssetManagerFeed = new AssetManagerFeed(kFeedUpdateInterval, Cache, feedStorage, aApp.DataPath);
+            VersionInfoReader = new VersionInfoReader(kFeedUpdateInterval, FirmwareUpdateTypes, FirmwareCache, feedStorage);
+            Preferences.EventFeedsChanged += (s, e) => SetFeeds();
+            Preferences.EventFirmwareBetaChanged += (s, e) =>
+            {
+                ExaktCompatabilityFeed.SetUpdateTypes(ExaktUpdateTypes);
+                VersionInfoReader.SetUpdateTypes(FirmwareUpdateTypes);
+            };
+            SetFeeds();
+            FeedManager.Start();
 
             string views = Path.Combine(aApp.AppPath, "Views");
             PageServer = new PageServer();
             PageServer.SessionFactory = () => new TrackerSession();
             PageServer.SharedFolder = views;
-            MainPage = new MainPage(Path.Combine(views, "Main"));
+            MainPage = new MainPage(Path.Combine(views, "Main"), Preferences);
             PageServer.Add(MainPage);
             SettingsPage = new SettingsPage(Path.Combine(views, "Settings"), new SettingsControllerFactoryBasic(Preferences, UpdatingManager));
             PageServer.Add(SettingsPage);
+
+            // The players on the network, listed on the main page.
+            var recogniser = new RecogniserCyreTro(ExaktCompatabilityFeed, ExaktFirmwareCache, AssetManagerFeed, null, null, UpdatingManager, Preferences, Ncsi);
+            DeviceList = new CpDeviceRecogniserList(new IRecogniser[] { recogniser }, MainPage.Added, MainPage.Removed);
 
             AutoUpdaterViewModel = new AutoUpdaterViewModel(aApp.AutoUpdater, Preferences, aInvoker);
             if (Preferences.AppCheckForUpdates)
@@ -56,11 +82,40 @@ namespace Peldevio.Konfig
             }
         }
 
+        private const uint kFeedUpdateInterval = 60 * 60 * 1000;
+
+        private ExaktCompatability.EUpdateType ExaktUpdateTypes
+        {
+            get { return Preferences.FirmwareBeta ? ExaktCompatability.EUpdateType.Stable | ExaktCompatability.EUpdateType.Beta : ExaktCompatability.EUpdateType.Stable; }
+        }
+
+        private VersionInfo.EUpdateType FirmwareUpdateTypes
+        {
+            get { return Preferences.FirmwareBeta ? VersionInfo.EUpdateType.Stable | VersionInfo.EUpdateType.Beta : VersionInfo.EUpdateType.Stable; }
+        }
+
+        // A feed address the master feed does not give is the feed's default.
+        private void SetFeeds()
+        {
+            ExaktCompatabilityFeed.SetUri(String.IsNullOrEmpty(Preferences.ExaktFeed) ? ExaktCompatabilityFeed.kDefaultUpdatesUrl : Preferences.ExaktFeed);
+            AssetManagerFeed.SetUri(String.IsNullOrEmpty(Preferences.AssetFeed) ? AssetManagerFeed.kDefaultUpdatesUrl : Preferences.AssetFeed);
+            VersionInfoReader.SetUri(String.IsNullOrEmpty(Preferences.DeviceFeed) ? VersionInfoReader.kDefaultUpdatesUrl : Preferences.DeviceFeed);
+        }
+
         public IInvoker Invoker { get; private set; }
         public Preferences Preferences { get; private set; }
         public CloseRequester CloseRequester { get; private set; }
         public UpdatingManager UpdatingManager { get; private set; }
         public HttpServer HttpServer { get; private set; }
+        public INcsi Ncsi { get { return iNcsi; } }
+        public Cache Cache { get; private set; }
+        public FirmwareCache FirmwareCache { get; private set; }
+        public ExaktFirmwareCache ExaktFirmwareCache { get; private set; }
+        public FeedManager FeedManager { get; private set; }
+        public ExaktCompatabilityFeed ExaktCompatabilityFeed { get; private set; }
+        public AssetManagerFeed AssetManagerFeed { get; private set; }
+        public VersionInfoReader VersionInfoReader { get; private set; }
+        public CpDeviceRecogniserList DeviceList { get; private set; }
         public PageServer PageServer { get; private set; }
         public MainPage MainPage { get; private set; }
         public SettingsPage SettingsPage { get; private set; }
@@ -88,8 +143,15 @@ namespace Peldevio.Konfig
 
         public void Dispose()
         {
+            DeviceList.Dispose();
             PageServer.Dispose();
             SettingsPage.Dispose();
+            FeedManager.Dispose();
+            ExaktCompatabilityFeed.Dispose();
+            AssetManagerFeed.Dispose();
+            VersionInfoReader.Dispose();
+            FirmwareCache.Dispose();
+            iNcsi.Dispose();
             HttpServer.Dispose();
             iNetworkAdapterList.Dispose();
             iApp.Dispose();

@@ -79,7 +79,7 @@ namespace Peldevio.Konfig
 			if (v1 == 1)
 			{
 				int v2 = Optimisation.GetVersion(aOptimisationXml);
-				if (v2 >= 0 && v2 <= 3)
+				if (v2 > 0 && v2 <= 3)
 				{
 					var optimisation = new OptimisationV3Factory().Create(aOptimisationXml);
 					return new OptimisationConfigurationV2{ Enabled = optimisation.Enabled };

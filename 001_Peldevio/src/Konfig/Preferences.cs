@@ -24,6 +24,8 @@ namespace Peldevio.Konfig
         public event EventHandler<EventArgs> EventFirmwareBetaChanged;
         public event EventHandler<EventArgs> EventMasterFeedChanged;
         public event EventHandler<EventArgs> EventAppCheckForUpdatesChanged;
+        // Raised when the master feed gives other feed addresses.
+        public event EventHandler<EventArgs> EventFeedsChanged;
 
         public bool FirmwareBeta
         {
@@ -46,19 +48,19 @@ namespace Peldevio.Konfig
         public string ExaktFeed
         {
             get { return iSettings.GetValueOrDefault("ExaktFeed", String.Empty); }
-            set { iSettings.AddOrUpdateValue("ExaktFeed", value); }
+            set { Set("ExaktFeed", ExaktFeed, value ?? String.Empty, EventFeedsChanged); }
         }
 
         public string AssetFeed
         {
             get { return iSettings.GetValueOrDefault("AssetFeed", String.Empty); }
-            set { iSettings.AddOrUpdateValue("AssetFeed", value); }
+            set { Set("AssetFeed", AssetFeed, value ?? String.Empty, EventFeedsChanged); }
         }
 
         public string DeviceFeed
         {
             get { return iSettings.GetValueOrDefault("DeviceFeed", String.Empty); }
-            set { iSettings.AddOrUpdateValue("DeviceFeed", value); }
+            set { Set("DeviceFeed", DeviceFeed, value ?? String.Empty, EventFeedsChanged); }
         }
 
         public string AppFeed

@@ -5,16 +5,12 @@ using System.Net;
 using System.Threading;
 using System.Timers;
 
-using Peldevio.Copy;
-using Peldevio.ossCore;
 using Peldevio.ossExaktReprog;
-using Peldevio.ossPeldevio;
 
 using CyreTro.Net.ControlPoint;
 
 using Newtonsoft.Json;
 
-using peldevio.com;
 
 namespace Peldevio.Konfig
 {

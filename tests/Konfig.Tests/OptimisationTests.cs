@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CyreTro.Http;
+using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json.Linq;
+using Peldevio.Konfig;
+using Peldevio.ossExaktXml;
+using Xunit;
+
+namespace Konfig.Tests
+{
+    // The room optimisation of the stand-in lounge player (two Exakt speakers) on feeds served here.
+    public class OptimisationTests
+    {
+        const string kLounge = "4c494e4e-0026-0f21-0001-000000000001";
+
+        // The program with the lounge player, whose speakers carry the served room configuration
+        // (and aEq, when given, as their stored EQ), and an ExaktOptimiser for its hub.
+        sealed class Rig : IDisposable
+        {
+            public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+            public readonly TestProgram Program;
+            public readonly ExaktOptimiser Optimiser;
+            public readonly ExaktOptimisationSettingsManager Settings;
+            readonly HttpFramework iServer;
+            readonly Ncsi iNcsi;
+
+            public Rig(string aEq = "")
+            {
+                iServer = TestProgram.Serve(new HttpFramework(Serve, 8, 0, "127.0.0.1"));
+                Files["ncsi.txt"] = Utf8("Connectivity NCSI");
+                Files["exakt.json"] = Utf8("[" + string.Join(",", new[] {
+                    Artifact("bs", "bitstream", "bs.bin", "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\""),
+                    Artifact("cp", "compiler", "cp.dll", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"1\""),
+                    Artifact("sd", "speakerdesign", "sd.xml", "\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"speakertype\":\"bookshelf\",\"streamid\":\"s\",\"speakermanufacturer\":\"peldevio\""),
+                    Artifact("ps", "physicalspeakerdesign", "ps.xml", "\"speakerphysicalmetricsxml\":\"1\",\"speakertype\":\"bookshelf\",\"speakermanufacturer\":\"peldevio\"") }) + "]");
+                string metrics = Serialiser.Serialise(new SpeakerMetricsV1 { Manufacturer = "peldevio", Model = "bookshelf", Width = 0.2, XYMeas = "front", ZMeas = "floor", Ports = new SpeakerMetricsV1.Port[0],
+                    DriveUnits = new[] { new SpeakerMetricsV1.DriveUnit { Name = "bass", Position = new Vector { X = 0.1, Y = 0.1, Z = 0.4 }, RoomModeSource = true } } });
+                Files["bs.bin"] = Utf8("bitstream");
+                Files["cp.dll"] = Utf8("compiler");
+                Files["ps.xml"] = Utf8(metrics);
+                Files["sd.xml"] = Utf8(Serialiser.Serialise(new SpeakerDesignV2 { Crossover = new SpeakerDesignV2.Xover { Design = new SpeakerDesignV2.Design {
+                    Speakers = new[] { new SpeakerDesignV2.Speaker { DriveUnits = new[] { new SpeakerDesignV2.DriveUnit { Name = "bass", Eq = new SpeakerDesignV2.Sos[0], Filter = new SpeakerDesignV2.Sos[0] } } } } } } }));
+                byte[] zip = Zip("Assets/AssetsV3.json", "{\"productVariantInfo\":[{\"id\":[\"2101\",\"2102\"],\"name\":\"Bookshelf One\",\"imageUri\":\"p.png\"}],\"connectionInfo\":[],"
+                    + "\"speakerVariantInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"name\":\"Bookshelf One\",\"imageUri\":\"s.png\"}],\"systemVariantInfo\":[],"
+                    + "\"manufacturerInfo\":[{\"id\":\"peldevio\",\"name\":\"Peldevio\",\"imageUri\":\"m.png\"}],\"physicalSpeakerDesignInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"uri\":\"Assets/ps.xml\"}],"
+                    + "\"surfaceConstructionInfo\":[{\"name\":\"Unknown\",\"description\":\"d\",\"type\":\"unknown\",\"surfaceType\":\"any\",\"absorption\":0.1}],\"surfaceFeatureInfo\":[]}", "Assets/ps.xml", metrics);
+                Files["assets.zip"] = zip;
+                Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(zip).Select(b => b.ToString("x2")))
+                    + "\",\"type\":\"konfig\",\"uri\":\"" + Uri("assets.zip") + "\"}]");
+
+                // The lounge player alone, its speakers configured with the served artifacts.
+                string devices = TestProgram.TempFolder("konfig-devices");
+                File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(CyreTro.Net.Device.SimulatedDevice.Folder, "player-lounge.xml"))
+                    .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>")))
+                    .Replace("</xover>", "</xover>" + aEq));
+                Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
+
+                Program = new TestProgram();
+                Model model = Program.Model;
+                model.Preferences.SelectedProductUdn = kLounge;
+                TestProgram.WaitFor(() => model.MainPage.Selected != null && ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub != null);
+                Settings = new ExaktOptimisationSettingsManager(Program.DataPath);
+                iNcsi = new Ncsi(Uri("ncsi.txt"), model);
+                Optimiser = new ExaktOptimiser(((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub, model.ExaktCompatabilityFeed, model.ExaktFirmwareCache, model.AssetManagerFeed,
+                    Settings, new ExaktOptimisationUiSettingsManager(model.Preferences), model.UpdatingManager, iNcsi);
+                model.Preferences.ExaktFeed = Uri("exakt.json");
+                model.Preferences.AssetFeed = Uri("assets.json");
+                TestProgram.WaitFor(() => Type != "retrieving" && Type != "offline" && Type != "info");
+            }
+
+            static string Artifact(string aId, string aType, string aUri, string aAttributes)
+            {
+                return "{\"Id\":\"" + aId + "\",\"Date\":\"1 Mar 2026 10:00:00\",\"Name\":\"n\",\"Description\":\"d\",\"Type\":\"" + aType + "\",\"Author\":\"a\",\"Version\":\"1.0\",\"Quality\":\"stable\",\"Uri\":\""
+                    + aUri + "\",\"Notes\":[\"n\"],\"Attributes\":{\"minkonfigversion\":\"1.0\"," + aAttributes + "}}";
+            }
+
+            public string Uri(string aName) { return iServer.GetUri(new[] { aName }); }
+            public JObject Json { get { return JObject.Parse(Optimiser.Json.Serialise()); } }
+            public string Type { get { return (string)Json["type"]; } }
+
+            Task Serve(IDictionary<string, object> e)
+            {
+                byte[] body;
+                if (!Files.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
+                {
+                    e["owin.ResponseStatusCode"] = 404;
+                    body = new byte[0];
+                }
+                ((Stream)e["owin.ResponseBody"]).Write(body, 0, body.Length);
+                return Task.FromResult(0);
+            }
+
+            public void Dispose()
+            {
+                iNcsi.Dispose();
+                Program.Dispose();
+                iServer.Dispose();
+                Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
+            }
+        }
+
+        static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }
+
+        static byte[] Zip(params string[] aNamesAndContents)
+        {
+            var ms = new MemoryStream();
+            using (var zip = new ZipOutputStream(ms))
+            {
+                for (int i = 0; i < aNamesAndContents.Length; i += 2)
+                {
+                    zip.PutNextEntry(new ZipEntry(aNamesAndContents[i]));
+                    byte[] data = Utf8(aNamesAndContents[i + 1]);
+                    zip.Write(data, 0, data.Length);
+                }
+            }
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void VersionZeroOptimisationOnboardGivesEnabledConfiguration()
+        {
+            string config = Serialiser.Serialise(new OptimisationConfigurationV1 { SettingsId = "s" });
+            string v0 = Serialiser.Serialise(new OptimisationV0 { Parameters = new OptimisationV1.RoomParameters() });
+            Assert.Equal(0, Optimisation.GetVersion(v0));
+            Assert.True(new OptimisationConfigurationV2Factory().Create(config, v0).Enabled);
+        }
+
+        [Fact]
+        public void RoomModeFiltersUndoAndSettingsExportImport()
+        {
+            using (var rig = new Rig())
+            {
+                Assert.Equal("unoptimised", rig.Type);
+                rig.Optimiser.New();
+                JObject document = (JObject)rig.Json["document"];
+                Assert.Empty(document["roomModeFilters"]);
+                var parameters = (JObject)document["roomParameters"];
+                Assert.Equal(2, parameters["Speakers"].Count());
+                parameters["RoomDimensions"] = JObject.Parse("{\"X\":\"5\",\"Y\":\"4\",\"Z\":\"2.5\"}");
+                parameters["ListeningPosition"] = JObject.Parse("{\"X\":\"3.5\",\"Y\":\"2\"}");
+                foreach (JObject speaker in parameters["Speakers"])
+                {
+                    speaker["IdealPosition"] = JObject.Parse("{\"X\":\"0.5\",\"Y\":\"1\",\"Z\":\"0.8\"}");
+                }
+                rig.Optimiser.SetParameters(parameters);
+                rig.Optimiser.CalculateFilters();
+                JObject calculated = rig.Json;
+                Assert.NotEmpty(calculated["document"]["roomModeFilters"]);
+                Assert.Equal("5", (string)calculated["document"]["roomParameters"]["RoomDimensions"]["X"]);
+                Assert.True((bool)calculated["AllowUndo"]);
+                rig.Optimiser.Undo();
+                Assert.Empty(rig.Json["document"]["roomModeFilters"]);
+                rig.Optimiser.Redo();
+                Assert.Equal(calculated.ToString(), rig.Json.ToString());
+
+                // Saved, exported, deleted and imported again: back in the list.
+                rig.Optimiser.SaveAs("first");
+                string id = rig.Settings.Settings.Single().Id.ToString();
+                Assert.True((bool)rig.Json["currentSettings"]["saved"]);
+                string zip = Path.Combine(rig.Program.DataPath, "export.zip");
+                rig.Optimiser.Export(zip, new[] { id });
+                rig.Optimiser.Delete(id);
+                Assert.Empty(rig.Settings.Settings);
+                rig.Optimiser.Import(zip);
+                Assert.Equal(id, rig.Settings.Settings.Single().Id.ToString());
+                rig.Optimiser.Load(id);
+                Assert.Equal(calculated["document"].ToString(), rig.Json["document"].ToString());
+
+                // A zip of something else adds no setting.
+                string bad = Path.Combine(rig.Program.DataPath, "bad.zip");
+                File.WriteAllBytes(bad, Zip("other.xml", "<other/>", "notes.txt", "text"));
+                Assert.Equal(0u, rig.Settings.Import(bad));
+                Assert.Single(rig.Settings.Settings);
+            }
+        }
+
+        [Fact]
+        public void VersionFiveOptimisationOnTheSpeakersIsImportedFromTheSystem()
+        {
+            var v4 = new OptimisationV4 { CustomFilters = new FilterBell[0], BoundaryOptimisation = new OptimisationV4.BoundaryOpt[0], TimeOfFlightOptimisations = new OptimisationV4.TimeOfFlightOpt[0],
+                SpeakerDelayOptimisations = new OptimisationV4.SpeakerDelayOpt[0], Parameters = new OptimisationV4.RoomParameters { RoomDimensions = new VectorNullable { X = 6, Y = 4, Z = 3 },
+                Surfaces = new OptimisationV4.Surface[0], Speakers = new OptimisationV4.Speaker[0], AdditionalSubwoofers = new OptimisationV4.AdditionalSubwoofer[0] } };
+            string eq = "<eq><info><date><year>2026</year><month>3</month><day>1</day><hour>10</hour><min>0</min><sec>0</sec></date></info>"
+                + Serialiser.Serialise(v4).Replace("version=\"4\"", "version=\"5\"") + Serialiser.Serialise(new OptimisationConfigurationV2 { Enabled = true }) + "</eq>";
+            using (var rig = new Rig(eq))
+            {
+                Assert.Equal("unrecognised", rig.Type);
+                rig.Optimiser.ImportFromSystem("from the system");
+                JObject json = rig.Json;
+                Assert.Equal("6", (string)json["document"]["roomParameters"]["RoomDimensions"]["X"]);
+                Assert.Equal("01/03/26 10:00:00", (string)json["lastSyncedOn"]);
+                Assert.Equal("from the system", rig.Settings.Settings.Single().Description);
+            }
+        }
+    }
+}

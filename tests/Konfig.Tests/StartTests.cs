@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Peldevio.Konfig;
+using Xunit;
+
+namespace Konfig.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void ProgramStartsServesItsMainPageAndDisposes()
+        {
+            string uri;
+            using (var program = new TestProgram())
+            {
+                Assert.Same(program.Model, Model.Instance);
+                Assert.Equal("Konfig", AppKonfig.Instance.Name);
+                uri = program.Model.MainPageUri;
+                using (var client = new WebClient())
+                    Assert.Contains("xapp.js", client.DownloadString(uri));
+            }
+            Assert.Null(Model.Instance);
+            Assert.Null(AppKonfig.Instance);
+            Assert.Throws<WebException>(() => new WebClient().DownloadString(uri));
+        }
+
+        [Fact]
+        public void CloseGuardCancelsWhileUpdatingAndAllowsOtherwise()
+        {
+            using (var program = new TestProgram())
+            {
+                var model = program.Model;
+                model.CloseRequester.AddListener(r => r.SetResponse(model.UpdatingManager.IsUpdating ? CloseResponse.Cancel : CloseResponse.Allow));
+                Func<CloseResponse> close = () =>
+                {
+                    var done = new ManualResetEvent(false);
+                    ICloseRequest request = program.OnInvoker(() => model.CloseRequester.Request(() => done.Set(), program.Invoker));
+                    Assert.True(done.WaitOne(5000));
+                    return program.OnInvoker(() => request.Response);
+                };
+                model.UpdatingManager.SetUpdating(true);
+                Assert.Equal(CloseResponse.Cancel, close());
+                model.UpdatingManager.SetUpdating(false);
+                Assert.Equal(CloseResponse.Allow, close());
+            }
+        }
+
+        [Fact]
+        public void MigratorCarriesOldOptionsIntoPreferences()
+        {
+            string home = TestProgram.TempFolder("konfig-home");
+            string old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            try
+            {
+                string oldData = new Migrator().OldDataPath;
+                Directory.CreateDirectory(Path.Combine(oldData, "OptimisationSettings"));
+                File.WriteAllText(Path.Combine(oldData, "OptimisationSettings", "room.xml"), "<Optimisation/>");
+                File.WriteAllText(Path.Combine(oldData, "Options.xml"),
+                    "<Dictionary><Entry><Key>konfig.firmwarebeta</Key><Value>true</Value></Entry>" +
+                    "<Entry><Key>konfig.masterfeed</Key><Value>http://127.0.0.1:1/master.json</Value></Entry>" +
+                    "<Entry><Key>autoupdate</Key><Value>false</Value></Entry></Dictionary>");
+                using (var program = new TestProgram())
+                {
+                    var preferences = program.Model.Preferences;
+                    Assert.True(preferences.FirmwareBeta);
+                    Assert.Equal("http://127.0.0.1:1/master.json", preferences.MasterFeed);
+                    Assert.False(preferences.AppCheckForUpdates);
+                    Assert.True(File.Exists(Path.Combine(program.DataPath, "OptimisationSettings", "room.xml")));
+                    Assert.True(File.Exists(Path.Combine(oldData, "MIGRATED")));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+            }
+        }
+
+        [Fact]
+        public void PreferencesSurviveReopenAndLogLandsInLogFile()
+        {
+            string data = TestProgram.TempFolder("konfig-data");
+            using (var program = new TestProgram(data))
+            {
+                program.Model.Preferences.SelectedProductUdn = "uuid:player";
+                program.Model.Preferences.FirmwareBeta = true;
+                AppKonfig.Instance.AppLog.Write("hello log");
+            }
+            Assert.Contains("hello log", File.ReadAllText(Path.Combine(data, "Logs", "Konfig.log")));
+            using (var program = new TestProgram(data))
+            {
+                Assert.Equal("uuid:player", program.Model.Preferences.SelectedProductUdn);
+                Assert.True(program.Model.Preferences.FirmwareBeta);
+            }
+        }
+    }
+}
