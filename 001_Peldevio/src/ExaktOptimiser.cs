@@ -198,6 +198,7 @@ namespace Peldevio
                 }
                 catch (Exception)
                 {
+                    iStopEventing = false;
                     string xml = hub.Optimisation != null ? Serialiser.Serialise(hub.Optimisation) : string.Empty;
                     UserLog.WriteLine("ExaktOptimiser.SetEnabled throw: " + xml);
                     throw;
@@ -425,6 +426,7 @@ namespace Peldevio
                 }
                 catch (Exception)
                 {
+                    iStopEventing = false;
                     UserLog.WriteLine("ExaktOptimiser.SyncSystem throw: " + docXml);
                     throw;
                 }

@@ -12,14 +12,14 @@ namespace Peldevio.ossExaktReprog
     {
         public Compiler(string aPath)
         {
-            iAppDomain = AppDomain.CreateDomain("exaktcompiler");
+            iAppDomain = AppDomain.CreateDomain("exaktcompiler", null, AppDomain.CurrentDomain.SetupInformation);
             iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
             iProxy.Load(aPath);
         }
         
         public Compiler(byte[] aAssembly)
         {
-            iAppDomain = AppDomain.CreateDomain("exaktcompiler");
+            iAppDomain = AppDomain.CreateDomain("exaktcompiler", null, AppDomain.CurrentDomain.SetupInformation);
             iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
             iProxy.Load(aAssembly);
         }

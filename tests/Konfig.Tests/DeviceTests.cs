@@ -5,9 +5,8 @@ using System.Linq;
 using System.Threading;
 using CyreTro.Net.ControlPoint;
 using CyreTro.Net.ControlPoint.Proxies;
-using CyreTro.Xapp;
 using Peldevio.Konfig;
-using Peldevio.ossExaktCompatibility;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Konfig.Tests
@@ -18,96 +17,60 @@ namespace Konfig.Tests
         const string kLounge = "4c494e4e-0026-0f21-0001-000000000001";
         const string kFallback = "4c494e4e-0026-0f21-0002-000000000002";
 
-        // The program's device list with RecogniserCyreTro, on feeds that have no address yet.
-        class Program : IDisposable
+        static string Text(JToken aDevices, string aUdn, string aName)
         {
-            public readonly List<ICpDeviceRecognised> Added = new List<ICpDeviceRecognised>();
-            public readonly List<ICpDeviceRecognised> Removed = new List<ICpDeviceRecognised>();
-            public readonly CpDeviceRecogniserList List;
-            readonly ExaktCompatabilityFeed iExaktFeed;
-            readonly AssetManagerFeed iAssetFeed;
-
-            public Program()
-            {
-                string folder = TempFolder();
-                iExaktFeed = new ExaktCompatabilityFeed(0, ExaktCompatability.EUpdateType.Stable, new CacheStorageFile(Path.Combine(folder, "e")));
-                iAssetFeed = new AssetManagerFeed(0, new Cache(new CacheStorageFile(Path.Combine(folder, "c"))), new CacheStorageFile(Path.Combine(folder, "f")), folder);
-                var recogniser = new RecogniserCyreTro(iExaktFeed, null, iAssetFeed, null, null, null, null, null);
-                List = new CpDeviceRecogniserList(new IRecogniser[] { recogniser }, d => { lock (Added) Added.Add(d); }, d => { lock (Removed) Removed.Add(d); });
-                WaitFor(() => Added.Count == 2);
-            }
-
-            public CpDeviceRecognisedCyreTro Player(string aUdn)
-            {
-                lock (Added) return (CpDeviceRecognisedCyreTro)Added.Single(d => d.Udn == aUdn);
-            }
-
-            public void Dispose()
-            {
-                List.Dispose();
-                iExaktFeed.Dispose();
-                iAssetFeed.Dispose();
-            }
+            return (string)aDevices.Single(d => (string)d["Udn"] == aUdn)[aName];
         }
 
-        static string TempFolder()
+        // The main page's device list once it holds both players.
+        static JToken Devices(TestBrowser aBrowser)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "konfig-devices-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
+            return Devices(aBrowser, d => d.Count() == 2);
         }
 
-        static void WaitFor(Func<bool> aCondition)
+        static JToken Devices(TestBrowser aBrowser, Func<JToken, bool> aUntil)
         {
-            for (int i = 0; i < 200 && !aCondition(); i++)
+            JToken devices = null;
+            TestProgram.WaitFor(() =>
             {
-                Thread.Sleep(50);
-            }
-            Assert.True(aCondition());
-        }
-
-        static string Text(JsonObject aJson, string aName)
-        {
-            return ((JsonValueString)aJson[aName]).Value;
+                JToken message = aBrowser.Receive(1)[0];
+                devices = ((string)message["name"] == "Devices") ? message["value"] : devices;
+                return devices != null && aUntil(devices);
+            });
+            return devices;
         }
 
         [Fact]
-        public void ListAnnouncesThePlayersReadySortedWithProductDetailsAndIgnoresTheOtherDevice()
+        public void MainPageListsThePlayersSortedWithProductDetailsAndKeepsTheSelection()
         {
-            using (var program = new Program())
+            using (var program = new TestProgram())
+            using (var browser = new TestBrowser(program.Model.PageServer.PageUri(program.Model.MainPage)))
             {
-                Thread.Sleep(500);
-                ICpDeviceRecognised[] players = program.Added.OrderBy(d => d).ToArray();
-                Assert.Equal(new[] { kFallback, kLounge }, players.Select(d => d.Udn));
+                JToken devices = Devices(browser);
+                Assert.Equal(new[] { kFallback, kLounge }, devices.Select(d => (string)d["Udn"]));
+                Assert.Equal("Lounge", Text(devices, kLounge, "Room"));
+                Assert.Equal("Studio Player", Text(devices, kLounge, "Name"));
+                Assert.Equal("http://127.0.0.1/images/studio-player.png", Text(devices, kLounge, "ImageUri"));
+                Assert.Equal("Main", Text(devices, kLounge, "Status"));
+                Assert.Equal("00:26:0f:21:00:02", Text(devices, kFallback, "Room"));
+                Assert.Equal("Reprogram", Text(devices, kFallback, "Name"));
+                Assert.Equal("Fallback", Text(devices, kFallback, "Status"));
+                Assert.False((bool)devices.Single(d => (string)d["Udn"] == kLounge)["Diagnostics"]["CdPlayerProblem"]);
 
-                // Main mode: room, name and image from the Product service; the hub's two speakers.
-                JsonObject lounge = players[1].Json;
-                Assert.Equal("Lounge", Text(lounge, "Room"));
-                Assert.Equal("Studio Player", Text(lounge, "Name"));
-                Assert.Equal("http://127.0.0.1/images/studio-player.png", Text(lounge, "ImageUri"));
-                Assert.Equal("Main", Text(lounge, "Status"));
-                Assert.Equal("Lounge:Studio Player", players[1].Fullname);
-                Assert.False(((JsonValueBool)((JsonObject)lounge["Diagnostics"])["CdPlayerProblem"]).Value);
-                ICpDeviceReprogrammable reprogrammable = program.Player(kLounge).Reprogrammable;
-                Assert.Equal(CpDeviceReprogrammable.EStatus.eMain, reprogrammable.Status);
+                browser.Send("Select", kLounge);
+                TestProgram.WaitFor(() => program.Model.MainPage.Selected != null);
+                Assert.Equal(kLounge, program.Model.Preferences.SelectedProductUdn);
+                ICpDeviceReprogrammable reprogrammable = ((CpDeviceRecognisedCyreTro)program.Model.MainPage.Selected).Reprogrammable;
                 Assert.Equal(new[] { "3101", "3102" }, reprogrammable.PcbNumberList);
-                WaitFor(() => reprogrammable.ExaktDeviceList.Count() == 2);
+                TestProgram.WaitFor(() => reprogrammable.ExaktDeviceList.Count() == 2);
                 Assert.Equal("3", reprogrammable.ExaktLinkVersion);
-
-                // Fallback mode: only reprogrammable, shown by its MAC address.
-                JsonObject fallback = players[0].Json;
-                Assert.Equal("00:26:0f:21:00:02", Text(fallback, "Room"));
-                Assert.Equal("Reprogram", Text(fallback, "Name"));
-                Assert.Equal("Fallback", Text(fallback, "Status"));
-                Assert.Equal(CpDeviceReprogrammable.EStatus.eFallback, program.Player(kFallback).Reprogrammable.Status);
-                Assert.Empty(program.Removed);
             }
         }
 
         [Fact]
         public void PlayerRemovedFromTheStandInLeavesTheList()
         {
-            string folder = TempFolder();
+            string folder = TestProgram.TempFolder("konfig-devices");
             foreach (string file in Directory.GetFiles(CyreTro.Net.Device.SimulatedDevice.Folder, "*.xml"))
             {
                 // The lounge player here also reports a CD player problem.
@@ -116,17 +79,17 @@ namespace Konfig.Tests
             Environment.SetEnvironmentVariable("KONFIG_DEVICES", folder);
             try
             {
-                using (var program = new Program())
+                using (var program = new TestProgram())
+                using (var browser = new TestBrowser(program.Model.PageServer.PageUri(program.Model.MainPage)))
                 {
-                    JsonObject diagnostics = (JsonObject)program.Player(kLounge).Json["Diagnostics"];
-                    Assert.Equal("ProxyCdPlayer-" + kLounge, Text(diagnostics, "Id"));
-                    Assert.True(((JsonValueBool)diagnostics["CdPlayerProblem"]).Value);
+                    JToken diagnostics = Devices(browser).Single(d => (string)d["Udn"] == kLounge)["Diagnostics"];
+                    Assert.Equal("ProxyCdPlayer-" + kLounge, (string)diagnostics["Id"]);
+                    Assert.True((bool)diagnostics["CdPlayerProblem"]);
 
                     File.Delete(Path.Combine(folder, "player-fallback.xml"));
-                    program.List.Refresh();
-                    WaitFor(() => program.Removed.Count == 1);
-                    Assert.Equal(kFallback, program.Removed[0].Udn);
-                    Assert.Equal(CpDeviceReprogrammable.EStatus.eOff, ((CpDeviceRecognisedCyreTro)program.Removed[0]).Reprogrammable.Status);
+                    program.Model.DeviceList.Refresh();
+                    Devices(browser, d => d.Count() == 1);
+                    Assert.Equal(CpDeviceReprogrammable.EStatus.eOff, CpDeviceReprogrammable.Get(kFallback).Status);
                 }
             }
             finally
@@ -141,7 +104,7 @@ namespace Konfig.Tests
             ICpDevice device = null;
             using (new CpDeviceListUpnpAll((l, d) => { if (d.Udn() == kLounge) device = d; }, (l, d) => { }))
             {
-                WaitFor(() => device != null);
+                TestProgram.WaitFor(() => device != null);
                 var ready = new ManualResetEvent(false);
                 var changed = new ManualResetEvent(false);
                 using (var product = new ProxyProduct(new CpProxyAvCyretroOrgProduct1(device), p => ready.Set(), p => { }))

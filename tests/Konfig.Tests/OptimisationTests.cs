@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using CyreTro.Http;
 using ICSharpCode.SharpZipLib.Zip;
@@ -25,9 +24,11 @@ namespace Konfig.Tests
         sealed class Rig : IDisposable
         {
             public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+            public readonly ConcurrentDictionary<string, string> Posted = new ConcurrentDictionary<string, string>();
             public readonly TestProgram Program;
             public readonly ExaktOptimiser Optimiser;
             public readonly ExaktOptimisationSettingsManager Settings;
+            public readonly IExaktHub Hub;
             readonly HttpFramework iServer;
             readonly Ncsi iNcsi;
 
@@ -61,18 +62,26 @@ namespace Konfig.Tests
                     .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>")))
                     .Replace("</xover>", "</xover>" + aEq));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
-
-                Program = new TestProgram();
-                Model model = Program.Model;
-                model.Preferences.SelectedProductUdn = kLounge;
-                TestProgram.WaitFor(() => model.MainPage.Selected != null && ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub != null);
-                Settings = new ExaktOptimisationSettingsManager(Program.DataPath);
-                iNcsi = new Ncsi(Uri("ncsi.txt"), model);
-                Optimiser = new ExaktOptimiser(((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub, model.ExaktCompatabilityFeed, model.ExaktFirmwareCache, model.AssetManagerFeed,
-                    Settings, new ExaktOptimisationUiSettingsManager(model.Preferences), model.UpdatingManager, iNcsi);
-                model.Preferences.ExaktFeed = Uri("exakt.json");
-                model.Preferences.AssetFeed = Uri("assets.json");
-                TestProgram.WaitFor(() => Type != "retrieving" && Type != "offline" && Type != "info");
+                try
+                {
+                    Program = new TestProgram();
+                    Model model = Program.Model;
+                    model.Preferences.SelectedProductUdn = kLounge;
+                    TestProgram.WaitFor(() => model.MainPage.Selected != null && ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub != null);
+                    Hub = ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub;
+                    Settings = new ExaktOptimisationSettingsManager(Program.DataPath);
+                    iNcsi = new Ncsi(Uri("ncsi.txt"), model);
+                    Optimiser = new ExaktOptimiser(Hub, model.ExaktCompatabilityFeed, model.ExaktFirmwareCache, model.AssetManagerFeed,
+                        Settings, new ExaktOptimisationUiSettingsManager(model.Preferences), model.UpdatingManager, iNcsi);
+                    model.Preferences.ExaktFeed = Uri("exakt.json");
+                    model.Preferences.AssetFeed = Uri("assets.json");
+                    TestProgram.WaitFor(() => new[] { "unoptimised", "unrecognised" }.Contains(Type));
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
             }
 
             static string Artifact(string aId, string aType, string aUri, string aAttributes)
@@ -88,7 +97,12 @@ namespace Konfig.Tests
             Task Serve(IDictionary<string, object> e)
             {
                 byte[] body;
-                if (!Files.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
+                string path = ((string)e["owin.RequestPath"]).TrimStart('/');
+                if ((string)e["owin.RequestMethod"] == "POST")
+                {
+                    Posted[path] = new StreamReader((Stream)e["owin.RequestBody"]).ReadToEnd();
+                }
+                if (!Files.TryGetValue(path, out body))
                 {
                     e["owin.ResponseStatusCode"] = 404;
                     body = new byte[0];
@@ -99,8 +113,8 @@ namespace Konfig.Tests
 
             public void Dispose()
             {
-                iNcsi.Dispose();
-                Program.Dispose();
+                iNcsi?.Dispose();
+                Program?.Dispose();
                 iServer.Dispose();
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
             }
@@ -197,6 +211,47 @@ namespace Konfig.Tests
                 Assert.Equal("6", (string)json["document"]["roomParameters"]["RoomDimensions"]["X"]);
                 Assert.Equal("01/03/26 10:00:00", (string)json["lastSyncedOn"]);
                 Assert.Equal("from the system", rig.Settings.Settings.Single().Description);
+            }
+        }
+
+        [Fact]
+        public void DeviceChangesStillReachTheOptimiserAfterAFailedUpdate()
+        {
+            using (var rig = new Rig())
+            {
+                byte[] compiler;
+                rig.Files.TryRemove("cp.dll", out compiler);
+                Assert.ThrowsAny<Exception>(() => rig.Optimiser.SetEnabled(false));
+                ((IExaktDeviceSinkExternal)rig.Hub.Devices.Single(d => d.Id == "exakt/2000101")).SetChannels(new[] { EExaktChannel.FrontRight }, () => { });
+                TestProgram.WaitFor(() =>
+                {
+                    rig.Optimiser.New();
+                    return rig.Json["document"]["roomParameters"]["Speakers"].All(s => (string)s["Channel"] == "Right");
+                });
+            }
+        }
+
+        [Fact]
+        public void SpeakerInfoAndEmailGoToTheServicesTheSettingsName()
+        {
+            using (var rig = new Rig())
+            {
+                Environment.SetEnvironmentVariable("KONFIG_ANALYTICS_URI", rig.Uri("analytics"));
+                Environment.SetEnvironmentVariable("KONFIG_REGISTRATION_URI", rig.Uri("register"));
+                try
+                {
+                    rig.Optimiser.SubmitSpeakerInfo(JObject.Parse("{\"manufacturer\":\"Acme\",\"model\":\"Tower\",\"additionalInfo\":\"big\"}"));
+                    rig.Optimiser.SubmitEmailInfo(JObject.Parse("{\"email\":\"a@b.example\",\"manufacturerId\":\"acme\",\"modelId\":\"tower\"}"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("KONFIG_ANALYTICS_URI", null);
+                    Environment.SetEnvironmentVariable("KONFIG_REGISTRATION_URI", null);
+                }
+                JObject info = JObject.Parse(rig.Posted["analytics/310100001"]);
+                Assert.Equal("Tower", (string)info["UserSubmission"]["SpeakerType"]);
+                Assert.Equal("310100001", (string)info["DsSerialNumber"]);
+                Assert.Equal("a@b.example", (string)JObject.Parse(rig.Posted["register"])["email"]);
             }
         }
     }

@@ -22,8 +22,10 @@ namespace Konfig.Tests
         public List<JToken> Receive(int aCount)
         {
             var result = new List<JToken>();
+            var end = System.DateTime.UtcNow.AddSeconds(60);
             while (result.Count < aCount)
             {
+                Xunit.Assert.True(System.DateTime.UtcNow < end, "no message from the page");
                 if (iPending.Count > 0)
                 {
                     result.Add(iPending.Dequeue());

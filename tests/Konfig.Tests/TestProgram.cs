@@ -32,9 +32,13 @@ namespace Konfig.Tests
 
         public static void WaitFor(Func<bool> aCondition)
         {
-            for (int i = 0; i < 200 && !aCondition(); i++)
+            bool done = aCondition();
+            for (int i = 0; i < 200 && !done; i++)
+            {
                 Thread.Sleep(50);
-            Xunit.Assert.True(aCondition());
+                done = aCondition();
+            }
+            Xunit.Assert.True(done);
         }
 
         // HttpFramework.Start listens on another thread: starts it and waits until it answers.

@@ -156,6 +156,23 @@ namespace Peldevio.Konfig
             }
         }
 
+        /// <summary>
+        /// A new Exakt setup of the hub, for the setup screen; null without a hub.
+        /// </summary>
+        public IExaktSetup CreateExaktSetup()
+        {
+            IExaktHub hub = Hub;
+            return hub == null ? null : new ExaktSetup(hub, iExaktCompatibilityFeed, iCache, iAssetManagerFeed, iUpdateListener, iNcsi);
+        }
+
+        /// <summary>
+        /// A new follower of the player's software updates, for the update screen.
+        /// </summary>
+        internal CpDeviceUpdate CreateUpdate(VersionInfoReader aVersionInfoReader, IFirmwareCache aFirmwareCache, ICache aCache)
+        {
+            return new CpDeviceUpdate(iReprogrammable, aVersionInfoReader, iExaktCompatibilityFeed, iAssetManagerFeed, aFirmwareCache, iCache, aCache, iUpdateListener);
+        }
+
         public CpDeviceDiagnosticsItem Diagnostics
         {
             get

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using CyreTro.Av;
+using libReprog;
 using CyreTro.Xapp;
 
 using Peldevio.ossExaktCompatibility;
@@ -522,45 +522,53 @@ namespace Peldevio.Konfig
                 aChanged();
             });
 
-            UserLog.WriteLine("Updating software on " + Id + " with " + iConfiguration.RoomConfiguration.Date);
-            report("Downloading firmware...", 0);
-
-            ExaktRoomConfiguration configuration;
+            iUpdating = true;
             try
             {
-                // The cache returns a task, and Wait blocks the update thread until the
-                // configuration is downloaded. Any failure comes wrapped by the task, is reported
-                // as a download failure and is rethrown.
-                var waitFirmware = iCache.RoomConfiguration(iConfiguration.RoomConfiguration);
-                waitFirmware.Wait();
-                configuration = waitFirmware.Result;
-            }
-            catch (Exception)
-            {
-                report("Software Download Failed", 100);
-                throw;
-            }
+                UserLog.WriteLine("Updating software on " + Id + " with " + iConfiguration.RoomConfiguration.Date);
+                report("Downloading firmware...", 0);
 
-            try
-            {
-                report("Please wait...", 0);
-                var reprogrammer = new FlashSupport.ReprogrammerExakt();
-                // Only the measurement objects are passed on; the bool in each tuple is used only
-                // by the release notes.
-                reprogrammer.Reprogram(iExaktDevice, configuration, iConfiguration.Measurements.Select(t => t.Item1), iUpdateListener, report);
-                report("Update successful", 100);
+                ExaktRoomConfiguration configuration;
+                try
+                {
+                    // The cache returns a task, and Wait blocks the update thread until the
+                    // configuration is downloaded. Any failure comes wrapped by the task, is reported
+                    // as a download failure and is rethrown.
+                    var waitFirmware = iCache.RoomConfiguration(iConfiguration.RoomConfiguration);
+                    waitFirmware.Wait();
+                    configuration = waitFirmware.Result;
+                }
+                catch (Exception)
+                {
+                    report("Software Download Failed", 100);
+                    throw;
+                }
+
+                try
+                {
+                    report("Please wait...", 0);
+                    var reprogrammer = new FlashSupport.ReprogrammerExakt();
+                    // Only the measurement objects are passed on; the bool in each tuple is used only
+                    // by the release notes.
+                    reprogrammer.Reprogram(iExaktDevice, configuration, iConfiguration.Measurements.Select(t => t.Item1), iUpdateListener, report);
+                    report("Update successful", 100);
+                }
+                catch (FlashSupport.ReprogrammerExakt.SkippedDevicesException)
+                {
+                    // A skipped-device exception gets its own message telling the user how to finish
+                    // by hand. It is still rethrown, so DeviceUpdater records Failed.
+                    report("To complete this update, go to 'Exakt Setup' in the 'Configuration' page and reconfigure your system", 100);
+                    throw;
+                }
+                catch (Exception)
+                {
+                    report("Update failed", 100);
+                    throw;
+                }
             }
-            catch (FlashSupport.ReprogrammerExakt.SkippedDevicesException)
+            finally
             {
-                // A skipped-device exception gets its own message telling the user how to finish
-                // by hand. It is still rethrown, so DeviceUpdater records Failed.
-                report("To complete this update, go to 'Exakt Setup' in the 'Configuration' page and reconfigure your system", 100);
-                throw;
-            }
-            catch (Exception)
-            {
-                report("Update failed", 100);
-                throw;
+                iUpdating = false;
             }
         }
 
@@ -691,7 +699,7 @@ namespace Peldevio.Konfig
 <div class=""content"">
     {2}
 </div>
-<body>
+</body>
 </html>
 ";
             string releaseNotesDocument = @"

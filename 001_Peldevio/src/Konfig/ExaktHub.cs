@@ -225,10 +225,10 @@ namespace Peldevio.Konfig
                                                    finally 
                                                    { 
                                                        aActionComplete(); 
-                                                   }
-                                                   if (unmute)
-                                                   {
-                                                       iServiceVolume.SyncSetMute(false);
+                                                       if (unmute)
+                                                       {
+                                                           iServiceVolume.SyncSetMute(false);
+                                                       }
                                                    }
 
                                                    var ev = new ManualResetEvent(false);

@@ -35,7 +35,8 @@ namespace Peldevio.Konfig
 
                 if (version == 4 || version == 3)
                 {
-                    uriPattern = "https://cloud.measurements.example/device-measurements/{0}/{1}/{2}";
+                    // The environment variable KONFIG_MEASUREMENTS_URI replaces this address.
+                    uriPattern = Environment.GetEnvironmentVariable("KONFIG_MEASUREMENTS_URI") ?? "https://cloud.measurements.example/device-measurements/{0}/{1}/{2}";
                     version = 4;
                 }
                 else

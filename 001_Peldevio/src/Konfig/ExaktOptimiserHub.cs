@@ -84,7 +84,7 @@ namespace Peldevio.Konfig
                     this.Optimisation = null;
                 }
             }
-            else if (onboardVersion > 0 && onboardVersion <= optimisationV4Factory.Version)
+            else if (onboardVersion > 0 && (onboardVersion <= optimisationV4Factory.Version || onboardVersion == 5))
             {
                 this.Optimisation = optimisationV4Factory.Create(highestVersionOnboard.OptimisationXml);
             }

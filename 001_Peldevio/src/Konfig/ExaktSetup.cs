@@ -27,6 +27,8 @@ namespace Peldevio.Konfig
 
             iHub.EventDevicesChanged += ExaktHubChanged;
             iNcsi.ConnectionStatusChanged += NcsiStatusChanged;
+            // the hub's devices so far: the next change may be long in coming
+            ExaktHubChanged(this, EventArgs.Empty);
         }
 
         public void Dispose()

@@ -42,6 +42,7 @@ namespace Peldevio.Konfig
             iNetworkAdapterList.Changed += (s, e) => SetSubnet(AdapterList.Current);
             HttpServer = new HttpServer();
             iNcsi = new Ncsi(this);
+            ExaktServer.Instance = new ExaktServer(this);
 
             // Feeds: the master feed gives the addresses of the others; each keeps its last
             // content for offline use, and downloads are cached under the data folder.
@@ -70,6 +71,10 @@ namespace Peldevio.Konfig
             PageServer.Add(MainPage);
             SettingsPage = new SettingsPage(Path.Combine(views, "Settings"), new SettingsControllerFactoryBasic(Preferences, UpdatingManager));
             PageServer.Add(SettingsPage);
+            UpdatePage = new UpdatePage(Path.Combine(views, "Update"), MainPage, VersionInfoReader, FirmwareCache, Cache);
+            PageServer.Add(UpdatePage);
+            SetupPage = new SetupPage(Path.Combine(views, "Setup"), MainPage);
+            PageServer.Add(SetupPage);
 
             // The players on the network, listed on the main page.
             var recogniser = new RecogniserCyreTro(ExaktCompatabilityFeed, ExaktFirmwareCache, AssetManagerFeed, null, null, UpdatingManager, Preferences, Ncsi);
@@ -119,6 +124,8 @@ namespace Peldevio.Konfig
         public PageServer PageServer { get; private set; }
         public MainPage MainPage { get; private set; }
         public SettingsPage SettingsPage { get; private set; }
+        public UpdatePage UpdatePage { get; private set; }
+        public SetupPage SetupPage { get; private set; }
         public AutoUpdaterViewModel AutoUpdaterViewModel { get; private set; }
 
         public string MainPageUri
@@ -146,12 +153,16 @@ namespace Peldevio.Konfig
             DeviceList.Dispose();
             PageServer.Dispose();
             SettingsPage.Dispose();
+            UpdatePage.Dispose();
+            SetupPage.Dispose();
             FeedManager.Dispose();
             ExaktCompatabilityFeed.Dispose();
             AssetManagerFeed.Dispose();
             VersionInfoReader.Dispose();
             FirmwareCache.Dispose();
             iNcsi.Dispose();
+            ExaktServer.Instance.Dispose();
+            ExaktServer.Instance = null;
             HttpServer.Dispose();
             iNetworkAdapterList.Dispose();
             iApp.Dispose();

@@ -272,7 +272,7 @@ namespace Peldevio.Konfig
                 var artistItem = tagFile.Tag.FirstPerformer;
 
                 var artworkFile = FindArtwork(aTrackFilename);
-                var artworkUri = iHttpServer.GetUri(artworkFile);
+                var artworkUri = artworkFile != null ? iHttpServer.GetUri(artworkFile) : null;
 
                 var didlLite = new DidlLiteXml
                 {

@@ -241,7 +241,7 @@ namespace Peldevio.Konfig
                     {
                         tasks = reprog.ReprogCoefficients(coeffs);
                         Assert.Check(tasks.Count() == 1);
-                        TaskRunner.Run(tasks.ElementAt(0), taskNumber++, taskCount, coeffsData.Length / 15000, iProgressReporter, console);
+                        TaskRunner.Run(tasks.ElementAt(0), taskNumber++, taskCount, Math.Max(1, coeffsData.Length / 15000), iProgressReporter, console);
 
                         tasks = reprog.ReprogEq(eq);
                         Assert.Check(tasks.Count() == 1);
@@ -525,7 +525,7 @@ namespace Peldevio.Konfig
             {
                 lock (iLockStatic)
                 {
-                    Assert.Check(iInstance == null);
+                    Assert.Check(iInstance == null || value == null);
                     iInstance = value;
                 }
             }

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using CyreTro.Http;
+using CyreTro.Net.Device;
+using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json.Linq;
+using Peldevio.Konfig;
+using Xunit;
+
+namespace Konfig.Tests
+{
+    // Software updates of the stand-in lounge player and its Exakt speakers through the update page,
+    // on feeds, firmware, compiler and measurements served here.
+    public class UpdateTests
+    {
+        const string kLounge = "4c494e4e-0026-0f21-0001-000000000001";
+        const string kMac = "00:26:0f:21:00:01";
+
+        // The program with the lounge player alone (its speakers storing aArtifacts) selected, and a
+        // session of the update page.
+        sealed class Rig : IDisposable
+        {
+            public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+            public readonly List<JToken> Seen = new List<JToken>();
+            public readonly TestProgram Program;
+            public readonly TestBrowser Browser;
+            readonly HttpFramework iServer;
+
+            public Rig(params string[] aArtifacts)
+            {
+                System.Diagnostics.Trace.AutoFlush = true; System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener("/tmp/trace9.log"));
+                iServer = TestProgram.Serve(new HttpFramework(Serve, 8, 0, "127.0.0.1"));
+                string devices = TestProgram.TempFolder("konfig-devices");
+                File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
+                    .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(aArtifacts.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
+                Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
+                Program = new TestProgram();
+                Model model = Program.Model;
+                model.Preferences.SelectedProductUdn = kLounge;
+                TestProgram.WaitFor(() => model.MainPage.Selected != null);
+                model.MainPage.OnReceive(null, "Select", kLounge);
+                Browser = new TestBrowser(model.PageServer.PageUri(model.UpdatePage));
+            }
+
+            public string Uri(string aName) { return iServer.GetUri(new[] { aName }); }
+
+            // The page's updater with this id once it meets the condition; every state of it is kept in Seen.
+            public JToken Updater(string aId, Func<JToken, bool> aCondition)
+            {
+                for (DateTime end = DateTime.UtcNow.AddSeconds(90); ; )
+                {
+                    Assert.True(DateTime.UtcNow < end, "no updater " + aId + " as expected");
+                    JToken listing = Browser.Receive(1)[0]["value"]; File.AppendAllText("/tmp/upd.log", listing.ToString() + "\n");
+                    JToken updater = listing.FirstOrDefault(u => (string)u["Id"] == aId);
+                    if (updater != null)
+                    {
+                        Seen.Add(updater);
+                        if (aCondition(updater))
+                            return updater;
+                    }
+                }
+            }
+
+            public void Send(string aName, object aValue) { Browser.Send(aName, JObject.FromObject(aValue).ToString()); }
+
+            Task Serve(IDictionary<string, object> e)
+            {
+                byte[] body;
+                if (!Files.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
+                {
+                    e["owin.ResponseStatusCode"] = 404;
+                    body = new byte[0];
+                }
+                ((Stream)e["owin.ResponseBody"]).Write(body, 0, body.Length);
+                return Task.FromResult(0);
+            }
+
+            public void Dispose()
+            {
+                Browser.Dispose();
+                File.WriteAllLines("/tmp/devlog9.txt", SimulatedDevice.Find(kLounge).Log);
+                Program.Dispose();
+                iServer.Dispose();
+                Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
+            }
+        }
+
+        static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }
+
+        static byte[] Zip(params string[] aNamesAndContents)
+        {
+            var ms = new MemoryStream();
+            using (var zip = new ZipOutputStream(ms))
+            {
+                for (int i = 0; i < aNamesAndContents.Length; i += 2)
+                {
+                    zip.PutNextEntry(new ZipEntry(aNamesAndContents[i]));
+                    byte[] data = Utf8(aNamesAndContents[i + 1]);
+                    zip.Write(data, 0, data.Length);
+                }
+            }
+            return ms.ToArray();
+        }
+
+        static bool Status(JToken aUpdater, string aStatus) { return (string)aUpdater["Status"] == aStatus; }
+
+        [Fact]
+        public void PlayerSoftwareUpdateFailsOnAMissingDownloadThenCompletesWithTheNewVersion()
+        {
+            using (var rig = new Rig("bookshelf-one-100"))
+            {
+                Model model = rig.Program.Model;
+                string release = "{\"releases\":[{\"date\":\"2026-03-01T00:00:00\",\"version\":\"4.90.1\",\"minkonfigversion\":\"1.0.0\",\"quality\":\"release\",\"variantids\":[\"studio\"],\"exaktlink\":\"3\",\"uri\":\"{0}\"{1}}],"
+                    + "\"productsV2\":[{\"pcas\":[\"3101\"],\"variantid\":\"studio\"}]}";
+                rig.Files["bad.json"] = Utf8(release.Replace("{0}", rig.Uri("missing.zip")).Replace("{1}", ""));
+                rig.Files["device.json"] = Utf8(release.Replace("{0}", rig.Uri("fw.zip")).Replace("{1}", ",\"releasenotesuri\":\"" + rig.Uri("notes.html")
+                    + "\",\"privacyversion\":2,\"privacyuri\":\"" + rig.Uri("privacy.txt") + "\""));
+                rig.Files["fw.zip"] = Zip("roms/studio.rom", "image version=\"4.90.1\"", "roms/other.rom", "image version=\"1.0\"");
+                rig.Files["privacy.txt"] = Utf8("We keep nothing.");
+
+                // A download that fails ends Failed, the program updating until the OK.
+                model.Preferences.DeviceFeed = rig.Uri("bad.json");
+                rig.Updater(kMac, u => Status(u, "NotStarted"));
+                rig.Send("Update", new { Id = kMac });
+                Assert.StartsWith("Software Download Failed", (string)rig.Updater(kMac, u => Status(u, "Failed"))["Message"]);
+                Assert.True(model.UpdatingManager.IsUpdating);
+                rig.Browser.Send("UpdateOk", kMac);
+                rig.Updater(kMac, u => Status(u, "NotStarted"));
+                Assert.False(model.UpdatingManager.IsUpdating);
+
+                // The served firmware: the player takes it, restarts with its version and agrees to the privacy policy.
+                model.Preferences.DeviceFeed = rig.Uri("device.json");
+                JToken updater = rig.Updater(kMac, u => (string)u["Description"]["ReleaseNotesUri"] == rig.Uri("notes.html"));
+                Assert.Equal("4.90.1", (string)updater["NewVersion"]);
+                Assert.True((bool)updater["IsStable"] && !(bool)updater["RequiresKonfigUpdate"]);
+                Assert.Equal("We keep nothing.", (string)updater["Description"]["PrivacyContent"]);
+                rig.Send("Update", new { Id = kMac, PrivacyDetails = "{\"policyVersion\":2}" });
+                rig.Updater(kMac, u => Status(u, "Complete"));
+                Assert.Contains(rig.Seen, u => Status(u, "Started") && (uint)u["Progress"] > 0 && (uint)u["Progress"] < 100);
+                ICpDeviceReprogrammable player = CpDeviceReprogrammable.Get(kLounge);
+                TestProgram.WaitFor(() => player.SoftwareVersion == "4.90.1" && player.PrivacyAgreedVersion == 2);
+                Assert.False(model.UpdatingManager.IsUpdating);
+
+                // Up to date: once the OK is given, nothing is left to list.
+                rig.Browser.Send("UpdateOk", kMac);
+                TestProgram.WaitFor(() => !rig.Browser.Receive(1)[0]["value"].Any());
+            }
+        }
+
+        static string Artifact(string aId, string aDay, string aType, string aAttributes)
+        {
+            return "{\"Id\":\"" + aId + "\",\"Date\":\"" + aDay + " Mar 2026 10:00:00\",\"Name\":\"" + aId + "\",\"Description\":\"d\",\"Type\":\"" + aType + "\",\"Author\":\"a\",\"Version\":\"1.0\",\"Quality\":\"stable\",\"Uri\":\""
+                + aId + "\",\"Notes\":[\"" + aId + " notes\"],\"Attributes\":{\"minkonfigversion\":\"1.0\"," + aAttributes + "}}";
+        }
+
+        [Fact]
+        public void SpeakerWithAnOlderRoomConfigurationIsReprogrammedThroughTheExaktServer()
+        {
+            using (var rig = new Rig("bs1", "cp", "sd", "ps"))
+            {
+                Model model = rig.Program.Model;
+                string bitstream = "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\"";
+                string speaker = "\"speakertype\":\"bookshelf\",\"speakermanufacturer\":\"peldevio\"";
+                rig.Files["exakt.json"] = Utf8("[" + string.Join(",", Artifact("bs1", "1", "bitstream", bitstream), Artifact("bs2", "5", "bitstream", bitstream),
+                    Artifact("cp", "1", "compiler", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"4\""),
+                    Artifact("sd", "1", "speakerdesign", "\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"streamid\":\"s\"," + speaker),
+                    Artifact("ps", "1", "physicalspeakerdesign", "\"speakerphysicalmetricsxml\":\"1\"," + speaker)) + "]");
+                rig.Files["bs1"] = Utf8("bitstream 1");
+                rig.Files["bs2"] = Utf8("bitstream 2 <firmware><version>1.3.0</version><pcas>2101</pcas></firmware>");
+                rig.Files["cp"] = File.ReadAllBytes(typeof(Peldevio.ossExaktEngine.Compiler).Assembly.Location);
+                rig.Files["sd"] = Utf8("<SpeakerDesign/>");
+                rig.Files["ps"] = Utf8("<SpeakerMetrics/>");
+                rig.Files["m/peldevio/bookshelf/2000101"] = Utf8("<Device><SerialNumber>2000101</SerialNumber><LastUpdate>2026-03-04T00:00:00</LastUpdate></Device>");
+                byte[] assets = Zip("Assets/AssetsV3.json", "{\"productVariantInfo\":[{\"id\":[\"2101\",\"2102\"],\"name\":\"Bookshelf One\",\"imageUri\":\"p.png\"}],\"connectionInfo\":[],"
+                    + "\"speakerVariantInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"name\":\"Bookshelf One\",\"imageUri\":\"s.png\"}],\"systemVariantInfo\":[],"
+                    + "\"manufacturerInfo\":[{\"id\":\"peldevio\",\"name\":\"Peldevio\",\"imageUri\":\"m.png\"}],\"physicalSpeakerDesignInfo\":[],\"surfaceConstructionInfo\":[],\"surfaceFeatureInfo\":[]}");
+                rig.Files["assets.zip"] = assets;
+                rig.Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(assets).Select(b => b.ToString("x2")))
+                    + "\",\"type\":\"konfig\",\"uri\":\"" + rig.Uri("assets.zip") + "\"}]");
+                string measurements = Environment.GetEnvironmentVariable("KONFIG_MEASUREMENTS_URI");
+                Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", rig.Uri("m") + "/{0}/{1}/{2}");
+                try
+                {
+                    model.Preferences.ExaktFeed = rig.Uri("exakt.json");
+                    model.Preferences.AssetFeed = rig.Uri("assets.json");
+
+                    // The newer bitstream and the newer measurements, in the release notes.
+                    const string id = "310100001-2000101";
+                    JToken updater = rig.Updater(id, u => Status(u, "NotStarted"));
+                    Assert.Equal("Bookshelf One", (string)updater["Description"]["Model"]);
+                    string notes = new WebClient().DownloadString((string)updater["Description"]["ReleaseNotesUri"]);
+                    Assert.Contains("bs2 notes", notes);
+                    Assert.Contains("Bookshelf One (2000101) Measurement Data", notes);
+                    Assert.Contains("</body>", notes);
+
+                    rig.Send("Update", new { Id = id });
+                    rig.Updater(id, u => Status(u, "Complete"));
+                    Assert.Contains(rig.Seen, u => Status(u, "Started") && (bool)u["Description"]["Updating"] && (string)u["Message"] == "Updating device (task 2 of 3)");
+                    Assert.Equal(new[] { "Exakt.Reprogram ", "Exakt.Set xover persist ", "Exakt.Set eq persist " },
+                        SimulatedDevice.Find(kLounge).Log.Where(l => l.Contains(" exakt/2000101 http")).Select(l => l.Substring(0, l.IndexOf("exakt/"))));
+
+                    // The speaker holds the new artifacts and measurement date.
+                    IExaktHub hub = ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub;
+                    TestProgram.WaitFor(() => hub.Devices.Single(d => d.Id == "exakt/2000101").DeviceSettings.CrossoverXml.Contains("<Id>bs2</Id>"));
+                    string xover = hub.Devices.Single(d => d.Id == "exakt/2000101").DeviceSettings.CrossoverXml;
+                    Assert.Contains("<Date>2026-03-04T00:00:00</Date>", xover);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", measurements);
+                }
+            }
+        }
+    }
+}
