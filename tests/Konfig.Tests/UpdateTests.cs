@@ -34,7 +34,6 @@ namespace Konfig.Tests
 
             public Rig(params string[] aArtifacts)
             {
-                System.Diagnostics.Trace.AutoFlush = true; System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener("/tmp/trace9.log"));
                 iServer = TestProgram.Serve(new HttpFramework(Serve, 8, 0, "127.0.0.1"));
                 string devices = TestProgram.TempFolder("konfig-devices");
                 File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
@@ -56,8 +55,7 @@ namespace Konfig.Tests
                 for (DateTime end = DateTime.UtcNow.AddSeconds(90); ; )
                 {
                     Assert.True(DateTime.UtcNow < end, "no updater " + aId + " as expected");
-                    JToken listing = Browser.Receive(1)[0]["value"]; File.AppendAllText("/tmp/upd.log", listing.ToString() + "\n");
-                    JToken updater = listing.FirstOrDefault(u => (string)u["Id"] == aId);
+                    JToken updater = Browser.Receive(1)[0]["value"].FirstOrDefault(u => (string)u["Id"] == aId);
                     if (updater != null)
                     {
                         Seen.Add(updater);
@@ -84,7 +82,6 @@ namespace Konfig.Tests
             public void Dispose()
             {
                 Browser.Dispose();
-                File.WriteAllLines("/tmp/devlog9.txt", SimulatedDevice.Find(kLounge).Log);
                 Program.Dispose();
                 iServer.Dispose();
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);

@@ -166,6 +166,15 @@ namespace Peldevio.Konfig
         }
 
         /// <summary>
+        /// A new optimiser of the player's Exakt speakers, for the optimisation screen; null without a hub.
+        /// </summary>
+        public IExaktOptimiser CreateExaktOptimiser()
+        {
+            IExaktHub hub = Hub;
+            return hub == null ? null : new ExaktOptimiser(hub, iExaktCompatibilityFeed, iCache, iAssetManagerFeed, iSettingsManager, iUiSettingsManager, iUpdateListener, iNcsi);
+        }
+
+        /// <summary>
         /// A new follower of the player's software updates, for the update screen.
         /// </summary>
         internal CpDeviceUpdate CreateUpdate(VersionInfoReader aVersionInfoReader, IFirmwareCache aFirmwareCache, ICache aCache)

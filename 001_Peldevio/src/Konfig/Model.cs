@@ -75,9 +75,13 @@ namespace Peldevio.Konfig
             PageServer.Add(UpdatePage);
             SetupPage = new SetupPage(Path.Combine(views, "Setup"), MainPage);
             PageServer.Add(SetupPage);
+            OptimisationPage = new OptimisationPage(Path.Combine(views, "Optimisation"), MainPage);
+            PageServer.Add(OptimisationPage);
 
             // The players on the network, listed on the main page.
-            var recogniser = new RecogniserCyreTro(ExaktCompatabilityFeed, ExaktFirmwareCache, AssetManagerFeed, null, null, UpdatingManager, Preferences, Ncsi);
+            ExaktOptimisationSettingsManager = new ExaktOptimisationSettingsManager(aApp.DataPath);
+            ExaktOptimisationUiSettingsManager = new ExaktOptimisationUiSettingsManager(Preferences);
+            var recogniser = new RecogniserCyreTro(ExaktCompatabilityFeed, ExaktFirmwareCache, AssetManagerFeed, ExaktOptimisationSettingsManager, ExaktOptimisationUiSettingsManager, UpdatingManager, Preferences, Ncsi);
             DeviceList = new CpDeviceRecogniserList(new IRecogniser[] { recogniser }, MainPage.Added, MainPage.Removed);
 
             AutoUpdaterViewModel = new AutoUpdaterViewModel(aApp.AutoUpdater, Preferences, aInvoker);
@@ -124,6 +128,9 @@ namespace Peldevio.Konfig
         public PageServer PageServer { get; private set; }
         public MainPage MainPage { get; private set; }
         public SettingsPage SettingsPage { get; private set; }
+        public OptimisationPage OptimisationPage { get; private set; }
+        public ExaktOptimisationSettingsManager ExaktOptimisationSettingsManager { get; private set; }
+        public ExaktOptimisationUiSettingsManager ExaktOptimisationUiSettingsManager { get; private set; }
         public UpdatePage UpdatePage { get; private set; }
         public SetupPage SetupPage { get; private set; }
         public AutoUpdaterViewModel AutoUpdaterViewModel { get; private set; }

@@ -1,0 +1,158 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using CyreTro.Http;
+using CyreTro.Net.Device;
+using Newtonsoft.Json.Linq;
+using Peldevio.Konfig;
+using Xunit;
+
+namespace Konfig.Tests
+{
+    // The Exakt setup page of the stand-in lounge player (two Exakt speakers) on a feed served here.
+    public class SetupTests
+    {
+        const string kLounge = "4c494e4e-0026-0f21-0001-000000000001";
+
+        // The program with the lounge player selected, its speakers configured with the served
+        // room configuration; one browser session follows the setup page, another sends to it.
+        sealed class Rig : IDisposable
+        {
+            public readonly TestProgram Program;
+            public readonly ConcurrentDictionary<string, JToken> Devices = new ConcurrentDictionary<string, JToken>();
+            public JToken Hub;
+            readonly HttpFramework iServer;
+            readonly TestBrowser iView;
+            readonly TestBrowser iSender;
+            byte[] iFeed;
+
+            public Rig()
+            {
+                iFeed = Encoding.UTF8.GetBytes("[" + string.Join(",", new[] {
+                    Artifact("bs", "bitstream", "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\""),
+                    Artifact("cp", "compiler", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"1\""),
+                    Artifact("sd", "speakerdesign", "\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"speakertype\":\"bookshelf\",\"streamid\":\"s\",\"speakermanufacturer\":\"peldevio\""),
+                    Artifact("ps", "physicalspeakerdesign", "\"speakerphysicalmetricsxml\":\"1\",\"speakertype\":\"bookshelf\",\"speakermanufacturer\":\"peldevio\"") }) + "]");
+                iServer = TestProgram.Serve(new HttpFramework(e => ((Stream)e["owin.ResponseBody"]).WriteAsync(iFeed, 0, iFeed.Length), 8, 0, "127.0.0.1"));
+                string devices = TestProgram.TempFolder("konfig-devices");
+                File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
+                    .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
+                Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
+
+                Console.WriteLine("DEBUG C0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                Program = new TestProgram();
+                Program.Model.Preferences.ExaktFeed = iServer.GetUri(new[] { "exakt.json" });
+                Program.Model.Preferences.SelectedProductUdn = kLounge;
+                string page = Program.Model.PageServer.PageUri(Program.Model.SetupPage);
+                iView = new TestBrowser(page);
+                iSender = new TestBrowser(page);
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            JToken m = iView.Receive(1)[0];
+                            if ((string)m["name"] == "HubChanged") Hub = m["value"];
+                            else if ((string)m["name"] == "DeviceRemoved") Devices.TryRemove((string)m["value"]["Id"], out m);
+                            else Devices[(string)m["value"]["Id"]] = m["value"];
+                        }
+                    }
+                    catch (Exception) { }
+                });
+            }
+
+            // Waits for both speakers, configured, and the hub ready.
+            public Rig Ready()
+            {
+                try {
+                TestProgram.WaitFor(() => Devices.Count == 2 && Devices.Values.All(d => d["Configuration"].Type == JTokenType.Object) && Hub != null && !(bool)Hub["showPleaseWait"]);
+                } catch (Exception) { Console.WriteLine("DEBUG " + Hub + "\n" + string.Join("\n", Devices.Values)); throw; }
+                return this;
+            }
+
+            static string Artifact(string aId, string aType, string aAttributes)
+            {
+                return "{\"Id\":\"" + aId + "\",\"Date\":\"1 Mar 2026 10:00:00\",\"Name\":\"" + aId + "\",\"Description\":\"d\",\"Type\":\"" + aType + "\",\"Author\":\"a\",\"Version\":\"1.0\","
+                    + "\"Quality\":\"stable\",\"Uri\":\"" + aId + "\",\"Notes\":[\"n\"],\"Attributes\":{\"minkonfigversion\":\"1.0\"," + aAttributes + "}}";
+            }
+
+            public void Send(string aName, object aValue)
+            {
+                iSender.Send(aName, JToken.FromObject(aValue).ToString());
+            }
+
+            public string[] Log { get { return SimulatedDevice.Find(kLounge).Log; } }
+
+            public void Dispose()
+            {
+                Console.WriteLine("DEBUG D0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                iSender.Dispose();
+                Program.Dispose();
+                iView.Dispose();
+                iServer.Dispose();
+                Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
+                Console.WriteLine("DEBUG D1 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+            }
+        }
+
+        [Fact]
+        public void SetupPageListsBothSpeakersWithTheirConfigurationsAndSetsAChannel()
+        {
+            using (var rig = new Rig())
+            {
+                Console.WriteLine("DEBUG T0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                rig.Ready();
+                Console.WriteLine("DEBUG T1 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                Assert.Equal(new[] { "exakt/2000101", "exakt/2000102" }, rig.Devices.Keys.OrderBy(k => k));
+                JToken first = rig.Devices["exakt/2000101"];
+                Assert.Equal("bookshelf", (string)first["Configuration"]["SpeakerType"]);
+                Assert.Equal(1, (int)first["Configuration"]["Channels"]);
+                Assert.Equal("sd", (string)first["Configuration"]["Design"]);
+                Assert.True((bool)first["Configurations"].Single()["Current"]);
+                Assert.Equal("FrontLeft", (string)first["Speakers"].Single()["Channel"]);
+                Assert.Equal("FrontRight", (string)rig.Devices["exakt/2000102"]["Speakers"].Single()["Channel"]);
+
+                rig.Send("DeviceMessage", new { name = "Channel", deviceId = "exakt/2000101", speaker = 0, channel = "FrontRight" });
+                TestProgram.WaitFor(() => (string)rig.Devices["exakt/2000101"]["Speakers"][0]["Channel"] == "FrontRight" && !(bool)rig.Devices["exakt/2000101"]["Pending"]);
+                Assert.Contains("Configuration.SetParameter Channels/exakt/2000101 FR", rig.Log);
+            }
+        }
+
+        [Fact]
+        public void SpeakerTestPlaysTheSampleTrackUnmutedAndStops()
+        {
+            using (var rig = new Rig())
+            {
+                Console.WriteLine("DEBUG T0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                rig.Ready();
+                Console.WriteLine("DEBUG T1 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                rig.Send("StartSpeakerTest", new { deviceId = "exakt/2000102", inputChannel = 0 });
+                TestProgram.WaitFor(() => (string)rig.Hub["speakerTestDeviceId"] == "exakt/2000102" && (bool)rig.Hub["speakerTestAllowed"]);
+                TestProgram.WaitFor(() => rig.Log.Any(l => l.StartsWith("Playlist.Play")));
+                string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleAudio/AudioTrack.flac");
+                string[] log = rig.Log;
+                Console.WriteLine("DEBUG LOG\n" + string.Join("\n", log));
+                Assert.Contains("Configuration.SetParameter Channels/exakt/2000101 OFF", log);
+                Assert.Equal("Volume.SetMute False", log.Last(l => l.StartsWith("Volume.SetMute")));
+                Assert.Contains("Playlist.Insert 1 " + rig.Program.Model.HttpServer.GetUri(sample) + " bytes=" + new FileInfo(sample).Length, log);
+                Assert.Equal("Playlist.Play 1", log.Last());
+
+                // The track's metadata names it (TagLib reads the sample's tags).
+                var device = SimulatedDevice.Find(kLounge);
+                object track = ((IList)typeof(SimulatedDevice).GetField("iTracks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device))[0];
+                Assert.Contains("Speaker Test", (string)track.GetType().GetField("Metadata").GetValue(track));
+
+                rig.Send("StopSpeakerTest", "");
+                TestProgram.WaitFor(() => (string)rig.Hub["speakerTestDeviceId"] == "" && (bool)rig.Hub["speakerTestAllowed"]);
+                Assert.Contains("Playlist.Stop", rig.Log);
+                Assert.Equal("Configuration.SetParameter Channels/exakt/2000101 FL", rig.Log.Last(l => l.StartsWith("Configuration.SetParameter Channels/exakt/2000101")));
+            }
+        }
+    }
+}
