@@ -72,7 +72,7 @@ namespace Konfig.Tests
                     Settings = new ExaktOptimisationSettingsManager(Program.DataPath);
                     iNcsi = new Ncsi(Uri("ncsi.txt"), model);
                     Optimiser = new ExaktOptimiser(Hub, model.ExaktCompatabilityFeed, model.ExaktFirmwareCache, model.AssetManagerFeed,
-                        Settings, new ExaktOptimisationUiSettingsManager(model.Preferences), model.UpdatingManager, iNcsi);
+                        Settings, new ExaktOptimisationUiSettingsManager(), model.UpdatingManager, iNcsi);
                     model.Preferences.ExaktFeed = Uri("exakt.json");
                     model.Preferences.AssetFeed = Uri("assets.json");
                     TestProgram.WaitFor(() => new[] { "unoptimised", "unrecognised" }.Contains(Type));

@@ -32,15 +32,13 @@ namespace Peldevio.Konfig
     public class ExaktOptimisationUiSettingsManager : IExaktOptimisationUiSettingsManager
     {
         private readonly object iLock;
-        private readonly Preferences iPreferences;
         private List<ExaktOptimisationUiSettings> iSettings;
 
-        public ExaktOptimisationUiSettingsManager(Preferences aPreferences)
+        public ExaktOptimisationUiSettingsManager()
         {
             iLock = new object();
-            iPreferences = aPreferences;
 
-            string json = iPreferences.OptimisationUiSettings;
+            string json = Model.Instance.Preferences.OptimisationUiSettings;
             using (TextReader reader = new StringReader(json))
             {
                 iSettings = JsonConvert.DeserializeObject<List<ExaktOptimisationUiSettings>>(json);
@@ -72,7 +70,7 @@ namespace Peldevio.Konfig
 
                 iSettings.Add(new ExaktOptimisationUiSettings(aSettings));
 
-                iPreferences.OptimisationUiSettings = JsonConvert.SerializeObject(iSettings);
+                Model.Instance.Preferences.OptimisationUiSettings = JsonConvert.SerializeObject(iSettings);
             }
         }
     }

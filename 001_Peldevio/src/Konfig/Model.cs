@@ -32,7 +32,6 @@ namespace Peldevio.Konfig
         {
             Instance = this;
             iApp = aApp;
-            Invoker = aInvoker;
             Preferences = aApp.Preferences;
             CloseRequester = new CloseRequester();
             UpdatingManager = new UpdatingManager();
@@ -80,7 +79,7 @@ namespace Peldevio.Konfig
 
             // The players on the network, listed on the main page.
             ExaktOptimisationSettingsManager = new ExaktOptimisationSettingsManager(aApp.DataPath);
-            ExaktOptimisationUiSettingsManager = new ExaktOptimisationUiSettingsManager(Preferences);
+            ExaktOptimisationUiSettingsManager = new ExaktOptimisationUiSettingsManager();
             var recogniser = new RecogniserCyreTro(ExaktCompatabilityFeed, ExaktFirmwareCache, AssetManagerFeed, ExaktOptimisationSettingsManager, ExaktOptimisationUiSettingsManager, UpdatingManager, Preferences, Ncsi);
             DeviceList = new CpDeviceRecogniserList(new IRecogniser[] { recogniser }, MainPage.Added, MainPage.Removed);
 
@@ -111,7 +110,6 @@ namespace Peldevio.Konfig
             VersionInfoReader.SetUri(String.IsNullOrEmpty(Preferences.DeviceFeed) ? VersionInfoReader.kDefaultUpdatesUrl : Preferences.DeviceFeed);
         }
 
-        public IInvoker Invoker { get; private set; }
         public Preferences Preferences { get; private set; }
         public CloseRequester CloseRequester { get; private set; }
         public UpdatingManager UpdatingManager { get; private set; }
