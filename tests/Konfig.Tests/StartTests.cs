@@ -27,6 +27,30 @@ namespace Konfig.Tests
         }
 
         [Fact]
+        public void HttpServerServesFilesAtItsUrisAndIsRebuiltWhenTheAdapterChanges()
+        {
+            using (var program = new TestProgram())
+            {
+                string file = Path.Combine(program.DataPath, "firmware.bin");
+                File.WriteAllText(file, "firmware image");
+                var server = program.Model.HttpServer;
+                bool changed = false;
+                server.EventUriChanged += (s, e) => changed = true;
+                program.Model.SetSubnet(program.Model.AdapterList.Current);
+                Assert.True(changed);
+                string uri = server.GetUri(file);
+                Assert.StartsWith("http://127.0.0.1:", uri);
+                TestProgram.WaitFor(() =>
+                {
+                    try { return new WebClient().DownloadString(uri) == "firmware image"; }
+                    catch (WebException) { return false; }
+                });
+                var missing = Assert.Throws<WebException>(() => new WebClient().DownloadString(uri + "0"));
+                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
+            }
+        }
+
+        [Fact]
         public void CloseGuardCancelsWhileUpdatingAndAllowsOtherwise()
         {
             using (var program = new TestProgram())
