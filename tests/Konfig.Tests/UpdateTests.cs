@@ -127,7 +127,7 @@ namespace Konfig.Tests
                 rig.Send("Update", new { Id = kMac });
                 Assert.StartsWith("Software Download Failed", (string)rig.Updater(kMac, u => Status(u, "Failed"))["Message"]);
                 Assert.True(model.UpdatingManager.IsUpdating);
-                rig.Browser.Send("UpdateOk", kMac);
+                rig.Send("UpdateOk", new { Id = kMac });
                 rig.Updater(kMac, u => Status(u, "NotStarted"));
                 Assert.False(model.UpdatingManager.IsUpdating);
 
@@ -145,7 +145,7 @@ namespace Konfig.Tests
                 Assert.False(model.UpdatingManager.IsUpdating);
 
                 // Up to date: once the OK is given, nothing is left to list.
-                rig.Browser.Send("UpdateOk", kMac);
+                rig.Send("UpdateOk", new { Id = kMac });
                 TestProgram.WaitFor(() => !rig.Browser.Receive(1)[0]["value"].Any());
             }
         }

@@ -104,8 +104,11 @@ namespace Peldevio.Konfig
                     configuration = device.CreateConfiguration(roomConfiguration, speakers.Select(s => s.Channel == EUserChannel.Mono && userConfiguration.Channels == 1 || s.Channel == EUserChannel.Unknown ? Speaker(s, EUserChannel.FrontLeft) : s));
                     action = () =>
                     {
+                        var measurements = roomConfiguration.RequiresMeasurements()
+                            ? configuration.Speakers.Select(s => (IExaktMeasurements)new ExaktMeasurements(roomConfiguration, s.SerialNumber)).ToArray()
+                            : new IExaktMeasurements[0];
                         var reprog = new ExaktReprogBitstreamCoefficientsAndEq(device, configuration, iCache.RoomConfiguration(roomConfiguration).Result, false,
-                            new IExaktMeasurements[0], iUpdateListener, (m, p) => SetMessage(m));
+                            measurements, iUpdateListener, (m, p) => SetMessage(m));
                         reprog.Run();
                         SetChannels(device, configuration.ExaktChannels);
                     };

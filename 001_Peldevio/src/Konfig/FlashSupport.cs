@@ -81,7 +81,11 @@ namespace libReprog
                 using (new CpDeviceListUpnpAll(presence, presence))
                 {
                     aChanged("Looking for " + aUglyName + "...", 0);
-                    device = Find(devices, aUglyName);
+                    ICpDevice found = Find(devices, aUglyName);
+                    lock (devices)
+                    {
+                        device = found;
+                    }
                     aChanged("Programming " + aUglyName + "...", 50);
                     using (var volkano = new CpProxyPeldevioCoUkVolkano1(device))
                     {

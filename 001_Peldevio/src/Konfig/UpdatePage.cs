@@ -4,7 +4,7 @@
  * each updater (progress, message, new version, release notes, stable and Konfig-too-old flags,
  * status); an update that completed stays listed until its OK. The sessions' commands: "Update"
  * ({"Id", "PrivacyDetails"}) starts one, "SetParameter" ({"Id", "Key", "Value"}, as "do1" for the
- * choice of an incompatible pair) sets one of its parameters, "UpdateOk" (the Id) acknowledges
+ * choice of an incompatible pair) sets one of its parameters, "UpdateOk" ({"Id"}) acknowledges
  * its end.
  */
 using System;
@@ -52,42 +52,36 @@ namespace Peldevio.Konfig
 
         public override void OnReceive(Session aSession, string aName, string aValue)
         {
-            if (aName == "UpdateOk")
-            {
-                bool completed;
-                lock (iLock)
-                {
-                    completed = iCompleted.Remove(aValue);
-                }
-                if (completed)
-                {
-                    UpdatersChanged(this, EventArgs.Empty);
-                    return;
-                }
-            }
-
-            JObject json = aName == "UpdateOk" ? new JObject(new JProperty("Id", aValue)) : JObject.Parse(aValue);
-            IUpdater updater;
-            lock (iLock)
-            {
-                updater = iUpdaters.FirstOrDefault(u => u.Id == (string)json["Id"]);
-            }
-            if (updater == null)
+            if (aName != "Update" && aName != "SetParameter" && aName != "UpdateOk")
             {
                 return;
             }
 
-            switch (aName)
+            JObject json = JObject.Parse(aValue);
+            string id = (string)json["Id"];
+            IUpdater updater;
+            bool completed;
+            lock (iLock)
             {
-                case "Update":
-                    updater.Update((string)json["PrivacyDetails"]);
-                    break;
-                case "SetParameter":
-                    updater.SetParameter((string)json["Key"], (string)json["Value"]);
-                    break;
-                case "UpdateOk":
-                    updater.UpdateOkClicked();
-                    break;
+                completed = aName == "UpdateOk" && iCompleted.Remove(id);
+                updater = iUpdaters.FirstOrDefault(u => u.Id == id);
+            }
+
+            if (completed)
+            {
+                UpdatersChanged(this, EventArgs.Empty);
+            }
+            else if (updater != null && aName == "Update")
+            {
+                updater.Update((string)json["PrivacyDetails"]);
+            }
+            else if (updater != null && aName == "SetParameter")
+            {
+                updater.SetParameter((string)json["Key"], (string)json["Value"]);
+            }
+            else if (updater != null)
+            {
+                updater.UpdateOkClicked();
             }
         }
 
