@@ -5,7 +5,8 @@
  * computes no filters: each blob is the XML a speaker stores for that bank, made from the inputs,
  * with the SHA-256 of all the inputs as its digest. Coefficients: <xover> holding the
  * configuration (its Measurements taken from the measurement XMLs' SerialNumber and LastUpdate);
- * EQ: <eq> holding the optimisation and its configuration; flat EQ: an empty <eq>.
+ * EQ: <eq> holding the time it was made (<info><date>), the optimisation and its configuration;
+ * flat EQ: an empty <eq>.
  */
 using System;
 using System.IO;
@@ -56,7 +57,11 @@ namespace Peldevio.ossExaktEngine
 
         public byte[] CompileEq(string[] aEqInputs, string aFirmwareXml, string aSpeakerDesignXml, string aOptimisationXml, string aConfigurationXml)
         {
-            return Blob("eq", Element(aOptimisationXml) + Element(aConfigurationXml), String.Concat(aEqInputs ?? new string[0]), aFirmwareXml, aSpeakerDesignXml);
+            // The EQ carries the time it was made, as the speaker reports it.
+            DateTime now = DateTime.Now;
+            string info = String.Format("<info><date><year>{0}</year><month>{1}</month><day>{2}</day><hour>{3}</hour><min>{4}</min><sec>{5}</sec></date></info>",
+                now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
+            return Blob("eq", info + Element(aOptimisationXml) + Element(aConfigurationXml), String.Concat(aEqInputs ?? new string[0]), aFirmwareXml, aSpeakerDesignXml);
         }
 
         private static byte[] Blob(string aName, string aContent, params string[] aOtherInputs)

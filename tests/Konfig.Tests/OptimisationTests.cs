@@ -44,7 +44,7 @@ namespace Konfig.Tests
                 string metrics = Serialiser.Serialise(new SpeakerMetricsV1 { Manufacturer = "peldevio", Model = "bookshelf", Width = 0.2, XYMeas = "front", ZMeas = "floor", Ports = new SpeakerMetricsV1.Port[0],
                     DriveUnits = new[] { new SpeakerMetricsV1.DriveUnit { Name = "bass", Position = new Vector { X = 0.1, Y = 0.1, Z = 0.4 }, RoomModeSource = true } } });
                 Files["bs.bin"] = Utf8("bitstream");
-                Files["cp.dll"] = Utf8("compiler");
+                Files["cp.dll"] = File.ReadAllBytes(typeof(Peldevio.ossExaktEngine.Compiler).Assembly.Location);
                 Files["ps.xml"] = Utf8(metrics);
                 Files["sd.xml"] = Utf8(Serialiser.Serialise(new SpeakerDesignV2 { Crossover = new SpeakerDesignV2.Xover { Design = new SpeakerDesignV2.Design {
                     Speakers = new[] { new SpeakerDesignV2.Speaker { DriveUnits = new[] { new SpeakerDesignV2.DriveUnit { Name = "bass", Eq = new SpeakerDesignV2.Sos[0], Filter = new SpeakerDesignV2.Sos[0] } } } } } } }));
@@ -192,6 +192,31 @@ namespace Konfig.Tests
                 File.WriteAllBytes(bad, Zip("other.xml", "<other/>", "notes.txt", "text"));
                 Assert.Equal(0u, rig.Settings.Import(bad));
                 Assert.Single(rig.Settings.Settings);
+            }
+        }
+
+        [Fact]
+        public void SyncSystemWritesTheEqToBothSpeakers()
+        {
+            using (var rig = new Rig())
+            {
+                rig.Optimiser.New();
+                var parameters = (JObject)rig.Json["document"]["roomParameters"];
+                parameters["RoomDimensions"] = JObject.Parse("{\"X\":\"5\",\"Y\":\"4\",\"Z\":\"2.5\"}");
+                parameters["ListeningPosition"] = JObject.Parse("{\"X\":\"3.5\",\"Y\":\"2\"}");
+                foreach (JObject speaker in parameters["Speakers"])
+                {
+                    speaker["IdealPosition"] = JObject.Parse("{\"X\":\"0.5\",\"Y\":\"1\",\"Z\":\"0.8\"}");
+                }
+                rig.Optimiser.SetParameters(parameters);
+                rig.Optimiser.CalculateFilters();
+                Assert.False((bool)rig.Json["systemSynced"]);
+                rig.Optimiser.SyncSystem();
+
+                // Both speakers hold the compiled <eq> with the optimisation of a 5 m room.
+                TestProgram.WaitFor(() => rig.Hub.Devices.Count(d => System.Text.RegularExpressions.Regex.IsMatch(d.DeviceSettings.EqXml ?? "",
+                    "^<eq digest=\"[0-9a-f]{64}\"><info><date>.*</date></info><Optimisation version=\"4\">.*<X>5</X>")) == 2);
+                TestProgram.WaitFor(() => (bool)rig.Json["systemSynced"]);
             }
         }
 
