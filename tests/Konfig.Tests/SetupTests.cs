@@ -3,13 +3,13 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using CyreTro.Http;
 using CyreTro.Net.Device;
 using Newtonsoft.Json.Linq;
-using Peldevio.Konfig;
 using Xunit;
 
 namespace Konfig.Tests
@@ -29,7 +29,8 @@ namespace Konfig.Tests
             readonly HttpFramework iServer;
             readonly TestBrowser iView;
             readonly TestBrowser iSender;
-            byte[] iFeed;
+            readonly Task iPump;
+            readonly byte[] iFeed;
 
             public Rig()
             {
@@ -43,23 +44,20 @@ namespace Konfig.Tests
                 File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
                     .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
-
-                Console.WriteLine("DEBUG C0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
                 Program = new TestProgram();
                 Program.Model.Preferences.ExaktFeed = iServer.GetUri(new[] { "exakt.json" });
                 Program.Model.Preferences.SelectedProductUdn = kLounge;
                 string page = Program.Model.PageServer.PageUri(Program.Model.SetupPage);
                 iView = new TestBrowser(page);
                 iSender = new TestBrowser(page);
-                Task.Run(() =>
+                iPump = Task.Run(() =>
                 {
                     try
                     {
-                        while (true)
+                        for (JToken m = iView.Receive(1)[0]; (string)m["name"] != "End"; m = iView.Receive(1)[0])
                         {
-                            JToken m = iView.Receive(1)[0];
                             if ((string)m["name"] == "HubChanged") Hub = m["value"];
-                            else if ((string)m["name"] == "DeviceRemoved") Devices.TryRemove((string)m["value"]["Id"], out m);
+                            else if ((string)m["name"] == "DeviceRemoved") Devices.TryRemove((string)m["value"]["Id"], out _);
                             else Devices[(string)m["value"]["Id"]] = m["value"];
                         }
                     }
@@ -68,12 +66,9 @@ namespace Konfig.Tests
             }
 
             // Waits for both speakers, configured, and the hub ready.
-            public Rig Ready()
+            public void Ready()
             {
-                try {
                 TestProgram.WaitFor(() => Devices.Count == 2 && Devices.Values.All(d => d["Configuration"].Type == JTokenType.Object) && Hub != null && !(bool)Hub["showPleaseWait"]);
-                } catch (Exception) { Console.WriteLine("DEBUG " + Hub + "\n" + string.Join("\n", Devices.Values)); throw; }
-                return this;
             }
 
             static string Artifact(string aId, string aType, string aAttributes)
@@ -91,13 +86,14 @@ namespace Konfig.Tests
 
             public void Dispose()
             {
-                Console.WriteLine("DEBUG D0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                // Ends the view's long poll, which would hold the page server's end.
+                Program.Model.SetupPage.Send("End", "");
+                iPump.Wait();
                 iSender.Dispose();
                 Program.Dispose();
                 iView.Dispose();
                 iServer.Dispose();
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
-                Console.WriteLine("DEBUG D1 " + DateTime.Now.ToString("HH:mm:ss.fff"));
             }
         }
 
@@ -106,9 +102,7 @@ namespace Konfig.Tests
         {
             using (var rig = new Rig())
             {
-                Console.WriteLine("DEBUG T0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
                 rig.Ready();
-                Console.WriteLine("DEBUG T1 " + DateTime.Now.ToString("HH:mm:ss.fff"));
                 Assert.Equal(new[] { "exakt/2000101", "exakt/2000102" }, rig.Devices.Keys.OrderBy(k => k));
                 JToken first = rig.Devices["exakt/2000101"];
                 Assert.Equal("bookshelf", (string)first["Configuration"]["SpeakerType"]);
@@ -129,18 +123,22 @@ namespace Konfig.Tests
         {
             using (var rig = new Rig())
             {
-                Console.WriteLine("DEBUG T0 " + DateTime.Now.ToString("HH:mm:ss.fff"));
                 rig.Ready();
-                Console.WriteLine("DEBUG T1 " + DateTime.Now.ToString("HH:mm:ss.fff"));
+                // The program's HTTP server listens (on a thread-pool task) before the test starts.
+                string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleAudio/AudioTrack.flac");
+                TestProgram.WaitFor(() =>
+                {
+                    try { return new WebClient().DownloadData(rig.Program.Model.HttpServer.GetUri(sample)).Length > 0; }
+                    catch (WebException) { return false; }
+                });
+
                 rig.Send("StartSpeakerTest", new { deviceId = "exakt/2000102", inputChannel = 0 });
                 TestProgram.WaitFor(() => (string)rig.Hub["speakerTestDeviceId"] == "exakt/2000102" && (bool)rig.Hub["speakerTestAllowed"]);
                 TestProgram.WaitFor(() => rig.Log.Any(l => l.StartsWith("Playlist.Play")));
-                string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleAudio/AudioTrack.flac");
                 string[] log = rig.Log;
-                Console.WriteLine("DEBUG LOG\n" + string.Join("\n", log));
                 Assert.Contains("Configuration.SetParameter Channels/exakt/2000101 OFF", log);
                 Assert.Equal("Volume.SetMute False", log.Last(l => l.StartsWith("Volume.SetMute")));
-                Assert.Contains("Playlist.Insert 1 " + rig.Program.Model.HttpServer.GetUri(sample) + " bytes=" + new FileInfo(sample).Length, log);
+                Assert.Equal("Playlist.Insert 1 " + rig.Program.Model.HttpServer.GetUri(sample) + " bytes=" + new FileInfo(sample).Length, log.Single(l => l.StartsWith("Playlist.Insert")));
                 Assert.Equal("Playlist.Play 1", log.Last());
 
                 // The track's metadata names it (TagLib reads the sample's tags).

@@ -126,6 +126,12 @@ namespace CyreTro.Tcp
             iListenSocket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             iListenSocket.NoDelay = true;
             iListenSocket.LingerState = new LingerOption(false, 0);
+            // A fixed port that the last server on it left in TIME_WAIT binds again at once (on
+            // Unix only with this option; on Windows it would let a port in use be taken).
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                iListenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            }
             iListenSocket.Bind(endPoint);
             iListenSocket.Listen(kMaxAcceptBacklog);
             this.BeginAccept();
