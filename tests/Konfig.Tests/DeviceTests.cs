@@ -89,7 +89,7 @@ namespace Konfig.Tests
                     File.Delete(Path.Combine(folder, "player-fallback.xml"));
                     program.Model.DeviceList.Refresh();
                     Devices(browser, d => d.Count() == 1);
-                    Assert.Equal(CpDeviceReprogrammable.EStatus.eOff, CpDeviceReprogrammable.Get(kFallback).Status);
+                    TestProgram.WaitFor(() => CpDeviceReprogrammable.Get(kFallback).Status == CpDeviceReprogrammable.EStatus.eOff);
                 }
             }
             finally

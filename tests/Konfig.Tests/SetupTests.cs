@@ -46,7 +46,10 @@ namespace Konfig.Tests
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
                 Program = new TestProgram();
                 Program.Model.Preferences.ExaktFeed = iServer.GetUri(new[] { "exakt.json" });
-                Program.Model.Preferences.SelectedProductUdn = kLounge;
+                using (var main = new TestBrowser(Program.Model.PageServer.PageUri(Program.Model.MainPage)))
+                {
+                    main.Send("Select", kLounge);
+                }
                 string page = Program.Model.PageServer.PageUri(Program.Model.SetupPage);
                 iView = new TestBrowser(page);
                 iSender = new TestBrowser(page);

@@ -302,6 +302,13 @@ namespace CyreTro.Http
 
         public void Dispose()
         {
+            // A restart still pending (Start, Port or Address just set) would start a server after
+            // this one is gone: with no address it starts none, and it is waited for.
+            lock (iLock)
+            {
+                iAddress = null;
+            }
+            ((IAsyncResult)iRestartServer).AsyncWaitHandle.WaitOne();
             lock (iLock)
             {
                 if (iServer != null)
