@@ -64,7 +64,8 @@ namespace Peldevio.Konfig
             lock (iLock)
             {
                 completed = aName == "UpdateOk" && iCompleted.Remove(id);
-                updater = iUpdaters.FirstOrDefault(u => u.Id == id);
+                // The player's updaters now, as a re-check may have replaced those last sent.
+                updater = iUpdate == null ? null : iUpdate.Updaters.FirstOrDefault(u => u.Id == id);
             }
 
             if (completed)
