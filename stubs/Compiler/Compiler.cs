@@ -4,7 +4,7 @@
  * Peldevio.ossExaktEngine.Compiler, Version, CompileSpeakerDesign, CompileFlatEq, CompileEq). It
  * computes no filters: each blob is the XML a speaker stores for that bank, made from the inputs,
  * with the SHA-256 of all the inputs as its digest. Coefficients: <xover> holding the
- * configuration (its Measurements taken from the measurement XMLs' SerialNumber and LastUpdate);
+ * configuration (its Measurements taken from the measurement XMLs' SerialNumber and LastUpdate, empty without them);
  * EQ: <eq> holding the time it was made (<info><date>), the optimisation and its configuration;
  * flat EQ: an empty <eq>.
  */
@@ -33,10 +33,10 @@ namespace Peldevio.ossExaktEngine
         {
             var doc = new XmlDocument();
             doc.LoadXml(aConfiguration as string ?? Serialise(aConfiguration));
-            if (aMeasurementXmls != null && doc.DocumentElement.Name == "Configuration")
+            if (doc.DocumentElement.Name == "Configuration")
             {
                 var measurements = (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("Measurements"));
-                foreach (string xml in aMeasurementXmls)
+                foreach (string xml in aMeasurementXmls ?? new string[0])
                 {
                     var device = new XmlDocument();
                     device.LoadXml(xml);

@@ -31,6 +31,7 @@ namespace Konfig.Tests
             public readonly TestProgram Program;
             public readonly TestBrowser Browser;
             readonly HttpFramework iServer;
+            readonly string iMeasurements;
 
             public Rig(params string[] aArtifacts)
             {
@@ -39,6 +40,8 @@ namespace Konfig.Tests
                 File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
                     .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(aArtifacts.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
+                iMeasurements = Environment.GetEnvironmentVariable("KONFIG_MEASUREMENTS_URI");
+                Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", Uri("m") + "/{0}/{1}/{2}");
                 Program = new TestProgram();
                 Model model = Program.Model;
                 model.Preferences.SelectedProductUdn = kLounge;
@@ -85,6 +88,7 @@ namespace Konfig.Tests
                 Program.Dispose();
                 iServer.Dispose();
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
+                Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", iMeasurements);
             }
         }
 
@@ -156,62 +160,121 @@ namespace Konfig.Tests
                 + aId + "\",\"Notes\":[\"" + aId + " notes\"],\"Attributes\":{\"minkonfigversion\":\"1.0\"," + aAttributes + "}}";
         }
 
+        // The compatibility feed with the speakers' stored bitstream bs1 (on Exakt link aLink1) and
+        // a newer bs2 (on aLink2), its compiler and designs, the assets, and measurements dated after
+        // the speakers' for 2000101.
+        static void ServeExakt(Rig aRig, string aLink1, string aLink2)
+        {
+            Func<string, string> bitstream = link => "\"exaktlink\":\"" + link + "\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\"";
+            string speaker = "\"speakertype\":\"bookshelf\",\"speakermanufacturer\":\"peldevio\"";
+            aRig.Files["exakt.json"] = Utf8("[" + string.Join(",", Artifact("bs1", "1", "bitstream", bitstream(aLink1)), Artifact("bs2", "5", "bitstream", bitstream(aLink2)),
+                Artifact("cp", "1", "compiler", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"4\""),
+                Artifact("sd", "1", "speakerdesign", "\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"streamid\":\"s\"," + speaker),
+                Artifact("ps", "1", "physicalspeakerdesign", "\"speakerphysicalmetricsxml\":\"1\"," + speaker)) + "]");
+            aRig.Files["bs1"] = Utf8("bitstream 1");
+            aRig.Files["bs2"] = Utf8("bitstream 2 <firmware><version>1.3.0</version><pcas>2101</pcas></firmware>");
+            aRig.Files["cp"] = File.ReadAllBytes(typeof(Peldevio.ossExaktEngine.Compiler).Assembly.Location);
+            aRig.Files["sd"] = Utf8("<SpeakerDesign/>");
+            aRig.Files["ps"] = Utf8("<SpeakerMetrics/>");
+            aRig.Files["m/peldevio/bookshelf/2000101"] = Utf8("<Device><SerialNumber>2000101</SerialNumber><LastUpdate>2026-03-04T00:00:00</LastUpdate></Device>");
+            byte[] assets = Zip("Assets/AssetsV3.json", "{\"productVariantInfo\":[{\"id\":[\"2101\",\"2102\"],\"name\":\"Bookshelf One\",\"imageUri\":\"p.png\"}],\"connectionInfo\":[],"
+                + "\"speakerVariantInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"name\":\"Bookshelf One\",\"imageUri\":\"s.png\"}],\"systemVariantInfo\":[],"
+                + "\"manufacturerInfo\":[{\"id\":\"peldevio\",\"name\":\"Peldevio\",\"imageUri\":\"m.png\"}],\"physicalSpeakerDesignInfo\":[],\"surfaceConstructionInfo\":[],\"surfaceFeatureInfo\":[]}");
+            aRig.Files["assets.zip"] = assets;
+            aRig.Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(assets).Select(b => b.ToString("x2")))
+                + "\",\"type\":\"konfig\",\"uri\":\"" + aRig.Uri("assets.zip") + "\"}]");
+            aRig.Program.Model.Preferences.ExaktFeed = aRig.Uri("exakt.json");
+            aRig.Program.Model.Preferences.AssetFeed = aRig.Uri("assets.json");
+        }
+
+        // Release 4.90.1 of the player, on Exakt link aLink.
+        static void ServeFirmware(Rig aRig, string aLink)
+        {
+            aRig.Files["device.json"] = Utf8("{\"releases\":[{\"date\":\"2026-03-01T00:00:00\",\"version\":\"4.90.1\",\"minkonfigversion\":\"1.0.0\",\"quality\":\"release\","
+                + "\"variantids\":[\"studio\"],\"exaktlink\":\"" + aLink + "\",\"uri\":\"" + aRig.Uri("fw.zip") + "\"}],\"productsV2\":[{\"pcas\":[\"3101\"],\"variantid\":\"studio\"}]}");
+            aRig.Files["fw.zip"] = Zip("roms/studio.rom", "image version=\"4.90.1\"");
+            aRig.Program.Model.Preferences.DeviceFeed = aRig.Uri("device.json");
+        }
+
+        static string CrossoverXml(Model aModel, string aId)
+        {
+            return ((CpDeviceRecognisedCyreTro)aModel.MainPage.Selected).Hub.Devices.Single(d => d.Id == aId).DeviceSettings.CrossoverXml;
+        }
+
         [Fact]
         public void SpeakerWithAnOlderRoomConfigurationIsReprogrammedThroughTheExaktServer()
         {
             using (var rig = new Rig("bs1", "cp", "sd", "ps"))
             {
                 Model model = rig.Program.Model;
-                string bitstream = "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\"";
-                string speaker = "\"speakertype\":\"bookshelf\",\"speakermanufacturer\":\"peldevio\"";
-                rig.Files["exakt.json"] = Utf8("[" + string.Join(",", Artifact("bs1", "1", "bitstream", bitstream), Artifact("bs2", "5", "bitstream", bitstream),
-                    Artifact("cp", "1", "compiler", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"4\""),
-                    Artifact("sd", "1", "speakerdesign", "\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"streamid\":\"s\"," + speaker),
-                    Artifact("ps", "1", "physicalspeakerdesign", "\"speakerphysicalmetricsxml\":\"1\"," + speaker)) + "]");
-                rig.Files["bs1"] = Utf8("bitstream 1");
-                rig.Files["bs2"] = Utf8("bitstream 2 <firmware><version>1.3.0</version><pcas>2101</pcas></firmware>");
-                rig.Files["cp"] = File.ReadAllBytes(typeof(Peldevio.ossExaktEngine.Compiler).Assembly.Location);
-                rig.Files["sd"] = Utf8("<SpeakerDesign/>");
-                rig.Files["ps"] = Utf8("<SpeakerMetrics/>");
-                rig.Files["m/peldevio/bookshelf/2000101"] = Utf8("<Device><SerialNumber>2000101</SerialNumber><LastUpdate>2026-03-04T00:00:00</LastUpdate></Device>");
-                byte[] assets = Zip("Assets/AssetsV3.json", "{\"productVariantInfo\":[{\"id\":[\"2101\",\"2102\"],\"name\":\"Bookshelf One\",\"imageUri\":\"p.png\"}],\"connectionInfo\":[],"
-                    + "\"speakerVariantInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"name\":\"Bookshelf One\",\"imageUri\":\"s.png\"}],\"systemVariantInfo\":[],"
-                    + "\"manufacturerInfo\":[{\"id\":\"peldevio\",\"name\":\"Peldevio\",\"imageUri\":\"m.png\"}],\"physicalSpeakerDesignInfo\":[],\"surfaceConstructionInfo\":[],\"surfaceFeatureInfo\":[]}");
-                rig.Files["assets.zip"] = assets;
-                rig.Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(assets).Select(b => b.ToString("x2")))
-                    + "\",\"type\":\"konfig\",\"uri\":\"" + rig.Uri("assets.zip") + "\"}]");
-                string measurements = Environment.GetEnvironmentVariable("KONFIG_MEASUREMENTS_URI");
-                Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", rig.Uri("m") + "/{0}/{1}/{2}");
-                try
-                {
-                    model.Preferences.ExaktFeed = rig.Uri("exakt.json");
-                    model.Preferences.AssetFeed = rig.Uri("assets.json");
+                ServeExakt(rig, "3", "3");
 
-                    // The newer bitstream and the newer measurements, in the release notes.
-                    const string id = "310100001-2000101";
-                    JToken updater = rig.Updater(id, u => Status(u, "NotStarted"));
-                    Assert.Equal("Bookshelf One", (string)updater["Description"]["Model"]);
-                    string notes = new WebClient().DownloadString((string)updater["Description"]["ReleaseNotesUri"]);
-                    Assert.Contains("bs2 notes", notes);
-                    Assert.Contains("Bookshelf One (2000101) Measurement Data", notes);
-                    Assert.Contains("</body>", notes);
+                // The newer bitstream and the newer measurements, in the release notes.
+                const string id = "310100001-2000101";
+                JToken updater = rig.Updater(id, u => Status(u, "NotStarted"));
+                Assert.Equal("Bookshelf One", (string)updater["Description"]["Model"]);
+                string notes = new WebClient().DownloadString((string)updater["Description"]["ReleaseNotesUri"]);
+                Assert.Contains("bs2 notes", notes);
+                Assert.Contains("Bookshelf One (2000101) Measurement Data", notes);
+                Assert.Contains("</body>", notes);
 
-                    rig.Send("Update", new { Id = id });
-                    rig.Updater(id, u => Status(u, "Complete"));
-                    Assert.Contains(rig.Seen, u => Status(u, "Started") && (bool)u["Description"]["Updating"] && (string)u["Message"] == "Updating device (task 2 of 3)");
-                    Assert.Equal(new[] { "Exakt.Reprogram ", "Exakt.Set xover persist ", "Exakt.Set eq persist " },
-                        SimulatedDevice.Find(kLounge).Log.Where(l => l.Contains(" exakt/2000101 http")).Select(l => l.Substring(0, l.IndexOf("exakt/"))));
+                rig.Send("Update", new { Id = id });
+                rig.Updater(id, u => Status(u, "Complete"));
+                Assert.Contains(rig.Seen, u => Status(u, "Started") && (bool)u["Description"]["Updating"] && (string)u["Message"] == "Updating device (task 2 of 3)");
+                Assert.Equal(new[] { "Exakt.Reprogram ", "Exakt.Set xover persist ", "Exakt.Set eq persist " },
+                    SimulatedDevice.Find(kLounge).Log.Where(l => l.Contains(" exakt/2000101 http")).Select(l => l.Substring(0, l.IndexOf("exakt/"))));
 
-                    // The speaker holds the new artifacts and measurement date.
-                    IExaktHub hub = ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub;
-                    TestProgram.WaitFor(() => hub.Devices.Single(d => d.Id == "exakt/2000101").DeviceSettings.CrossoverXml.Contains("<Id>bs2</Id>"));
-                    string xover = hub.Devices.Single(d => d.Id == "exakt/2000101").DeviceSettings.CrossoverXml;
-                    Assert.Contains("<Date>2026-03-04T00:00:00</Date>", xover);
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", measurements);
-                }
+                // The speaker holds the new artifacts and measurement date.
+                TestProgram.WaitFor(() => CrossoverXml(model, "exakt/2000101").Contains("<Id>bs2</Id>"));
+                Assert.Contains("<Date>2026-03-04T00:00:00</Date>", CrossoverXml(model, "exakt/2000101"));
+            }
+        }
+
+        [Fact]
+        public void IncompatiblePairOffersBothChoicesAndTheSecondUpdatesTheSpeakersAlone()
+        {
+            using (var rig = new Rig("bs1", "cp", "sd", "ps"))
+            {
+                // The speakers are on Exakt link 2 and the player on 3: either the player goes to a
+                // release on link 2, or the speakers go to bs2 on link 3.
+                Model model = rig.Program.Model;
+                ServeFirmware(rig, "2");
+                ServeExakt(rig, "2", "3");
+
+                const string id = kMac + "-incompatible";
+                JToken updater = rig.Updater(id, u => u["Updates2"] != null && u["Updates2"].Count() == 2);
+                Assert.True((bool)updater["Do1"]);
+                Assert.Equal(new[] { "4.90.1", "4.80.100" }, new[] { (string)updater["Version1"], (string)updater["Version2"] });
+                Assert.Equal("DeviceUpdateDs", (string)updater["Updates1"].Last()["Type"]);
+
+                rig.Send("SetParameter", new { Id = id, Key = "do1", Value = "False" });
+                rig.Updater(id, u => !(bool)u["Do1"]);
+                rig.Send("Update", new { Id = id });
+                rig.Updater(id, u => Status(u, "Complete"));
+                TestProgram.WaitFor(() => CrossoverXml(model, "exakt/2000101").Contains("<Id>bs2</Id>") && CrossoverXml(model, "exakt/2000102").Contains("<Id>bs2</Id>"));
+                Assert.Equal("4.80.100", CpDeviceReprogrammable.Get(kLounge).SoftwareVersion);
+                Assert.DoesNotContain(SimulatedDevice.Find(kLounge).Log, l => l.StartsWith("Volkano.SoftwareUpdate"));
+            }
+        }
+
+        [Fact]
+        public void CrossDependentPairIsOneAtomicUpdateOfTheSpeakersThenThePlayer()
+        {
+            using (var rig = new Rig("bs1", "cp", "sd", "ps"))
+            {
+                // Player and speakers on Exakt link 3; the player's new release needs link 4, as does bs2.
+                Model model = rig.Program.Model;
+                ServeFirmware(rig, "4");
+                ServeExakt(rig, "3", "4");
+
+                const string id = kMac + "-atomic";
+                JToken updater = rig.Updater(id, u => u["Updates"].Count() == 3);
+                Assert.Equal(new[] { "DeviceUpdateExakt", "DeviceUpdateExakt", "DeviceUpdateDs" }, updater["Updates"].Select(u => (string)u["Type"]));
+                rig.Send("Update", new { Id = id });
+                rig.Updater(id, u => Status(u, "Complete"));
+                TestProgram.WaitFor(() => CpDeviceReprogrammable.Get(kLounge).SoftwareVersion == "4.90.1");
+                Assert.Equal(2, SimulatedDevice.Find(kLounge).Log.Count(l => l.StartsWith("Exakt.Reprogram ")));
+                Assert.Contains("Volkano.SoftwareUpdate 4.90.1", SimulatedDevice.Find(kLounge).Log.Last(l => l.StartsWith("Volkano") || l.StartsWith("Exakt.Set eq")));
             }
         }
     }
