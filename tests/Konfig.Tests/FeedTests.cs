@@ -3,17 +3,14 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CyreTro.Http;
 using CyreTro.Os.App;
-using ICSharpCode.SharpZipLib.Zip;
 using Peldevio.Konfig;
 using Peldevio.ossExaktCompatibility;
 using Xunit;
+using static Konfig.Tests.TestProgram;
 
 namespace Konfig.Tests
 {
@@ -30,14 +27,7 @@ namespace Konfig.Tests
 
             public Server()
             {
-                iFramework = new HttpFramework(Handle, 8, 0, "127.0.0.1");
-                iFramework.Start();
-                // Start listens on another thread: wait until the server answers.
-                WaitFor(() =>
-                {
-                    try { new WebClient().DownloadData(Uri("")); return true; }
-                    catch (WebException e) { return e.Response != null; }
-                });
+                iFramework = Serve(new HttpFramework(Handle, 8, 0, "127.0.0.1"));
             }
 
             public string Uri(string aName) { return iFramework.GetUri(new[] { aName }); }
@@ -66,49 +56,11 @@ namespace Konfig.Tests
             }
         }
 
-        static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "konfig-feed-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        static void WaitFor(Func<bool> aCondition)
-        {
-            for (int i = 0; i < 200 && !aCondition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-            Assert.True(aCondition());
-        }
-
-        static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }
-
-        static string Md5(byte[] aData)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(aData).Select(b => b.ToString("x2")));
-        }
-
-        static byte[] Zip(params string[] aNamesAndContents)
-        {
-            var ms = new MemoryStream();
-            using (var zip = new ZipOutputStream(ms))
-            {
-                for (int i = 0; i < aNamesAndContents.Length; i += 2)
-                {
-                    zip.PutNextEntry(new ZipEntry(aNamesAndContents[i]));
-                    byte[] data = Utf8(aNamesAndContents[i + 1]);
-                    zip.Write(data, 0, data.Length);
-                }
-            }
-            return ms.ToArray();
-        }
 
         [Fact]
         public void MasterFeedPutsFeedAddressesIntoPreferencesAndWorksOffline()
         {
-            string folder = TempFolder();
+            string folder = TempFolder("konfig-feed");
             AppFolder.LocalApplicationStorage = folder;
             var preferences = new Preferences(new evtaFen.Settings(new ohLog.Log(new ohLog.AppenderHandler()), "", "p.json"));
             var storage = new CacheStorageFile(Path.Combine(folder, "feeds"));
@@ -146,7 +98,7 @@ namespace Konfig.Tests
         public void CompatibilityFeedGivesRoomConfiguration()
         {
             using (var server = new Server())
-            using (var feed = new ExaktCompatabilityFeed(0, ExaktCompatability.EUpdateType.Stable, new CacheStorageFile(TempFolder())))
+            using (var feed = new ExaktCompatabilityFeed(0, ExaktCompatability.EUpdateType.Stable, new CacheStorageFile(TempFolder("konfig-feed"))))
             {
                 server.Files["exakt.json"] = File.ReadAllBytes(Path.Combine("Data", "exakt.json"));
                 feed.SetUri(server.Uri("exakt.json"));
@@ -169,7 +121,7 @@ namespace Konfig.Tests
                 server.Files["assets.zip"] = zip;
                 Func<string, AssetManagerFeed> feed = aMd5 =>
                 {
-                    string folder = TempFolder();
+                    string folder = TempFolder("konfig-feed");
                     server.Files[aMd5 + ".json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + aMd5 + "\",\"type\":\"konfig\",\"uri\":\"" + server.Uri("assets.zip") + "\"}]");
                     var result = new AssetManagerFeed(0, new Cache(new CacheStorageFile(Path.Combine(folder, "c"))), new CacheStorageFile(Path.Combine(folder, "f")), folder);
                     result.SetUri(server.Uri(aMd5 + ".json"));
@@ -193,7 +145,7 @@ namespace Konfig.Tests
         public void FirmwareZipDownloadedOnceAndUnzippedForTwoHandles()
         {
             using (var server = new Server())
-            using (var cache = new FirmwareCache(TempFolder()))
+            using (var cache = new FirmwareCache(TempFolder("konfig-feed")))
             {
                 server.Files["fw.zip"] = Zip("fw/image.bin", "image");
                 var uri = new Uri(server.Uri("fw.zip"));

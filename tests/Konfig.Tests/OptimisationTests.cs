@@ -3,14 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using CyreTro.Http;
-using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 using Peldevio.Konfig;
 using Peldevio.ossExaktXml;
 using Xunit;
+using static Konfig.Tests.TestProgram;
 
 namespace Konfig.Tests
 {
@@ -53,7 +52,7 @@ namespace Konfig.Tests
                     + "\"manufacturerInfo\":[{\"id\":\"peldevio\",\"name\":\"Peldevio\",\"imageUri\":\"m.png\"}],\"physicalSpeakerDesignInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"uri\":\"Assets/ps.xml\"}],"
                     + "\"surfaceConstructionInfo\":[{\"name\":\"Unknown\",\"description\":\"d\",\"type\":\"unknown\",\"surfaceType\":\"any\",\"absorption\":0.1}],\"surfaceFeatureInfo\":[]}", "Assets/ps.xml", metrics);
                 Files["assets.zip"] = zip;
-                Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(zip).Select(b => b.ToString("x2")))
+                Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + Md5(zip)
                     + "\",\"type\":\"konfig\",\"uri\":\"" + Uri("assets.zip") + "\"}]");
 
                 // The lounge player alone, its speakers configured with the served artifacts.
@@ -91,6 +90,19 @@ namespace Konfig.Tests
             }
 
             public string Uri(string aName) { return iServer.GetUri(new[] { aName }); }
+
+            // The room parameters for a 5 x 4 x 2.5 m room, set and calculated.
+            public void CalculateFiveMetreRoom(JObject aParameters)
+            {
+                aParameters["RoomDimensions"] = JObject.Parse("{\"X\":\"5\",\"Y\":\"4\",\"Z\":\"2.5\"}");
+                aParameters["ListeningPosition"] = JObject.Parse("{\"X\":\"3.5\",\"Y\":\"2\"}");
+                foreach (JObject speaker in aParameters["Speakers"])
+                {
+                    speaker["IdealPosition"] = JObject.Parse("{\"X\":\"0.5\",\"Y\":\"1\",\"Z\":\"0.8\"}");
+                }
+                Optimiser.SetParameters(aParameters);
+                Optimiser.CalculateFilters();
+            }
             public JObject Json { get { return JObject.Parse(Optimiser.Json.Serialise()); } }
             public string Type { get { return (string)Json["type"]; } }
 
@@ -120,22 +132,6 @@ namespace Konfig.Tests
             }
         }
 
-        static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }
-
-        static byte[] Zip(params string[] aNamesAndContents)
-        {
-            var ms = new MemoryStream();
-            using (var zip = new ZipOutputStream(ms))
-            {
-                for (int i = 0; i < aNamesAndContents.Length; i += 2)
-                {
-                    zip.PutNextEntry(new ZipEntry(aNamesAndContents[i]));
-                    byte[] data = Utf8(aNamesAndContents[i + 1]);
-                    zip.Write(data, 0, data.Length);
-                }
-            }
-            return ms.ToArray();
-        }
 
         [Fact]
         public void VersionZeroOptimisationOnboardGivesEnabledConfiguration()
@@ -157,14 +153,7 @@ namespace Konfig.Tests
                 Assert.Empty(document["roomModeFilters"]);
                 var parameters = (JObject)document["roomParameters"];
                 Assert.Equal(2, parameters["Speakers"].Count());
-                parameters["RoomDimensions"] = JObject.Parse("{\"X\":\"5\",\"Y\":\"4\",\"Z\":\"2.5\"}");
-                parameters["ListeningPosition"] = JObject.Parse("{\"X\":\"3.5\",\"Y\":\"2\"}");
-                foreach (JObject speaker in parameters["Speakers"])
-                {
-                    speaker["IdealPosition"] = JObject.Parse("{\"X\":\"0.5\",\"Y\":\"1\",\"Z\":\"0.8\"}");
-                }
-                rig.Optimiser.SetParameters(parameters);
-                rig.Optimiser.CalculateFilters();
+                rig.CalculateFiveMetreRoom(parameters);
                 JObject calculated = rig.Json;
                 Assert.NotEmpty(calculated["document"]["roomModeFilters"]);
                 Assert.Equal("5", (string)calculated["document"]["roomParameters"]["RoomDimensions"]["X"]);
@@ -202,14 +191,7 @@ namespace Konfig.Tests
             {
                 rig.Optimiser.New();
                 var parameters = (JObject)rig.Json["document"]["roomParameters"];
-                parameters["RoomDimensions"] = JObject.Parse("{\"X\":\"5\",\"Y\":\"4\",\"Z\":\"2.5\"}");
-                parameters["ListeningPosition"] = JObject.Parse("{\"X\":\"3.5\",\"Y\":\"2\"}");
-                foreach (JObject speaker in parameters["Speakers"])
-                {
-                    speaker["IdealPosition"] = JObject.Parse("{\"X\":\"0.5\",\"Y\":\"1\",\"Z\":\"0.8\"}");
-                }
-                rig.Optimiser.SetParameters(parameters);
-                rig.Optimiser.CalculateFilters();
+                rig.CalculateFiveMetreRoom(parameters);
                 Assert.False((bool)rig.Json["systemSynced"]);
                 rig.Optimiser.SyncSystem();
 

@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using CyreTro.Http;
+using ICSharpCode.SharpZipLib.Zip;
 using Peldevio.Konfig;
 
 
@@ -51,6 +55,30 @@ namespace Konfig.Tests
                 catch (WebException e) { return e.Response != null; }
             });
             return aFramework;
+        }
+
+        public static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }
+
+        public static string Md5(byte[] aData)
+        {
+            using (var md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(aData).Select(b => b.ToString("x2")));
+        }
+
+        // A zip of the names and their UTF-8 contents, in pairs.
+        public static byte[] Zip(params string[] aNamesAndContents)
+        {
+            var ms = new MemoryStream();
+            using (var zip = new ZipOutputStream(ms))
+            {
+                for (int i = 0; i < aNamesAndContents.Length; i += 2)
+                {
+                    zip.PutNextEntry(new ZipEntry(aNamesAndContents[i]));
+                    byte[] data = Utf8(aNamesAndContents[i + 1]);
+                    zip.Write(data, 0, data.Length);
+                }
+            }
+            return ms.ToArray();
         }
 
         // Runs an action on the program's invoker and waits for it.

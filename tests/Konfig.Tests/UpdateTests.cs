@@ -4,14 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using CyreTro.Http;
 using CyreTro.Net.Device;
-using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 using Peldevio.Konfig;
 using Xunit;
+using static Konfig.Tests.TestProgram;
 
 namespace Konfig.Tests
 {
@@ -92,22 +91,6 @@ namespace Konfig.Tests
             }
         }
 
-        static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }
-
-        static byte[] Zip(params string[] aNamesAndContents)
-        {
-            var ms = new MemoryStream();
-            using (var zip = new ZipOutputStream(ms))
-            {
-                for (int i = 0; i < aNamesAndContents.Length; i += 2)
-                {
-                    zip.PutNextEntry(new ZipEntry(aNamesAndContents[i]));
-                    byte[] data = Utf8(aNamesAndContents[i + 1]);
-                    zip.Write(data, 0, data.Length);
-                }
-            }
-            return ms.ToArray();
-        }
 
         static bool Status(JToken aUpdater, string aStatus) { return (string)aUpdater["Status"] == aStatus; }
 
@@ -181,7 +164,7 @@ namespace Konfig.Tests
                 + "\"speakerVariantInfo\":[{\"manufacturerId\":\"peldevio\",\"modelId\":\"bookshelf\",\"name\":\"Bookshelf One\",\"imageUri\":\"s.png\"}],\"systemVariantInfo\":[],"
                 + "\"manufacturerInfo\":[{\"id\":\"peldevio\",\"name\":\"Peldevio\",\"imageUri\":\"m.png\"}],\"physicalSpeakerDesignInfo\":[],\"surfaceConstructionInfo\":[],\"surfaceFeatureInfo\":[]}");
             aRig.Files["assets.zip"] = assets;
-            aRig.Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(assets).Select(b => b.ToString("x2")))
+            aRig.Files["assets.json"] = Utf8("[{\"name\":\"a\",\"md5\":\"" + Md5(assets)
                 + "\",\"type\":\"konfig\",\"uri\":\"" + aRig.Uri("assets.zip") + "\"}]");
             aRig.Program.Model.Preferences.ExaktFeed = aRig.Uri("exakt.json");
             aRig.Program.Model.Preferences.AssetFeed = aRig.Uri("assets.json");
