@@ -20,13 +20,19 @@ namespace Konfig.Tests
     {
         const string kLounge = "4c494e4e-0026-0f21-0001-000000000001";
         const string kMac = "00:26:0f:21:00:01";
+        const string kFallback = "4c494e4e-0026-0f21-0002-000000000002";
+        const string kFallbackMac = "00:26:0f:21:00:02";
 
-        // The program with the lounge player alone (its speakers storing aArtifacts) selected, and a
-        // session of the update page.
+        // The program with the lounge player (its speakers storing aArtifacts) selected and the
+        // fallback player, and a session of the update page.
         sealed class Rig : IDisposable
         {
             public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
             public readonly List<JToken> Seen = new List<JToken>();
+            // Requests for these files wait until their event is set.
+            public readonly ConcurrentDictionary<string, System.Threading.WaitHandle> Holds = new ConcurrentDictionary<string, System.Threading.WaitHandle>();
+            // Each change of the program's updating flag.
+            public readonly List<bool> Flags = new List<bool>();
             public readonly TestProgram Program;
             public readonly TestBrowser Browser;
             readonly HttpFramework iServer;
@@ -38,18 +44,26 @@ namespace Konfig.Tests
                 string devices = TestProgram.TempFolder("konfig-devices");
                 File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
                     .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(aArtifacts.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
+                File.WriteAllText(Path.Combine(devices, "player-fallback.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-fallback.xml")).Replace("rebootMs=\"1000\"", "rebootMs=\"3000\""));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
                 iMeasurements = Environment.GetEnvironmentVariable("KONFIG_MEASUREMENTS_URI");
                 Environment.SetEnvironmentVariable("KONFIG_MEASUREMENTS_URI", Uri("m") + "/{0}/{1}/{2}");
                 Program = new TestProgram();
                 Model model = Program.Model;
+                model.UpdatingManager.EventIsUpdatingChanged += (s, e) => { lock (Flags) Flags.Add(model.UpdatingManager.IsUpdating); };
                 model.Preferences.SelectedProductUdn = kLounge;
                 TestProgram.WaitFor(() => model.MainPage.Selected != null);
-                model.MainPage.OnReceive(null, "Select", kLounge);
+                Select(kLounge);
                 Browser = new TestBrowser(model.PageServer.PageUri(model.UpdatePage));
             }
 
             public string Uri(string aName) { return iServer.GetUri(new[] { aName }); }
+
+            // Selects the player on the main page.
+            public void Select(string aUdn)
+            {
+                Program.Model.MainPage.OnReceive(null, "Select", aUdn);
+            }
 
             // The page's updater with this id once it meets the condition; every state of it is kept in Seen.
             public JToken Updater(string aId, Func<JToken, bool> aCondition)
@@ -72,6 +86,9 @@ namespace Konfig.Tests
             Task Serve(IDictionary<string, object> e)
             {
                 byte[] body;
+                System.Threading.WaitHandle hold;
+                if (Holds.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out hold))
+                    hold.WaitOne(60000);
                 if (!Files.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
                 {
                     e["owin.ResponseStatusCode"] = 404;
@@ -104,7 +121,7 @@ namespace Konfig.Tests
                     + "\"productsV2\":[{\"pcas\":[\"3101\"],\"variantid\":\"studio\"}]}";
                 rig.Files["bad.json"] = Utf8(release.Replace("{0}", rig.Uri("missing.zip")).Replace("{1}", ""));
                 rig.Files["device.json"] = Utf8(release.Replace("{0}", rig.Uri("fw.zip")).Replace("{1}", ",\"releasenotesuri\":\"" + rig.Uri("notes.html")
-                    + "\",\"privacyversion\":2,\"privacyuri\":\"" + rig.Uri("privacy.txt") + "\""));
+                    + "\",\"privacyversion\":3,\"privacyuri\":\"" + rig.Uri("privacy.txt") + "\""));
                 rig.Files["fw.zip"] = Zip("roms/studio.rom", "image version=\"4.90.1\"", "roms/other.rom", "image version=\"1.0\"");
                 rig.Files["privacy.txt"] = Utf8("We keep nothing.");
 
@@ -118,18 +135,27 @@ namespace Konfig.Tests
                 rig.Updater(kMac, u => Status(u, "NotStarted"));
                 Assert.False(model.UpdatingManager.IsUpdating);
 
+                // Failed again, then left for another player without the OK: the program is not updating.
+                rig.Send("Update", new { Id = kMac });
+                rig.Updater(kMac, u => Status(u, "Failed"));
+                rig.Select(kFallback);
+                Assert.False(model.UpdatingManager.IsUpdating);
+                rig.Select(kLounge);
+
                 // The served firmware: the player takes it, restarts with its version and agrees to the privacy policy.
                 model.Preferences.DeviceFeed = rig.Uri("device.json");
                 JToken updater = rig.Updater(kMac, u => (string)u["Description"]["ReleaseNotesUri"] == rig.Uri("notes.html"));
                 Assert.Equal("4.90.1", (string)updater["NewVersion"]);
                 Assert.True((bool)updater["IsStable"] && !(bool)updater["RequiresKonfigUpdate"]);
                 Assert.Equal("We keep nothing.", (string)updater["Description"]["PrivacyContent"]);
-                rig.Send("Update", new { Id = kMac, PrivacyDetails = "{\"policyVersion\":2}" });
+                // The consent the page sends once the user agrees to the policy shown.
+                rig.Send("Update", new { Id = kMac, PrivacyDetails = new JObject { ["policyVersion"] = updater["Description"]["PrivacyVersion"] }.ToString() });
                 rig.Updater(kMac, u => Status(u, "Complete"));
                 Assert.Contains(rig.Seen, u => Status(u, "Started") && (uint)u["Progress"] > 0 && (uint)u["Progress"] < 100);
                 ICpDeviceReprogrammable player = CpDeviceReprogrammable.Get(kLounge);
-                TestProgram.WaitFor(() => player.SoftwareVersion == "4.90.1" && player.PrivacyAgreedVersion == 2);
+                TestProgram.WaitFor(() => player.SoftwareVersion == "4.90.1" && player.PrivacyAgreedVersion == 3);
                 Assert.False(model.UpdatingManager.IsUpdating);
+                Assert.Equal(new[] { true, false, true, false, true, false }, rig.Flags);
 
                 // Up to date: once the OK is given, nothing is left to list.
                 rig.Send("UpdateOk", new { Id = kMac });
@@ -210,6 +236,7 @@ namespace Konfig.Tests
                 // The speaker holds the new artifacts and measurement date.
                 TestProgram.WaitFor(() => CrossoverXml(model, "exakt/2000101").Contains("<Id>bs2</Id>"));
                 Assert.Contains("<Date>2026-03-04T00:00:00</Date>", CrossoverXml(model, "exakt/2000101"));
+                Assert.Equal(new[] { true, false }, rig.Flags);
             }
         }
 
@@ -236,6 +263,7 @@ namespace Konfig.Tests
                 rig.Updater(id, u => Status(u, "Complete"));
                 TestProgram.WaitFor(() => CrossoverXml(model, "exakt/2000101").Contains("<Id>bs2</Id>") && CrossoverXml(model, "exakt/2000102").Contains("<Id>bs2</Id>"));
                 Assert.Equal("4.80.100", CpDeviceReprogrammable.Get(kLounge).SoftwareVersion);
+                Assert.Equal(new[] { true, false }, rig.Flags);
                 Assert.DoesNotContain(SimulatedDevice.Find(kLounge).Log, l => l.StartsWith("Volkano.SoftwareUpdate"));
             }
         }
@@ -258,6 +286,36 @@ namespace Konfig.Tests
                 TestProgram.WaitFor(() => CpDeviceReprogrammable.Get(kLounge).SoftwareVersion == "4.90.1");
                 Assert.Equal(2, SimulatedDevice.Find(kLounge).Log.Count(l => l.StartsWith("Exakt.Reprogram ")));
                 Assert.Contains("Volkano.SoftwareUpdate 4.90.1", SimulatedDevice.Find(kLounge).Log.Last(l => l.StartsWith("Volkano") || l.StartsWith("Exakt.Set eq")));
+                Assert.Equal(new[] { true, false }, rig.Flags);
+            }
+        }
+
+        [Fact]
+        public void TwoPlayersUpdatingAtOnceKeepTheProgramUpdatingUntilBothEnd()
+        {
+            using (var rig = new Rig("bookshelf-one-100"))
+            using (var download = new System.Threading.ManualResetEvent(false))
+            {
+                // The fallback player is back, updated, at least 3 s after the lounge player.
+                string fallbackWhenDone = null;
+                rig.Program.Model.UpdatingManager.EventIsUpdatingChanged += (s, e) => fallbackWhenDone = CpDeviceReprogrammable.Get(kFallback).SoftwareVersion;
+                // The lounge player's update starts; another player is selected, and its update
+                // starts too before the firmware is downloaded.
+                ServeFirmware(rig, "3");
+                rig.Holds["fw.zip"] = download;
+                rig.Updater(kMac, u => Status(u, "NotStarted"));
+                rig.Send("Update", new { Id = kMac });
+                rig.Updater(kMac, u => Status(u, "Started"));
+                rig.Select(kFallback);
+                rig.Updater(kFallbackMac, u => Status(u, "NotStarted"));
+                rig.Send("Update", new { Id = kFallbackMac });
+                rig.Updater(kFallbackMac, u => Status(u, "Started"));
+                download.Set();
+
+                rig.Updater(kFallbackMac, u => Status(u, "Complete"));
+                TestProgram.WaitFor(() => CpDeviceReprogrammable.Get(kLounge).SoftwareVersion == "4.90.1" && !rig.Program.Model.UpdatingManager.IsUpdating);
+                Assert.Equal(new[] { true, false }, rig.Flags);
+                Assert.Equal("4.90.1", fallbackWhenDone);
             }
         }
     }

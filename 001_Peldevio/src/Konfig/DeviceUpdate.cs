@@ -43,6 +43,16 @@ namespace Peldevio.Konfig
         public void Dispose()
         {
             iDevice.Changed -= HandleChanged;
+            // No OK reaches a disposed updater: it keeps the program updating only while its
+            // update still runs.
+            lock (iLock)
+            {
+                iDisposed = true;
+                if (iStatus != EUpdaterStatus.Started)
+                {
+                    SetUpdating(false);
+                }
+            }
         }
 
         // IUpdater
@@ -119,7 +129,7 @@ namespace Peldevio.Konfig
                 // after another and never touch the device at the same time.
                 lock (iDevice.UpdateLock)
                 {
-                    iUpdateListener.SetUpdating(true);
+                    SetUpdating(true);
                     UserLog.WriteLine("Starting update: " + iUpdate.Id);
                     try
                     {
@@ -135,13 +145,20 @@ namespace Peldevio.Konfig
                         // Any exception from Apply is logged and ends the task with Failed status;
                         // it is not rethrown, so it never escapes the task.
                         UserLog.WriteLine("Update failed: " + iUpdate.Id + "\n" + e);
-                        iStatus = EUpdaterStatus.Failed;
+                        lock (iLock)
+                        {
+                            iStatus = EUpdaterStatus.Failed;
+                            if (iDisposed)
+                            {
+                                SetUpdating(false);
+                            }
+                        }
                         HandleChanged(this, EventArgs.Empty);
                         return;
                     }
                     UserLog.WriteLine("Update successful: " + iUpdate.Id);
                     iStatus = EUpdaterStatus.Complete;
-                    iUpdateListener.SetUpdating(false);
+                    SetUpdating(false);
                     HandleChanged(this, EventArgs.Empty);
                 }
             });
@@ -154,8 +171,24 @@ namespace Peldevio.Konfig
         public void UpdateOkClicked()
         {
             iStatus = EUpdaterStatus.NotStarted;
-            iUpdateListener.SetUpdating(false);
+            SetUpdating(false);
             HandleChanged(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The updater holds one count of the listener's updating flag from its start until its
+        /// end, or until the OK after a failure.
+        /// </summary>
+        private void SetUpdating(bool aUpdating)
+        {
+            lock (iLock)
+            {
+                if (iUpdating != aUpdating)
+                {
+                    iUpdating = aUpdating;
+                    iUpdateListener.SetUpdating(aUpdating);
+                }
+            }
         }
 
         public event EventHandler<EventArgs> Changed;
@@ -177,7 +210,10 @@ namespace Peldevio.Konfig
         private readonly ICpDeviceReprogrammable iDevice;
         private readonly IDeviceUpdate iUpdate;
         private readonly IUpdateListener iUpdateListener;
+        private readonly object iLock = new object();
         private EUpdaterStatus iStatus;
+        private bool iUpdating;
+        private bool iDisposed;
     }
 
 
@@ -243,6 +279,7 @@ namespace Peldevio.Konfig
                 if (!String.IsNullOrEmpty(iPrivacyContent))
                 {
                     v.Add("PrivacyContent", new JsonValueString(iPrivacyContent));
+                    v.Add("PrivacyVersion", new JsonValueUint(iFirmware.PrivacyVersion));
                 }
 
                 JsonObject u = new JsonObject();

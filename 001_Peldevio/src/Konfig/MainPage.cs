@@ -58,9 +58,13 @@ namespace Peldevio.Konfig
             DevicesChanged(aDevice.Udn);
         }
 
+        // Each state is sent under the lock (Send only queues), so no older one arrives last.
         public override void OnActivated(Session aSession)
         {
-            aSession.Send("Devices", Json());
+            lock (iLock)
+            {
+                aSession.Send("Devices", Json());
+            }
             aSession.Send("Selected", iPreferences.SelectedProductUdn);
         }
 
@@ -76,12 +80,15 @@ namespace Peldevio.Konfig
 
         private void DeviceChanged(object sender, EventArgs e)
         {
-            Send("Devices", Json());
+            lock (iLock)
+            {
+                Send("Devices", Json());
+            }
         }
 
         private void DevicesChanged(string aUdn)
         {
-            Send("Devices", Json());
+            DeviceChanged(this, EventArgs.Empty);
             if (aUdn == iPreferences.SelectedProductUdn)
             {
                 SelectedChanged();

@@ -45,9 +45,13 @@ namespace Peldevio.Konfig
             SelectedChanged(this, EventArgs.Empty);
         }
 
+        // Each state is sent under the lock (Send only queues), so no older one arrives last.
         public override void OnActivated(Session aSession)
         {
-            aSession.Send("Updaters", Json());
+            lock (iLock)
+            {
+                aSession.Send("Updaters", Json());
+            }
         }
 
         public override void OnReceive(Session aSession, string aName, string aValue)
@@ -139,21 +143,21 @@ namespace Peldevio.Konfig
                 }
                 iUpdaters.Clear();
                 iUpdaters.AddRange(updaters);
+                Send("Updaters", Json());
             }
-            Send("Updaters", Json());
         }
 
         private void UpdaterChanged(object sender, EventArgs e)
         {
             var updater = (IUpdater)sender;
-            if (updater.Status == EUpdaterStatus.Complete)
+            lock (iLock)
             {
-                lock (iLock)
+                if (updater.Status == EUpdaterStatus.Complete)
                 {
                     iCompleted[updater.Id] = updater.Json;
                 }
+                Send("Updaters", Json());
             }
-            Send("Updaters", Json());
         }
 
         private JsonArray<JsonObject> Json()

@@ -1,6 +1,7 @@
 /*
- * The program's one "product software is updating" flag: updaters report through IUpdateListener,
- * and the close guard and settings screen read it through IUpdatingManager.
+ * The program's "product software is updating" flag: updaters report through IUpdateListener, and
+ * the close guard and settings screen read it through IUpdatingManager. It stays set while any
+ * SetUpdating(true) is not yet matched by a SetUpdating(false).
  */
 using System;
 
@@ -20,7 +21,7 @@ namespace Peldevio.Konfig
     public class UpdatingManager : IUpdatingManager, IUpdateListener
     {
         private readonly object iLock;
-        private bool iUpdating;
+        private uint iUpdating;
 
         public UpdatingManager()
         {
@@ -33,7 +34,7 @@ namespace Peldevio.Konfig
             {
                 lock (iLock)
                 {
-                    return iUpdating;
+                    return iUpdating > 0;
                 }
             }
         }
@@ -44,11 +45,11 @@ namespace Peldevio.Konfig
         {
             lock (iLock)
             {
-                if (iUpdating == aUpdating)
+                iUpdating = aUpdating ? iUpdating + 1 : iUpdating - 1;
+                if (iUpdating > (aUpdating ? 1u : 0u))
                 {
                     return;
                 }
-                iUpdating = aUpdating;
             }
             if (EventIsUpdatingChanged != null)
             {
