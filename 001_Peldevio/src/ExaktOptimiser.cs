@@ -60,6 +60,8 @@ namespace Peldevio
 
                 aHub.EventDevicesChanged += DeviceListChanged;
                 iNcsi.ConnectionStatusChanged += NcsiStatusChanged;
+                // the hub's devices so far: the next change may be long in coming
+                DeviceListChanged(aHub, EventArgs.Empty);
             }
 
             public JsonObject Json

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CyreTro.Http;
 using Newtonsoft.Json.Linq;
@@ -18,23 +19,30 @@ namespace Konfig.Tests
     {
         const string kLounge = "4c494e4e-0026-0f21-0001-000000000001";
 
-        // The program with the lounge player, whose speakers carry the served room configuration
-        // (and aEq, when given, as their stored EQ), and an ExaktOptimiser for its hub.
+        // The program started with the lounge player remembered from an earlier run, whose speakers
+        // carry the served room configuration (and aEq, when given, as their stored EQ), and the
+        // optimisation page: one browser session follows it, another sends to it.
         sealed class Rig : IDisposable
         {
             public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
             public readonly ConcurrentDictionary<string, string> Posted = new ConcurrentDictionary<string, string>();
-            public readonly TestProgram Program;
-            public readonly ExaktOptimiser Optimiser;
-            public readonly ExaktOptimisationSettingsManager Settings;
-            public readonly IExaktHub Hub;
+            public TestProgram Program;
+            // The page's last "Optimisation" and "Settings" messages.
+            public JObject Json;
+            public JArray Saved;
             readonly HttpFramework iServer;
-            readonly Ncsi iNcsi;
+            readonly string iNcsi;
+            TestBrowser iView;
+            TestBrowser iSender;
+            Task iPump;
+            int iMarks;
+            int iMarked;
 
             public Rig(string aEq = "")
             {
                 iServer = TestProgram.Serve(new HttpFramework(Serve, 8, 0, "127.0.0.1"));
                 Files["ncsi.txt"] = Utf8("Connectivity NCSI");
+                Files["master.json"] = Utf8("{\"version\":\"1\",\"exakt\":\"exakt.json\",\"assets\":\"assets.json\",\"device\":\"device.json\",\"application\":\"app.json\"}");
                 Files["exakt.json"] = Utf8("[" + string.Join(",", new[] {
                     Artifact("bs", "bitstream", "bs.bin", "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\""),
                     Artifact("cp", "compiler", "cp.dll", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"1\""),
@@ -61,26 +69,45 @@ namespace Konfig.Tests
                     .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>")))
                     .Replace("</xover>", "</xover>" + aEq));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
+                iNcsi = Environment.GetEnvironmentVariable("KONFIG_NCSI_URI");
+                Environment.SetEnvironmentVariable("KONFIG_NCSI_URI", Uri("ncsi.txt"));
                 try
                 {
-                    Program = new TestProgram();
-                    Model model = Program.Model;
-                    model.Preferences.SelectedProductUdn = kLounge;
-                    TestProgram.WaitFor(() => model.MainPage.Selected != null && ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub != null);
-                    Hub = ((CpDeviceRecognisedCyreTro)model.MainPage.Selected).Hub;
-                    Settings = new ExaktOptimisationSettingsManager(Program.DataPath);
-                    iNcsi = new Ncsi(Uri("ncsi.txt"), model);
-                    Optimiser = new ExaktOptimiser(Hub, model.ExaktCompatabilityFeed, model.ExaktFirmwareCache, model.AssetManagerFeed,
-                        Settings, new ExaktOptimisationUiSettingsManager(), model.UpdatingManager, iNcsi);
-                    model.Preferences.ExaktFeed = Uri("exakt.json");
-                    model.Preferences.AssetFeed = Uri("assets.json");
-                    TestProgram.WaitFor(() => new[] { "unoptimised", "unrecognised" }.Contains(Type));
+                    Start();
                 }
                 catch
                 {
                     Dispose();
                     throw;
                 }
+            }
+
+            void Start()
+            {
+                string data = TestProgram.TempFolder("konfig-data");
+                using (var earlier = new TestProgram(data))
+                {
+                    earlier.Model.Preferences.SelectedProductUdn = kLounge;
+                    earlier.Model.Preferences.MasterFeed = Uri("master.json");
+                }
+                Program = new TestProgram(data);
+                string page = Program.Model.PageServer.PageUri(Program.Model.OptimisationPage);
+                iView = new TestBrowser(page);
+                iSender = new TestBrowser(page);
+                iPump = Task.Run(() =>
+                {
+                    try
+                    {
+                        for (JToken m = iView.Receive(1)[0]; (string)m["name"] != "End"; m = iView.Receive(1)[0])
+                        {
+                            if ((string)m["name"] == "Optimisation") Json = m["value"] as JObject;
+                            else if ((string)m["name"] == "Settings") Saved = (JArray)m["value"];
+                            else iMarked = (int)m["value"];
+                        }
+                    }
+                    catch (Exception) { }
+                });
+                TestProgram.WaitFor(() => new[] { "unoptimised", "unrecognised" }.Contains(Type));
             }
 
             static string Artifact(string aId, string aType, string aUri, string aAttributes)
@@ -91,6 +118,16 @@ namespace Konfig.Tests
 
             public string Uri(string aName) { return iServer.GetUri(new[] { aName }); }
 
+            // Sends a command as the page does, then waits until the view has every message sent
+            // before the command's end.
+            public void Send(string aName, string aValue = "")
+            {
+                iSender.Send(aName, aValue);
+                int mark = Interlocked.Increment(ref iMarks);
+                Program.Model.OptimisationPage.Send("Mark", new CyreTro.Xapp.JsonValueUint((uint)mark));
+                TestProgram.WaitFor(() => iMarked == mark);
+            }
+
             // The room parameters for a 5 x 4 x 2.5 m room, set and calculated.
             public void CalculateFiveMetreRoom(JObject aParameters)
             {
@@ -100,11 +137,11 @@ namespace Konfig.Tests
                 {
                     speaker["IdealPosition"] = JObject.Parse("{\"X\":\"0.5\",\"Y\":\"1\",\"Z\":\"0.8\"}");
                 }
-                Optimiser.SetParameters(aParameters);
-                Optimiser.CalculateFilters();
+                Send("SetParameters", aParameters.ToString());
+                Send("CalculateFilters");
             }
-            public JObject Json { get { return JObject.Parse(Optimiser.Json.Serialise()); } }
-            public string Type { get { return (string)Json["type"]; } }
+            public string Type { get { var json = Json; return json == null ? null : (string)json["type"]; } }
+            public string[] SavedIds { get { return Saved.Select(s => (string)s["id"]).ToArray(); } }
 
             Task Serve(IDictionary<string, object> e)
             {
@@ -125,10 +162,18 @@ namespace Konfig.Tests
 
             public void Dispose()
             {
-                iNcsi?.Dispose();
+                if (iPump != null)
+                {
+                    // Ends the view's long poll, which would hold the page server's end.
+                    Program.Model.OptimisationPage.Send("End", "");
+                    iPump.Wait();
+                }
+                iSender?.Dispose();
+                iView?.Dispose();
                 Program?.Dispose();
                 iServer.Dispose();
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
+                Environment.SetEnvironmentVariable("KONFIG_NCSI_URI", iNcsi);
             }
         }
 
@@ -143,12 +188,13 @@ namespace Konfig.Tests
         }
 
         [Fact]
-        public void RoomModeFiltersUndoAndSettingsExportImport()
+        public void RoomModeFiltersUndoAndSettingsListedExportedAndImported()
         {
             using (var rig = new Rig())
             {
                 Assert.Equal("unoptimised", rig.Type);
-                rig.Optimiser.New();
+                Assert.Empty(rig.Saved);
+                rig.Send("New");
                 JObject document = (JObject)rig.Json["document"];
                 Assert.Empty(document["roomModeFilters"]);
                 var parameters = (JObject)document["roomParameters"];
@@ -158,29 +204,31 @@ namespace Konfig.Tests
                 Assert.NotEmpty(calculated["document"]["roomModeFilters"]);
                 Assert.Equal("5", (string)calculated["document"]["roomParameters"]["RoomDimensions"]["X"]);
                 Assert.True((bool)calculated["AllowUndo"]);
-                rig.Optimiser.Undo();
+                rig.Send("Undo");
                 Assert.Empty(rig.Json["document"]["roomModeFilters"]);
-                rig.Optimiser.Redo();
+                rig.Send("Redo");
                 Assert.Equal(calculated.ToString(), rig.Json.ToString());
 
-                // Saved, exported, deleted and imported again: back in the list.
-                rig.Optimiser.SaveAs("first");
-                string id = rig.Settings.Settings.Single().Id.ToString();
+                // Saved twice: listed newest first; exported, deleted and imported again.
+                rig.Send("SaveAs", "first");
+                string first = rig.SavedIds.Single();
                 Assert.True((bool)rig.Json["currentSettings"]["saved"]);
+                rig.Send("SaveAs", "second");
+                Assert.Equal(new[] { "second", "first" }, rig.Saved.Select(j => (string)j["description"]));
                 string zip = Path.Combine(rig.Program.DataPath, "export.zip");
-                rig.Optimiser.Export(zip, new[] { id });
-                rig.Optimiser.Delete(id);
-                Assert.Empty(rig.Settings.Settings);
-                rig.Optimiser.Import(zip);
-                Assert.Equal(id, rig.Settings.Settings.Single().Id.ToString());
-                rig.Optimiser.Load(id);
+                rig.Send("Export", new JObject { ["Filename"] = zip, ["Ids"] = new JArray(first) }.ToString());
+                rig.Send("Delete", first);
+                Assert.Equal(new[] { "second" }, rig.Saved.Select(j => (string)j["description"]));
+                rig.Send("Import", zip);
+                Assert.Equal(first, rig.SavedIds.Last());
+                rig.Send("Load", first);
                 Assert.Equal(calculated["document"].ToString(), rig.Json["document"].ToString());
 
                 // A zip of something else adds no setting.
                 string bad = Path.Combine(rig.Program.DataPath, "bad.zip");
                 File.WriteAllBytes(bad, Zip("other.xml", "<other/>", "notes.txt", "text"));
-                Assert.Equal(0u, rig.Settings.Import(bad));
-                Assert.Single(rig.Settings.Settings);
+                rig.Send("Import", bad);
+                Assert.Equal(2, rig.Saved.Count);
             }
         }
 
@@ -189,14 +237,14 @@ namespace Konfig.Tests
         {
             using (var rig = new Rig())
             {
-                rig.Optimiser.New();
-                var parameters = (JObject)rig.Json["document"]["roomParameters"];
-                rig.CalculateFiveMetreRoom(parameters);
+                rig.Send("New");
+                rig.CalculateFiveMetreRoom((JObject)rig.Json["document"]["roomParameters"]);
                 Assert.False((bool)rig.Json["systemSynced"]);
-                rig.Optimiser.SyncSystem();
+                rig.Send("SyncSystem");
 
                 // Both speakers hold the compiled <eq> with the optimisation of a 5 m room.
-                TestProgram.WaitFor(() => rig.Hub.Devices.Count(d => System.Text.RegularExpressions.Regex.IsMatch(d.DeviceSettings.EqXml ?? "",
+                IExaktHub hub = ((CpDeviceRecognisedCyreTro)rig.Program.Model.MainPage.Selected).Hub;
+                TestProgram.WaitFor(() => hub.Devices.Count(d => System.Text.RegularExpressions.Regex.IsMatch(d.DeviceSettings.EqXml ?? "",
                     "^<eq digest=\"[0-9a-f]{64}\"><info><date>.*</date></info><Optimisation version=\"4\">.*<X>5</X>")) == 2);
                 TestProgram.WaitFor(() => (bool)rig.Json["systemSynced"]);
             }
@@ -213,11 +261,11 @@ namespace Konfig.Tests
             using (var rig = new Rig(eq))
             {
                 Assert.Equal("unrecognised", rig.Type);
-                rig.Optimiser.ImportFromSystem("from the system");
+                rig.Send("ImportFromSystem", "from the system");
                 JObject json = rig.Json;
                 Assert.Equal("6", (string)json["document"]["roomParameters"]["RoomDimensions"]["X"]);
                 Assert.Equal("01/03/26 10:00:00", (string)json["lastSyncedOn"]);
-                Assert.Equal("from the system", rig.Settings.Settings.Single().Description);
+                Assert.Equal("from the system", (string)rig.Saved.Single()["description"]);
             }
         }
 
@@ -228,11 +276,12 @@ namespace Konfig.Tests
             {
                 byte[] compiler;
                 rig.Files.TryRemove("cp.dll", out compiler);
-                Assert.ThrowsAny<Exception>(() => rig.Optimiser.SetEnabled(false));
-                ((IExaktDeviceSinkExternal)rig.Hub.Devices.Single(d => d.Id == "exakt/2000101")).SetChannels(new[] { EExaktChannel.FrontRight }, () => { });
+                Assert.Throws<System.Net.WebException>(() => rig.Send("SetEnabled", "false"));
+                IExaktHub hub = ((CpDeviceRecognisedCyreTro)rig.Program.Model.MainPage.Selected).Hub;
+                ((IExaktDeviceSinkExternal)hub.Devices.Single(d => d.Id == "exakt/2000101")).SetChannels(new[] { EExaktChannel.FrontRight }, () => { });
                 TestProgram.WaitFor(() =>
                 {
-                    rig.Optimiser.New();
+                    rig.Send("New");
                     return rig.Json["document"]["roomParameters"]["Speakers"].All(s => (string)s["Channel"] == "Right");
                 });
             }
@@ -243,17 +292,19 @@ namespace Konfig.Tests
         {
             using (var rig = new Rig())
             {
+                string analytics = Environment.GetEnvironmentVariable("KONFIG_ANALYTICS_URI");
+                string registration = Environment.GetEnvironmentVariable("KONFIG_REGISTRATION_URI");
                 Environment.SetEnvironmentVariable("KONFIG_ANALYTICS_URI", rig.Uri("analytics"));
                 Environment.SetEnvironmentVariable("KONFIG_REGISTRATION_URI", rig.Uri("register"));
                 try
                 {
-                    rig.Optimiser.SubmitSpeakerInfo(JObject.Parse("{\"manufacturer\":\"Acme\",\"model\":\"Tower\",\"additionalInfo\":\"big\"}"));
-                    rig.Optimiser.SubmitEmailInfo(JObject.Parse("{\"email\":\"a@b.example\",\"manufacturerId\":\"acme\",\"modelId\":\"tower\"}"));
+                    rig.Send("SubmitSpeakerInfo", "{\"manufacturer\":\"Acme\",\"model\":\"Tower\",\"additionalInfo\":\"big\"}");
+                    rig.Send("SubmitEmailInfo", "{\"email\":\"a@b.example\",\"manufacturerId\":\"acme\",\"modelId\":\"tower\"}");
                 }
                 finally
                 {
-                    Environment.SetEnvironmentVariable("KONFIG_ANALYTICS_URI", null);
-                    Environment.SetEnvironmentVariable("KONFIG_REGISTRATION_URI", null);
+                    Environment.SetEnvironmentVariable("KONFIG_ANALYTICS_URI", analytics);
+                    Environment.SetEnvironmentVariable("KONFIG_REGISTRATION_URI", registration);
                 }
                 JObject info = JObject.Parse(rig.Posted["analytics/310100001"]);
                 Assert.Equal("Tower", (string)info["UserSubmission"]["SpeakerType"]);

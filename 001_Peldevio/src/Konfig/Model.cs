@@ -74,11 +74,11 @@ namespace Peldevio.Konfig
             PageServer.Add(UpdatePage);
             SetupPage = new SetupPage(Path.Combine(views, "Setup"), MainPage);
             PageServer.Add(SetupPage);
-            OptimisationPage = new OptimisationPage(Path.Combine(views, "Optimisation"), MainPage);
+            ExaktOptimisationSettingsManager = new ExaktOptimisationSettingsManager(aApp.DataPath);
+            OptimisationPage = new OptimisationPage(Path.Combine(views, "Optimisation"), MainPage, ExaktOptimisationSettingsManager);
             PageServer.Add(OptimisationPage);
 
             // The players on the network, listed on the main page.
-            ExaktOptimisationSettingsManager = new ExaktOptimisationSettingsManager(aApp.DataPath);
             ExaktOptimisationUiSettingsManager = new ExaktOptimisationUiSettingsManager();
             var recogniser = new RecogniserCyreTro(ExaktCompatabilityFeed, ExaktFirmwareCache, AssetManagerFeed, ExaktOptimisationSettingsManager, ExaktOptimisationUiSettingsManager, UpdatingManager, Preferences, Ncsi);
             DeviceList = new CpDeviceRecogniserList(new IRecogniser[] { recogniser }, MainPage.Added, MainPage.Removed);

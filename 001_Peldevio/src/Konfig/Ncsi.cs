@@ -17,9 +17,9 @@ namespace Peldevio.Konfig
 {
     internal class Ncsi : INcsi, IDisposable
     {
-        // The environment variable KONFIG_NCSI_URI replaces this address, e.g. with
-        // http://127.0.0.1:<port>/Ncsi.txt; the DNS check then looks up that address's host.
-        private static readonly string kNcsiServer = Environment.GetEnvironmentVariable("KONFIG_NCSI_URI") ?? "http://connectivity.example/Ncsi.txt";
+        // The environment variable KONFIG_NCSI_URI, read by each new Ncsi, replaces this address,
+        // e.g. with http://127.0.0.1:<port>/Ncsi.txt; the DNS check then looks up that address's host.
+        private static string NcsiServer { get { return Environment.GetEnvironmentVariable("KONFIG_NCSI_URI") ?? "http://connectivity.example/Ncsi.txt"; } }
         private const string kNcsiServerIpAddress = "203.0.113.167";
         private const uint kRetryTime = 10000;
 
@@ -36,7 +36,7 @@ namespace Peldevio.Konfig
         private EventHandler<EventArgs> iConnectionStatusChanged;
 
         public Ncsi(INetworkManager aNetworkManager)
-            : this (kNcsiServer, aNetworkManager)
+            : this (NcsiServer, aNetworkManager)
         { }
 
         public Ncsi(string aUri, INetworkManager aNetworkManager)

@@ -2,7 +2,8 @@
  * The room optimisation screen: the optimiser of the selected player's Exakt speakers, its state
  * sent on every change, and every optimiser command taken from the page (command name, value text:
  * JSON for parameters, filters and submissions; an id, description or zip path otherwise; Export
- * takes {"Filename": ..., "Ids": [...]}).
+ * takes {"Filename": ..., "Ids": [...]}). The saved settings are sent as "Settings", each
+ * setting's JSON newest first, whenever they change.
  */
 using System;
 using System.Linq;
@@ -15,13 +16,16 @@ namespace Peldevio.Konfig
     {
         private readonly object iLock;
         private readonly MainPage iMainPage;
+        private readonly IExaktOptimisationSettingsManager iSettingsManager;
         private IExaktOptimiser iOptimiser;
 
-        public OptimisationPage(string aViewFolder, MainPage aMainPage)
+        public OptimisationPage(string aViewFolder, MainPage aMainPage, IExaktOptimisationSettingsManager aSettingsManager)
             : base("optimisation", aViewFolder)
         {
             iLock = new object();
             iMainPage = aMainPage;
+            iSettingsManager = aSettingsManager;
+            iSettingsManager.SettingsChanged += (s, e) => SendSettings(Send);
             iMainPage.EventSelectedChanged += SelectedChanged;
             SelectedChanged(this, EventArgs.Empty);
         }
@@ -41,6 +45,20 @@ namespace Peldevio.Konfig
         {
             var optimiser = Optimiser;
             aSession.Send("Optimisation", optimiser == null ? (IJson)new JsonValueNull() : optimiser.Json);
+            SendSettings(aSession.Send);
+        }
+
+        private void SendSettings(Action<string, IJson> aSend)
+        {
+            var settings = new JsonArray<JsonObject>();
+            lock (iLock)
+            {
+                foreach (var setting in iSettingsManager.Settings)
+                {
+                    settings.Add(setting.Json());
+                }
+                aSend("Settings", settings);
+            }
         }
 
         public override void OnReceive(Session aSession, string aName, string aValue)
