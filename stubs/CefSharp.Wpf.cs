@@ -1,15 +1,17 @@
 /*
- * Stand-in for CefSharp.Wpf: ChromiumWebBrowser is a plain WPF control hosting the system
- * WebBrowser (the Chromium engine is not rebuilt); setting Address navigates it.
+ * Stand-in for CefSharp.Wpf: ChromiumWebBrowser is a plain WPF control that hands on to the WebView2
+ * control of Microsoft.Web.WebView2 (a current Chromium engine; CEF itself is not rebuilt); setting
+ * Address navigates it.
  */
 using System;
 using System.Windows.Controls;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace CefSharp.Wpf
 {
     public class ChromiumWebBrowser : ContentControl
     {
-        readonly WebBrowser iBrowser = new WebBrowser();
+        readonly WebView2 iBrowser = new WebView2();
         string iAddress;
 
         public ChromiumWebBrowser() { Content = iBrowser; }
@@ -21,7 +23,7 @@ namespace CefSharp.Wpf
             {
                 iAddress = value;
                 if (!string.IsNullOrEmpty(value))
-                    iBrowser.Navigate(new Uri(value));
+                    iBrowser.Source = new Uri(value);
             }
         }
     }

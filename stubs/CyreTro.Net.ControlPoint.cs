@@ -72,8 +72,9 @@ namespace CyreTro.Net.ControlPoint
 
     /// <summary>
     /// Reports every simulated device: added once it is first seen (the folder is read when the
-    /// list is made and at each Refresh), removed when its file goes or while it reboots. A file
-    /// that changes is read as a new device: removed, then added. Callbacks come on the event thread.
+    /// list is made, every second while it is open, as the devices' announcements would tell, and
+    /// at each Refresh), removed when its file goes or while it reboots. A file that changes is read
+    /// as a new device: removed, then added. Callbacks come on the event thread.
     /// </summary>
     public class CpDeviceListUpnpAll : CpDeviceList
     {
@@ -81,6 +82,7 @@ namespace CyreTro.Net.ControlPoint
         private readonly Action<CpDeviceList, ICpDevice> iAdded;
         private readonly Action<CpDeviceList, ICpDevice> iRemoved;
         private readonly List<SimulatedDevice> iAnnounced = new List<SimulatedDevice>();
+        private readonly Timer iAnnouncements;
         private bool iDisposed;
 
         public CpDeviceListUpnpAll(Action<CpDeviceList, ICpDevice> aAdded, Action<CpDeviceList, ICpDevice> aRemoved)
@@ -90,6 +92,7 @@ namespace CyreTro.Net.ControlPoint
             SimulatedDevice.PresenceChanged += PresenceChanged;
             SimulatedDevice.Scan();
             PresenceChanged();
+            iAnnouncements = new Timer(_ => Refresh(), null, 1000, 1000);
         }
 
         public override void Refresh()
@@ -99,6 +102,7 @@ namespace CyreTro.Net.ControlPoint
 
         public override void Dispose()
         {
+            iAnnouncements.Dispose();
             SimulatedDevice.PresenceChanged -= PresenceChanged;
             lock (iLock)
             {

@@ -7,7 +7,8 @@
  * Wire protocol, for page "p": GET /p/... serves files of the page's view folder (/p/ gives
  * index.html); POST /p/xapp opens a session (answer: its id); GET /p/xapp/{id} long-polls the
  * session's outgoing messages (a JSON array of {"name","value"}); POST /p/xapp/{id} with the form
- * fields name and value delivers a message to the page. Other paths are looked up in SharedFolder.
+ * fields name and value delivers a message to the page. Other paths, and a page's paths that its
+ * folder lacks, are looked up in SharedFolder, then handed to Resources.
  */
 using System;
 using System.Collections;
@@ -232,6 +233,8 @@ namespace CyreTro.Xapp
         public Func<Session> SessionFactory { get; set; } = () => new Session();
         // Folder for paths outside every page (shared images, scripts, styles); may be null.
         public string SharedFolder { get; set; }
+        // Content that no folder holds: the path (below the page, if any) to a stream, or null.
+        public Func<string, Stream> Resources { get; set; }
         public string Uri => "http://127.0.0.1:" + Port + "/";
         public string PageUri(Page aPage) => Uri + aPage.Path + "/";
 
@@ -275,10 +278,8 @@ namespace CyreTro.Xapp
                     ((IDictionary<string, string[]>)aEnv["owin.ResponseHeaders"])["Location"] = new[] { "/" + page.Path + "/" };
                     Respond(aEnv, 301, "text/plain", new byte[0]);
                 }
-                else if (page != null)
-                    ServeFile(aEnv, page.ViewFolder, parts.Skip(1).DefaultIfEmpty("index.html"));
                 else
-                    ServeFile(aEnv, SharedFolder, parts);
+                    ServeFile(aEnv, page, page == null ? parts : parts.Skip(1).DefaultIfEmpty("index.html").ToArray());
             }
             catch (Exception e)
             {
@@ -325,18 +326,26 @@ namespace CyreTro.Xapp
 
         static string Decode(string aValue) => System.Uri.UnescapeDataString(aValue.Replace('+', ' '));
 
-        static void ServeFile(IDictionary<string, object> aEnv, string aFolder, IEnumerable<string> aParts)
+        void ServeFile(IDictionary<string, object> aEnv, Page aPage, string[] aParts)
         {
-            string path = aFolder == null || aParts.Any(p => p == ".." || p.Contains('\\')) ? null : System.IO.Path.Combine(new[] { aFolder }.Concat(aParts).ToArray());
-            if (path == null || !File.Exists(path))
-            {
-                Respond(aEnv, 404, "text/plain", new byte[0]);
-                return;
-            }
+            bool outside = aParts.Any(p => p == ".." || p.Contains('\\'));
+            string path = outside ? null : new[] { aPage?.ViewFolder, SharedFolder }.Where(f => f != null)
+                .Select(f => System.IO.Path.Combine(new[] { f }.Concat(aParts).ToArray())).FirstOrDefault(File.Exists);
+            Stream resource = outside || path != null || Resources == null ? null : Resources(string.Join("/", aParts));
             string type;
-            if (!kTypes.TryGetValue(System.IO.Path.GetExtension(path).ToLowerInvariant(), out type))
+            if (!kTypes.TryGetValue(System.IO.Path.GetExtension(aParts.LastOrDefault() ?? "").ToLowerInvariant(), out type))
                 type = "application/octet-stream";
-            Respond(aEnv, 200, type, File.ReadAllBytes(path));
+            if (path != null)
+                Respond(aEnv, 200, type, File.ReadAllBytes(path));
+            else if (resource != null)
+                using (resource)
+                using (var data = new MemoryStream())
+                {
+                    resource.CopyTo(data);
+                    Respond(aEnv, 200, type, data.ToArray());
+                }
+            else
+                Respond(aEnv, 404, "text/plain", new byte[0]);
         }
 
         static void Respond(IDictionary<string, object> aEnv, int aStatus, string aType, byte[] aBody)

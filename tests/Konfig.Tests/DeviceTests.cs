@@ -55,6 +55,8 @@ namespace Konfig.Tests
                 Assert.Equal("00:26:0f:21:00:02", Text(devices, kFallback, "Room"));
                 Assert.Equal("Reprogram", Text(devices, kFallback, "Name"));
                 Assert.Equal("Fallback", Text(devices, kFallback, "Status"));
+                using (var client = new System.Net.WebClient())
+                    Assert.Equal(0x89, client.DownloadData(program.Model.MainPageUri + Text(devices, kFallback, "ImageUri"))[0]);
                 Assert.False((bool)devices.Single(d => (string)d["Udn"] == kLounge)["Diagnostics"]["CdPlayerProblem"]);
 
                 browser.Send("Select", kLounge);
@@ -68,7 +70,7 @@ namespace Konfig.Tests
         }
 
         [Fact]
-        public void PlayerRemovedFromTheStandInLeavesTheList()
+        public void PlayersThatComeChangeAndGoAreNoticedWithTheCdPlayerFlag()
         {
             string folder = TestProgram.TempFolder("konfig-devices");
             foreach (string file in Directory.GetFiles(CyreTro.Net.Device.SimulatedDevice.Folder, "*.xml"))
@@ -86,10 +88,17 @@ namespace Konfig.Tests
                     Assert.Equal("ProxyCdPlayer-" + kLounge, (string)diagnostics["Id"]);
                     Assert.True((bool)diagnostics["CdPlayerProblem"]);
 
-                    File.Delete(Path.Combine(folder, "player-fallback.xml"));
-                    program.Model.DeviceList.Refresh();
+                    // Files removed, added back and changed during the run are noticed by themselves.
+                    string fallback = Path.Combine(folder, "player-fallback.xml");
+                    string text = File.ReadAllText(fallback);
+                    File.Delete(fallback);
                     Devices(browser, d => d.Count() == 1);
                     TestProgram.WaitFor(() => CpDeviceReprogrammable.Get(kFallback).Status == CpDeviceReprogrammable.EStatus.eOff);
+                    File.WriteAllText(fallback, text);
+                    Devices(browser);
+                    string lounge = Path.Combine(folder, "player-lounge.xml");
+                    File.WriteAllText(lounge, File.ReadAllText(lounge).Replace("room=\"Lounge\"", "room=\"Kitchen\""));
+                    Devices(browser, d => d.Count() == 2 && Text(d, kLounge, "Room") == "Kitchen");
                 }
             }
             finally

@@ -24,33 +24,56 @@ namespace Konfig.Tests
         sealed class Rig : IDisposable
         {
             public readonly TestProgram Program;
+            public readonly string Page;
+            public readonly byte[] Image;
             public readonly ConcurrentDictionary<string, JToken> Devices = new ConcurrentDictionary<string, JToken>();
             public JToken Hub;
             readonly HttpFramework iServer;
             readonly TestBrowser iView;
             readonly TestBrowser iSender;
             readonly Task iPump;
-            readonly byte[] iFeed;
+            readonly ConcurrentDictionary<string, byte[]> iFiles = new ConcurrentDictionary<string, byte[]>();
 
             public Rig()
             {
-                iFeed = Encoding.UTF8.GetBytes("[" + string.Join(",", new[] {
+                iFiles["exakt.json"] = Encoding.UTF8.GetBytes("[" + string.Join(",", new[] {
                     Artifact("bs", "bitstream", "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\""),
                     Artifact("cp", "compiler", "\"exaktengine\":\"2\",\"speakerdesignxml\":\"2\",\"speakerphysicalmetricsxml\":\"1\",\"measurementxml\":\"1\""),
-                    Artifact("sd", "speakerdesign", "\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"speakertype\":\"bookshelf\",\"streamid\":\"s\",\"speakermanufacturer\":\"peldevio\""),
+                    Artifact("sd", "speakerdesign", "\"nomeasurements\":\"true\",\"speakerdesignxml\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\",\"speakertype\":\"bookshelf\",\"streamid\":\"s\",\"speakermanufacturer\":\"peldevio\""),
                     Artifact("ps", "physicalspeakerdesign", "\"speakerphysicalmetricsxml\":\"1\",\"speakertype\":\"bookshelf\",\"speakermanufacturer\":\"peldevio\"") }) + "]");
-                iServer = TestProgram.Serve(new HttpFramework(e => ((Stream)e["owin.ResponseBody"]).WriteAsync(iFeed, 0, iFeed.Length), 8, 0, "127.0.0.1"));
+                iFiles["bs"] = Encoding.UTF8.GetBytes("bitstream");
+                iFiles["cp"] = File.ReadAllBytes(typeof(Peldevio.ossExaktEngine.Compiler).Assembly.Location);
+                iFiles["sd"] = Encoding.UTF8.GetBytes("<SpeakerDesign/>");
+                iFiles["ps"] = Encoding.UTF8.GetBytes("<SpeakerMetrics/>");
+                // The asset package, its product image named as the page gives it.
+                Image = Encoding.UTF8.GetBytes("bookshelf image");
+                iFiles["assets.zip"] = TestProgram.Zip("Assets/AssetsV3.json", "{\"productVariantInfo\":[{\"id\":[\"2101\",\"2102\"],\"name\":\"Bookshelf One\",\"imageUri\":\"Assets/images/bookshelf.png\"}],"
+                    + "\"connectionInfo\":[],\"speakerVariantInfo\":[],\"systemVariantInfo\":[],\"manufacturerInfo\":[],\"physicalSpeakerDesignInfo\":[],\"surfaceConstructionInfo\":[],\"surfaceFeatureInfo\":[]}",
+                    "Assets/images/bookshelf.png", "bookshelf image");
+                iServer = TestProgram.Serve(new HttpFramework(e =>
+                {
+                    byte[] body;
+                    if (!iFiles.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
+                    {
+                        e["owin.ResponseStatusCode"] = 404;
+                        body = new byte[0];
+                    }
+                    return ((Stream)e["owin.ResponseBody"]).WriteAsync(body, 0, body.Length);
+                }, 8, 0, "127.0.0.1"));
+                iFiles["assets.json"] = Encoding.UTF8.GetBytes("[{\"name\":\"a\",\"md5\":\"" + TestProgram.Md5(iFiles["assets.zip"]) + "\",\"type\":\"konfig\",\"uri\":\"" + iServer.GetUri(new[] { "assets.zip" }) + "\"}]");
                 string devices = TestProgram.TempFolder("konfig-devices");
                 File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
                     .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
                 Program = new TestProgram();
                 Program.Model.Preferences.ExaktFeed = iServer.GetUri(new[] { "exakt.json" });
+                Program.Model.Preferences.AssetFeed = iServer.GetUri(new[] { "assets.json" });
                 using (var main = new TestBrowser(Program.Model.PageServer.PageUri(Program.Model.MainPage)))
                 {
                     main.Send("Select", kLounge);
                 }
-                string page = Program.Model.PageServer.PageUri(Program.Model.SetupPage);
+                Page = Program.Model.PageServer.PageUri(Program.Model.SetupPage);
+                string page = Page;
                 iView = new TestBrowser(page);
                 iSender = new TestBrowser(page);
                 iPump = Task.Run(() =>
@@ -68,10 +91,11 @@ namespace Konfig.Tests
                 });
             }
 
-            // Waits for both speakers, configured, and the hub ready.
+            // Waits for both speakers, configured, named from the asset package, and the hub ready.
             public void Ready()
             {
-                TestProgram.WaitFor(() => Devices.Count == 2 && Devices.Values.All(d => d["Configuration"].Type == JTokenType.Object) && Hub != null && !(bool)Hub["showPleaseWait"]);
+                TestProgram.WaitFor(() => Devices.Count == 2 && Devices.Values.All(d => d["Configuration"].Type == JTokenType.Object && (string)d["Name"] == "Bookshelf One")
+                    && Hub != null && !(bool)Hub["showPleaseWait"]);
             }
 
             static string Artifact(string aId, string aType, string aAttributes)
@@ -115,9 +139,22 @@ namespace Konfig.Tests
                 Assert.Equal("FrontLeft", (string)first["Speakers"].Single()["Channel"]);
                 Assert.Equal("FrontRight", (string)rig.Devices["exakt/2000102"]["Speakers"].Single()["Channel"]);
 
+                // The page's images: the product's from the asset package, and the program's own.
+                using (var client = new WebClient())
+                {
+                    Assert.Equal(rig.Image, client.DownloadData(rig.Page + (string)first["ImageUri"]));
+                    foreach (string image in new[] { "NotFound", "SpeakerUnknown" })
+                        Assert.Equal(0x89, client.DownloadData(rig.Page + "images/" + image + ".png")[0]);
+                }
+
                 rig.Send("DeviceMessage", new { name = "Channel", deviceId = "exakt/2000101", speaker = 0, channel = "FrontRight" });
                 TestProgram.WaitFor(() => (string)rig.Devices["exakt/2000101"]["Speakers"][0]["Channel"] == "FrontRight" && !(bool)rig.Devices["exakt/2000101"]["Pending"]);
                 Assert.Contains("Configuration.SetParameter Channels/exakt/2000101 FR", rig.Log);
+
+                // Configured again: reprogrammed, and no progress text left once it is done.
+                rig.Send("DeviceMessage", new { name = "Configuration", deviceId = "exakt/2000102", configuration = 0 });
+                TestProgram.WaitFor(() => rig.Log.Any(l => l.StartsWith("Exakt.Set eq persist exakt/2000102")) && !(bool)rig.Devices["exakt/2000102"]["Pending"]);
+                Assert.Equal("", (string)rig.Devices["exakt/2000102"]["Message"]);
             }
         }
 

@@ -103,16 +103,20 @@ namespace Konfig.Tests
         }
 
         [Fact]
-        public void PreferencesSurviveReopenAndLogLandsInLogFile()
+        public void PreferencesSurviveReopenAndAnUnreachableFeedIsLogged()
         {
             string data = TestProgram.TempFolder("konfig-data");
             using (var program = new TestProgram(data))
             {
                 program.Model.Preferences.SelectedProductUdn = "uuid:player";
                 program.Model.Preferences.FirmwareBeta = true;
-                AppKonfig.Instance.AppLog.Write("hello log");
+                // The feeds' addresses are those of test.runsettings, where nothing listens.
+                TestProgram.WaitFor(() =>
+                {
+                    using (var log = new FileStream(Path.Combine(data, "Logs", "Konfig.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        return new StreamReader(log).ReadToEnd().Contains("unavailable from http://127.0.0.1:9/");
+                });
             }
-            Assert.Contains("hello log", File.ReadAllText(Path.Combine(data, "Logs", "Konfig.log")));
             using (var program = new TestProgram(data))
             {
                 Assert.Equal("uuid:player", program.Model.Preferences.SelectedProductUdn);

@@ -128,6 +128,7 @@ namespace Peldevio.Konfig
                 try
                 {
                     action();
+                    SetMessage(string.Empty);
                 }
                 catch (Exception e)
                 {

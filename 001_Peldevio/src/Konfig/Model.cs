@@ -66,6 +66,11 @@ namespace Peldevio.Konfig
             PageServer = new PageServer();
             PageServer.SessionFactory = () => new TrackerSession();
             PageServer.SharedFolder = views;
+            PageServer.Resources = uri =>
+            {
+                IAssetManager assets = AssetManagerFeed.AssetManager;
+                return assets == null ? null : assets.GetResource(uri);
+            };
             MainPage = new MainPage(Path.Combine(views, "Main"), Preferences);
             PageServer.Add(MainPage);
             SettingsPage = new SettingsPage(Path.Combine(views, "Settings"), new SettingsControllerFactoryBasic(Preferences, UpdatingManager));

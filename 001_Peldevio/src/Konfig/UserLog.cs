@@ -1,8 +1,9 @@
 /*
- * The user-visible diagnostic log: each line goes to the trace listeners, which the application
- * points at its log.
+ * The user-visible diagnostic log: each line goes to the trace listeners and to the application's
+ * log.
  */
 using System.Diagnostics;
+using Peldevio.Konfig;
 
 namespace Peldevio
 {
@@ -11,6 +12,11 @@ namespace Peldevio
         public static void WriteLine(string aMessage)
         {
             Trace.WriteLine(aMessage);
+            AppKonfig app = AppKonfig.Instance;
+            if (app != null)
+            {
+                app.AppLog.Write(aMessage);
+            }
         }
     }
 }
