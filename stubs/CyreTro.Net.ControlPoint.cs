@@ -145,8 +145,6 @@ namespace CyreTro.Net.ControlPoint
     {
         void Subscribe();
         void Unsubscribe();
-        /// <summary>Called after any evented property of the service changes.</summary>
-        void SetPropertyChanged(Action aChanged);
         /// <summary>Called once after the first event of a subscription (every property's change callback has run).</summary>
         void SetPropertyInitialEvent(Action aInitialEvent);
     }
@@ -166,7 +164,6 @@ namespace CyreTro.Net.ControlPoint
         private readonly string iServiceKey;
         private readonly string[] iProperties;
         private readonly Dictionary<string, Action> iChanged = new Dictionary<string, Action>();
-        private Action iAnyChanged;
         private Action iInitialEvent;
         private bool iSubscribed;
         private readonly object iLock = new object();
@@ -214,9 +211,8 @@ namespace CyreTro.Net.ControlPoint
             {
                 foreach (var p in iProperties)
                 {
-                    Fire(p, false);
+                    Fire(p);
                 }
-                Fire(null, true);
                 Action initial;
                 lock (iLock)
                 {
@@ -243,7 +239,6 @@ namespace CyreTro.Net.ControlPoint
             Unsubscribe();
         }
 
-        public void SetPropertyChanged(Action aChanged) { lock (iLock) { iAnyChanged = aChanged; } }
         public void SetPropertyInitialEvent(Action aInitialEvent) { lock (iLock) { iInitialEvent = aInitialEvent; } }
 
         protected void SetPropertyChanged(string aProperty, Action aChanged)
@@ -254,29 +249,21 @@ namespace CyreTro.Net.ControlPoint
             }
         }
 
-        /// <summary>Runs on the event thread: the named property's callback (or none), then the any-change callback if asked.</summary>
-        internal void Fire(string aProperty, bool aAny)
+        /// <summary>Runs on the event thread: the named property's callback, if any.</summary>
+        internal void Fire(string aProperty)
         {
-            Action changed = null, any = null;
+            Action changed = null;
             lock (iLock)
             {
                 if (!iSubscribed)
                 {
                     return;
                 }
-                if (aProperty != null)
-                {
-                    iChanged.TryGetValue(aProperty, out changed);
-                }
-                any = aAny ? iAnyChanged : null;
+                iChanged.TryGetValue(aProperty, out changed);
             }
             if (changed != null)
             {
                 changed();
-            }
-            if (any != null)
-            {
-                any();
             }
         }
 

@@ -42,12 +42,6 @@ namespace CyreTro.Net.Core
 
         public IList<NetworkAdapter> Adapters() { return iAdapters; }
 
-        /// <summary>The adapter on the given subnet, or null.</summary>
-        public NetworkAdapter Adapter(uint aSubnet)
-        {
-            return Array.Find(iAdapters, a => a.Subnet() == aSubnet);
-        }
-
         public event EventHandler<EventArgs> Changed;
 
         public void Dispose() { }

@@ -169,7 +169,7 @@ namespace CyreTro.Net.Device
         internal readonly List<Track> iTracks = new List<Track>();
         internal uint iNextId = 1, iId;
         internal string iTransportState;
-        internal bool iRepeat, iShuffle;
+        internal bool iRepeat;
 
         internal class Track
         {
@@ -256,7 +256,6 @@ namespace CyreTro.Net.Device
             var playlist = root.Element("Playlist") ?? new XElement("Playlist");
             d.iTransportState = Text(playlist, "transportState", "Stopped");
             d.iRepeat = Text(playlist, "repeat") == "true";
-            d.iShuffle = Text(playlist, "shuffle") == "true";
             foreach (var track in playlist.Elements("Track"))
             {
                 d.iTracks.Add(new Track { Id = d.iNextId++, Uri = Text(track, "uri"), Metadata = track.Value, Bytes = -1 });
@@ -319,9 +318,8 @@ namespace CyreTro.Net.Device
                 {
                     foreach (var property in aProperties)
                     {
-                        proxy.Fire(property, false);
+                        proxy.Fire(property);
                     }
-                    proxy.Fire(null, true);
                 });
             }
         }
@@ -723,19 +721,6 @@ namespace CyreTro.Net.Device
                 {
                     iRepeat = aValue;
                     Changed("Playlist", "Repeat");
-                }
-            }
-        }
-
-        internal void SetShuffle(bool aValue)
-        {
-            lock (iLock)
-            {
-                Record("Playlist.SetShuffle " + aValue);
-                if (iShuffle != aValue)
-                {
-                    iShuffle = aValue;
-                    Changed("Playlist", "Shuffle");
                 }
             }
         }

@@ -2,7 +2,7 @@
  * Stand-in for CyreTro.Xapp, the web-UI framework: a JSON DOM, sessions, pages and the page server
  * that serves each page's view folder on 127.0.0.1 through CyreTro.Http and carries (name, value)
  * messages both ways between the browser (the shared script /xapp.js) and the page's sessions,
- * a Viewer, and a Tracker (analytics events sent through an ITrackerSender).
+ * a Viewer, and a Tracker (the tracking switch sent through an ITrackerSender).
  *
  * Wire protocol, for page "p": GET /p/... serves files of the page's view folder (/p/ gives
  * index.html); POST /p/xapp opens a session (answer: its id); GET /p/xapp/{id} long-polls the
@@ -97,9 +97,6 @@ namespace CyreTro.Xapp
             }
         }
 
-        public bool ContainsKey(string aName) => IndexOf(aName) >= 0;
-        public bool Remove(string aName) { int i = IndexOf(aName); if (i >= 0) iMembers.RemoveAt(i); return i >= 0; }
-        public int Count => iMembers.Count;
         int IndexOf(string aName) => iMembers.FindIndex(m => m.Key == aName);
 
         public string Serialise() =>
@@ -113,8 +110,6 @@ namespace CyreTro.Xapp
     {
         readonly List<T> iItems = new List<T>();
         public void Add(T aItem) { iItems.Add(aItem); }
-        public int Count => iItems.Count;
-        public T this[int aIndex] => iItems[aIndex];
         public string Serialise() => "[" + string.Join(",", iItems.Select(i => i == null ? "null" : i.Serialise())) + "]";
         public IEnumerator<T> GetEnumerator() => iItems.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -195,14 +190,13 @@ namespace CyreTro.Xapp
 
         public virtual void OnActivated(Session aSession) { }
         public virtual void OnReceive(Session aSession, string aName, string aValue) { }
-        public virtual void OnDeactivated(Session aSession) { }
 
         public void Send(string aName, IJson aValue) { foreach (var s in Sessions) s.Send(aName, aValue); }
         public void Send(string aName, bool aValue) { Send(aName, new JsonValueBool(aValue)); }
         public void Send(string aName, string aValue) { Send(aName, new JsonValueString(aValue)); }
 
         internal void Attach(Session aSession) { lock (iSessions) iSessions.Add(aSession); OnActivated(aSession); }
-        internal void Detach(Session aSession) { lock (iSessions) if (!iSessions.Remove(aSession)) return; aSession.Close(); OnDeactivated(aSession); }
+        internal void Detach(Session aSession) { lock (iSessions) if (!iSessions.Remove(aSession)) return; aSession.Close(); }
     }
 
     // Serves pages on 127.0.0.1 through CyreTro.Http; sessions not polled for a minute are closed.
@@ -411,8 +405,8 @@ namespace CyreTro.Xapp
         void Send(string aName, JsonObject aValue);
     }
 
-    // Analytics: while tracking is on, page views and events go out through the sender as
-    // "Track" messages ({account, type, ...}); turning tracking on or off is sent as "TrackerTracking".
+    // Analytics: turning tracking on or off goes out through the sender as "TrackerTracking"
+    // ({account, tracking}).
     public class Tracker
     {
         readonly ITrackerSender iSender;
@@ -424,31 +418,10 @@ namespace CyreTro.Xapp
         }
 
         public string Account { get; }
-        public bool Tracking { get; private set; }
 
         public void SetTracking(bool aEnabled)
         {
-            Tracking = aEnabled;
             iSender.Send("TrackerTracking", new JsonObject { { "account", new JsonValueString(Account) }, { "tracking", new JsonValueBool(aEnabled) } });
-        }
-
-        public void TrackPage(string aPage)
-        {
-            Track(new JsonObject { { "type", new JsonValueString("pageview") }, { "page", new JsonValueString(aPage) } });
-        }
-
-        public void TrackEvent(string aCategory, string aAction, string aLabel = null)
-        {
-            Track(new JsonObject { { "type", new JsonValueString("event") }, { "category", new JsonValueString(aCategory) },
-                { "action", new JsonValueString(aAction) }, { "label", new JsonValueString(aLabel) } });
-        }
-
-        void Track(JsonObject aEvent)
-        {
-            if (!Tracking)
-                return;
-            aEvent.Add("account", new JsonValueString(Account));
-            iSender.Send("Track", aEvent);
         }
     }
 }

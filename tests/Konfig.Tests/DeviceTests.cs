@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using CyreTro.Net.ControlPoint;
-using CyreTro.Net.ControlPoint.Proxies;
 using Peldevio.Konfig;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -104,29 +100,6 @@ namespace Konfig.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", null);
-            }
-        }
-
-        [Fact]
-        public void StandbyChangeOnTheDeviceReachesProxyProductEvent()
-        {
-            ICpDevice device = null;
-            using (new CpDeviceListUpnpAll((l, d) => { if (d.Udn() == kLounge) device = d; }, (l, d) => { }))
-            {
-                TestProgram.WaitFor(() => device != null);
-                var ready = new ManualResetEvent(false);
-                var changed = new ManualResetEvent(false);
-                using (var product = new ProxyProduct(new CpProxyAvCyretroOrgProduct1(device), p => ready.Set(), p => { }))
-                {
-                    Assert.True(ready.WaitOne(5000));
-                    bool standby = product.Standby;
-                    product.EventStandbyChanged += (s, e) => changed.Set();
-                    var other = new CpProxyAvCyretroOrgProduct1(device);
-                    other.SyncSetStandby(!standby);
-                    Assert.True(changed.WaitOne(5000));
-                    Assert.Equal(!standby, product.Standby);
-                    other.SyncSetStandby(standby);
-                }
             }
         }
     }

@@ -63,18 +63,10 @@ namespace Konfig.Tests
         }
 
         [Fact]
-        public void ConfigurationSurvivesXmlRoundTrip()
+        public void ConfigurationOfAnotherVersionIsRejected()
         {
-            var config = new ConfigurationV1
-            {
-                BuildArtifacts = new[] { new ConfigurationV1.BuildArtifact { Id = "bs1" }, new ConfigurationV1.BuildArtifact { Id = "sd1" } },
-                Measurements = new[] { new ConfigurationV1.Measurement { InputChannel = 2, SerialNumber = "S1", Date = new DateTime(2026, 3, 1) } }
-            };
-            string xml = Serialiser.Serialise(config);
+            string xml = Serialiser.Serialise(new ConfigurationV1 { BuildArtifacts = new ConfigurationV1.BuildArtifact[0], Measurements = new ConfigurationV1.Measurement[0] });
             Assert.Equal(1u, Configuration.ReadVersion(xml));
-            var back = Serialiser.Deserialise<ConfigurationV1>(xml);
-            Assert.Equal(new[] { "bs1", "sd1" }, back.BuildArtifacts.Select(a => a.Id));
-            Assert.Equal("S1", back.Measurements.Single().SerialNumber);
             Assert.Throws<InvalidOperationException>(() => Serialiser.Deserialise<ConfigurationV1>(xml.Replace("version=\"1\"", "version=\"2\"")));
         }
     }

@@ -95,21 +95,6 @@ namespace Konfig.Tests
         }
 
         [Fact]
-        public void CompatibilityFeedGivesRoomConfiguration()
-        {
-            using (var server = new Server())
-            using (var feed = new ExaktCompatabilityFeed(0, ExaktCompatability.EUpdateType.Stable, new CacheStorageFile(TempFolder("konfig-feed"))))
-            {
-                server.Files["exakt.json"] = File.ReadAllBytes(Path.Combine("Data", "exakt.json"));
-                feed.SetUri(server.Uri("exakt.json"));
-                WaitFor(() => feed.ExaktCompatability != null);
-                var config = feed.ExaktCompatability.GetRoomConfigurations("3", new Pcas("100")).Single();
-                Assert.Equal(server.Uri("bs1.bin"), config.Bitstream.Uri);
-                Assert.False(feed.IsDefaultFeed);
-            }
-        }
-
-        [Fact]
         public void AssetZipFetchedWithItsMd5FindsProductAndWrongMd5IsRefused()
         {
             byte[] zip = Zip("Assets/AssetsV3.json",

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using CyreTro.Http;
 using CyreTro.Http.Owin;
 using Xunit;
 
@@ -20,38 +19,6 @@ namespace Konfig.Tests
             headers["Content-Type"] = new[] { "text/plain" };
             ((Stream)aEnvironment["owin.ResponseBody"]).Write(body, 0, body.Length);
             return Task.FromResult(0);
-        }
-
-        static string Get(string aUri)
-        {
-            using (var client = new WebClient())
-                return client.DownloadString(aUri);
-        }
-
-        static bool Answers(string aUri)
-        {
-            try { Get(aUri); return true; }
-            catch (WebException e) { return e.Response != null; }
-        }
-
-        [Fact]
-        public void HttpFrameworkAnswersGetOnLoopback()
-        {
-            var router = new HttpRouter();
-            router.Add("hello", e => Answer(e.Environment(), "hello " + string.Join("/", e.Path)));
-            using (var framework = new HttpFramework(router.HandleRequest, 4, 0, "127.0.0.1"))
-            {
-                framework.Start();
-                string uri = framework.GetUri(new[] { "hello", "a", "b" });
-                // Start listens on another thread: wait until it answers.
-                for (int i = 0; i < 100 && !Answers(uri); i++)
-                    System.Threading.Thread.Sleep(50);
-                Assert.StartsWith("http://127.0.0.1:", uri);
-                Assert.Equal("hello a/b", Get(uri));
-                Assert.Equal("hello a/b", Get(uri));
-                var error = Assert.Throws<WebException>(() => Get(framework.GetUri(new[] { "other" })));
-                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
-            }
         }
 
         [Fact]

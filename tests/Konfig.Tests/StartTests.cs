@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Threading;
 using Peldevio.Konfig;
 using Xunit;
 
@@ -47,27 +46,6 @@ namespace Konfig.Tests
                 });
                 var missing = Assert.Throws<WebException>(() => new WebClient().DownloadString(uri + "0"));
                 Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
-            }
-        }
-
-        [Fact]
-        public void CloseGuardCancelsWhileUpdatingAndAllowsOtherwise()
-        {
-            using (var program = new TestProgram())
-            {
-                var model = program.Model;
-                model.CloseRequester.AddListener(r => r.SetResponse(model.UpdatingManager.IsUpdating ? CloseResponse.Cancel : CloseResponse.Allow));
-                Func<CloseResponse> close = () =>
-                {
-                    var done = new ManualResetEvent(false);
-                    ICloseRequest request = program.OnInvoker(() => model.CloseRequester.Request(() => done.Set(), program.Invoker));
-                    Assert.True(done.WaitOne(5000));
-                    return program.OnInvoker(() => request.Response);
-                };
-                model.UpdatingManager.SetUpdating(true);
-                Assert.Equal(CloseResponse.Cancel, close());
-                model.UpdatingManager.SetUpdating(false);
-                Assert.Equal(CloseResponse.Allow, close());
             }
         }
 

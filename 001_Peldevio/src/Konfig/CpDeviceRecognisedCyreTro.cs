@@ -34,7 +34,6 @@ namespace Peldevio.Konfig
         private readonly IExaktOptimisationSettingsManager iSettingsManager;
         private readonly IExaktOptimisationUiSettingsManager iUiSettingsManager;
         private readonly IUpdateListener iUpdateListener;
-        private readonly Preferences iPreferences;
         private readonly INcsi iNcsi;
 
         private CpDeviceVolkano iDevice;
@@ -61,7 +60,6 @@ namespace Peldevio.Konfig
             iSettingsManager = aSettingsManager;
             iUiSettingsManager = aUiSettingsManager;
             iUpdateListener = aUpdateListener;
-            iPreferences = aPreferences;
             iNcsi = aNcsi;
 
             Action<CpDeviceVolkano> readyOk = d =>

@@ -1,5 +1,6 @@
 /*
- * Flashing for the software updates (DeviceUpdate.cs). A player is flashed with the ROM file of
+ * Stand-in for libReprog, the outside flashing library that the program names in a using: the
+ * flashing for the software updates (DeviceUpdate.cs). A player is flashed with the ROM file of
  * its variant in the unzipped firmware: the file is offered over the program's HTTP server, and
  * the player, found on the network by its ugly name, is told through its Volkano service to fetch
  * and install it, after which it restarts. Exakt devices are reprogrammed through ExaktServer: an

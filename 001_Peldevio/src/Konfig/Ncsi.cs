@@ -155,38 +155,28 @@ namespace Peldevio.Konfig
                     }
                 }
             }
-            catch (WebException e)
+            catch (WebException)
             {
-                HttpWebResponse errorResponse = e.Response as HttpWebResponse;
-                // A failed request whose response carries 302 Found is taken to mean the network
-                // wants a sign-in first.
-                if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.Found)
+                // On a failed request the host name is resolved. If the fixed address (or the host
+                // itself, when it is an IP address) is missing from the results, the status is
+                // NoDns. If it is among them, the status stays Offline.
+                try
                 {
-                    status = ENetworkConnectivityStatus.AuthenticationRequired;
+                    string host = new Uri(aUri).Host;
+                    IPAddress expected;
+                    if (!IPAddress.TryParse(host, out expected))
+                    {
+                        expected = IPAddress.Parse(kNcsiServerIpAddress);
+                    }
+                    IPAddress[] ipAddresses = Dns.GetHostEntry(host).AddressList;
+                    if (!ipAddresses.Contains(expected))
+                    {
+                        status = ENetworkConnectivityStatus.NoDns;
+                    }
                 }
-                else
+                catch (SocketException)
                 {
-                    // For any other failure the host name is resolved. If the fixed address (or
-                    // the host itself, when it is an IP address) is missing from the results, the
-                    // status is NoDns. If it is among them, the status stays Offline.
-                    try
-                    {
-                        string host = new Uri(aUri).Host;
-                        IPAddress expected;
-                        if (!IPAddress.TryParse(host, out expected))
-                        {
-                            expected = IPAddress.Parse(kNcsiServerIpAddress);
-                        }
-                        IPAddress[] ipAddresses = Dns.GetHostEntry(host).AddressList;
-                        if (!ipAddresses.Contains(expected))
-                        {
-                            status = ENetworkConnectivityStatus.NoDns;
-                        }
-                    }
-                    catch (SocketException)
-                    {
-                        // DNS lookup failed
-                    }
+                    // DNS lookup failed
                 }
             }
 
