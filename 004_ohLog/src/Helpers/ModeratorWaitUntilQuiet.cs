@@ -1,6 +1,6 @@
 /*
  * Runs an action once signals have stopped for a given quiet period: each Signal restarts the
- * wait, and Dispose cancels a pending run.
+ * wait, and Dispose cancels a pending run and waits for one already running.
  */
 using System;
 using System.Threading;
@@ -11,6 +11,7 @@ namespace ohLog.Helpers.Moderator
 	public class ModeratorWaitUntilQuiet : IModerator
 	{
 		readonly object iLock;
+		readonly object iRunLock;
 		readonly uint iTimeoutMilliseconds;
 		readonly Action iAction;
 		readonly Timer iTimer;
@@ -19,6 +20,7 @@ namespace ohLog.Helpers.Moderator
 		public ModeratorWaitUntilQuiet(uint aTimeoutMilliseconds, Action aAction)
 		{
 			iLock = new object();
+			iRunLock = new object();
 			iTimeoutMilliseconds = aTimeoutMilliseconds;
 			iAction = aAction;
 			iTimer = new Timer(Elapsed, null, Timeout.Infinite, Timeout.Infinite);
@@ -35,12 +37,15 @@ namespace ohLog.Helpers.Moderator
 
 		void Elapsed(object aState)
 		{
-			lock (iLock)
+			lock (iRunLock)
 			{
-				if (iDisposed)
-					return;
+				lock (iLock)
+				{
+					if (iDisposed)
+						return;
+				}
+				iAction();
 			}
-			iAction();
 		}
 
 		public void Dispose()
@@ -49,6 +54,9 @@ namespace ohLog.Helpers.Moderator
 			{
 				iDisposed = true;
 				iTimer.Dispose();
+			}
+			lock (iRunLock)
+			{
 			}
 		}
 	}
