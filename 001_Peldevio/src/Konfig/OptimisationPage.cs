@@ -15,6 +15,9 @@ namespace Peldevio.Konfig
     public class OptimisationPage : Page
     {
         private readonly object iLock;
+        // Held while the optimiser's state is read and sent (Send only queues), so no older one
+        // arrives last; not iLock, which a settings change may want while the optimiser is busy.
+        private readonly object iSendLock;
         private readonly MainPage iMainPage;
         private readonly IExaktOptimisationSettingsManager iSettingsManager;
         private IExaktOptimiser iOptimiser;
@@ -23,6 +26,7 @@ namespace Peldevio.Konfig
             : base("optimisation", aViewFolder)
         {
             iLock = new object();
+            iSendLock = new object();
             iMainPage = aMainPage;
             iSettingsManager = aSettingsManager;
             iSettingsManager.SettingsChanged += (s, e) => SendSettings(Send);
@@ -43,8 +47,11 @@ namespace Peldevio.Konfig
 
         public override void OnActivated(Session aSession)
         {
-            var optimiser = Optimiser;
-            aSession.Send("Optimisation", optimiser == null ? (IJson)new JsonValueNull() : optimiser.Json);
+            lock (iSendLock)
+            {
+                var optimiser = Optimiser;
+                aSession.Send("Optimisation", optimiser == null ? (IJson)new JsonValueNull() : optimiser.Json);
+            }
             SendSettings(aSession.Send);
         }
 
@@ -117,8 +124,11 @@ namespace Peldevio.Konfig
 
         private void OptimiserChanged(object sender, EventArgs e)
         {
-            var optimiser = Optimiser;
-            Send("Optimisation", optimiser == null ? (IJson)new JsonValueNull() : optimiser.Json);
+            lock (iSendLock)
+            {
+                var optimiser = Optimiser;
+                Send("Optimisation", optimiser == null ? (IJson)new JsonValueNull() : optimiser.Json);
+            }
         }
     }
 }
