@@ -3,6 +3,7 @@ namespace Peldevio.Konfig
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
 
     using Peldevio.ossExaktCompatibility;
@@ -21,6 +22,12 @@ namespace Peldevio.Konfig
         private readonly ICache iCache;
         private readonly IUpdateListener iUpdateListener;
         private IEnumerable<IUpdater> iUpdaters;
+        /// <summary>
+        /// Checks run side by side and may end in any order: each has a number, and the updaters
+        /// of one that began before the check last taken are dropped.
+        /// </summary>
+        private int iChecks;
+        private int iCheckTaken;
 
         public CpDeviceUpdate(
             ICpDeviceReprogrammable aDevice,
@@ -153,6 +160,7 @@ namespace Peldevio.Konfig
 
         private void StartCheckForUpdates()
         {
+            int check = Interlocked.Increment(ref this.iChecks);
             Task.Factory.StartNew(
                 () =>
                     {
@@ -161,6 +169,13 @@ namespace Peldevio.Konfig
                         EventHandler<EventArgs> handlers;
                         lock (this.iLock)
                         {
+                            if (check < this.iCheckTaken)
+                            {
+                                updaters.ToList().ForEach(d => d.Dispose());
+                                return;
+                            }
+                            this.iCheckTaken = check;
+
                             // Clear out anything that is waiting to start as we could get the same update 'reported' multiple times
                             // due to slow responses
                             if (this.iUpdaters.Any(u => u.Status != EUpdaterStatus.NotStarted))

@@ -115,9 +115,17 @@ namespace libReprog
                         string service, uglyName = null;
                         if (d.GetAttribute("Upnp.Service.peldevio-co-uk.Volkano", out service))
                         {
-                            using (var volkano = new CpProxyPeldevioCoUkVolkano1(d))
+                            try
                             {
-                                volkano.SyncUglyName(out uglyName);
+                                using (var volkano = new CpProxyPeldevioCoUkVolkano1(d))
+                                {
+                                    volkano.SyncUglyName(out uglyName);
+                                }
+                            }
+                            catch (ProxyError)
+                            {
+                                // another player, restarting: asked again on the next round
+                                checkedDevices.Remove(d);
                             }
                         }
                         if (uglyName == aUglyName)
