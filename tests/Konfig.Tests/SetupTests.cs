@@ -95,7 +95,7 @@ namespace Konfig.Tests
             public void Ready()
             {
                 TestProgram.WaitFor(() => Devices.Count == 2 && Devices.Values.All(d => d["Configuration"].Type == JTokenType.Object && (string)d["Name"] == "Bookshelf One")
-                    && Hub != null && !(bool)Hub["showPleaseWait"]);
+                    && Hub is JObject && !(bool)Hub["showPleaseWait"]);
             }
 
             static string Artifact(string aId, string aType, string aAttributes)
