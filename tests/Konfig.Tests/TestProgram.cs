@@ -16,6 +16,18 @@ namespace Konfig.Tests
     // a temporary data folder.
     public sealed class TestProgram : IDisposable
     {
+        // Mono, which runs these tests, makes a synchronous web request (the feeds' fetches, the
+        // browser sessions) a task that a pool thread blocks on while the task needs another pool
+        // thread; from the processor count up the pool grows by a thread at a time, the slower the
+        // busier the processors, so a start could wait seconds for its feeds. The program's target
+        // runtime blocks no second thread.
+        static TestProgram()
+        {
+            int workers, ports;
+            ThreadPool.GetMinThreads(out workers, out ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), Math.Max(ports, 32));
+        }
+
         public TestProgram(string aDataPath = null)
         {
             DataPath = aDataPath ?? TempFolder("konfig-data");
