@@ -98,6 +98,22 @@ namespace Peldevio.Konfig
             }
         }
 
+        /// <summary>
+        /// Runs the action on the updater with this id, if there is one, under the lock that a
+        /// re-check takes to replace the updaters, so it never acts on one being replaced.
+        /// </summary>
+        public void Updater(string aId, Action<IUpdater> aAction)
+        {
+            lock (this.iLock)
+            {
+                IUpdater updater = this.iUpdaters.FirstOrDefault(u => u.Id == aId);
+                if (updater != null)
+                {
+                    aAction(updater);
+                }
+            }
+        }
+
         public event EventHandler<EventArgs> EventChanged;
 
         private void UpdateChanged(object sender, EventArgs e)

@@ -63,30 +63,31 @@ namespace Peldevio.Konfig
 
             JObject json = JObject.Parse(aValue);
             string id = (string)json["Id"];
-            IUpdater updater;
-            bool completed;
             lock (iLock)
             {
-                completed = aName == "UpdateOk" && iCompleted.Remove(id);
-                // The player's updaters now, as a re-check may have replaced those last sent.
-                updater = iUpdate == null ? null : iUpdate.Updaters.FirstOrDefault(u => u.Id == id);
-            }
-
-            if (completed)
-            {
-                UpdatersChanged(this, EventArgs.Empty);
-            }
-            else if (updater != null && aName == "Update")
-            {
-                updater.Update((string)json["PrivacyDetails"]);
-            }
-            else if (updater != null && aName == "SetParameter")
-            {
-                updater.SetParameter((string)json["Key"], (string)json["Value"]);
-            }
-            else if (updater != null)
-            {
-                updater.UpdateOkClicked();
+                if (aName == "UpdateOk" && iCompleted.Remove(id))
+                {
+                    UpdatersChanged(this, EventArgs.Empty);
+                }
+                else if (iUpdate != null)
+                {
+                    // The player's updaters now, as a re-check may have replaced those last sent.
+                    iUpdate.Updater(id, updater =>
+                    {
+                        if (aName == "Update")
+                        {
+                            updater.Update((string)json["PrivacyDetails"]);
+                        }
+                        else if (aName == "SetParameter")
+                        {
+                            updater.SetParameter((string)json["Key"], (string)json["Value"]);
+                        }
+                        else
+                        {
+                            updater.UpdateOkClicked();
+                        }
+                    });
+                }
             }
         }
 
