@@ -145,19 +145,11 @@ namespace Konfig.Tests
 
             Task Serve(IDictionary<string, object> e)
             {
-                byte[] body;
-                string path = ((string)e["owin.RequestPath"]).TrimStart('/');
                 if ((string)e["owin.RequestMethod"] == "POST")
                 {
-                    Posted[path] = new StreamReader((Stream)e["owin.RequestBody"]).ReadToEnd();
+                    Posted[((string)e["owin.RequestPath"]).TrimStart('/')] = new StreamReader((Stream)e["owin.RequestBody"]).ReadToEnd();
                 }
-                if (!Files.TryGetValue(path, out body))
-                {
-                    e["owin.ResponseStatusCode"] = 404;
-                    body = new byte[0];
-                }
-                ((Stream)e["owin.ResponseBody"]).Write(body, 0, body.Length);
-                return Task.FromResult(0);
+                return Answer(e, Files);
             }
 
             public void Dispose()

@@ -50,16 +50,7 @@ namespace Konfig.Tests
                 iFiles["assets.zip"] = TestProgram.Zip("Assets/AssetsV3.json", "{\"productVariantInfo\":[{\"id\":[\"2101\",\"2102\"],\"name\":\"Bookshelf One\",\"imageUri\":\"Assets/images/bookshelf.png\"}],"
                     + "\"connectionInfo\":[],\"speakerVariantInfo\":[],\"systemVariantInfo\":[],\"manufacturerInfo\":[],\"physicalSpeakerDesignInfo\":[],\"surfaceConstructionInfo\":[],\"surfaceFeatureInfo\":[]}",
                     "Assets/images/bookshelf.png", "bookshelf image");
-                iServer = TestProgram.Serve(new HttpFramework(e =>
-                {
-                    byte[] body;
-                    if (!iFiles.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
-                    {
-                        e["owin.ResponseStatusCode"] = 404;
-                        body = new byte[0];
-                    }
-                    return ((Stream)e["owin.ResponseBody"]).WriteAsync(body, 0, body.Length);
-                }, 8, 0, "127.0.0.1"));
+                iServer = TestProgram.Serve(new HttpFramework(e => TestProgram.Answer(e, iFiles), 8, 0, "127.0.0.1"));
                 iFiles["assets.json"] = Encoding.UTF8.GetBytes("[{\"name\":\"a\",\"md5\":\"" + TestProgram.Md5(iFiles["assets.zip"]) + "\",\"type\":\"konfig\",\"uri\":\"" + iServer.GetUri(new[] { "assets.zip" }) + "\"}]");
                 string devices = TestProgram.TempFolder("konfig-devices");
                 File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
@@ -73,9 +64,8 @@ namespace Konfig.Tests
                     main.Send("Select", kLounge);
                 }
                 Page = Program.Model.PageServer.PageUri(Program.Model.SetupPage);
-                string page = Page;
-                iView = new TestBrowser(page);
-                iSender = new TestBrowser(page);
+                iView = new TestBrowser(Page);
+                iSender = new TestBrowser(Page);
                 iPump = Task.Run(() =>
                 {
                     try

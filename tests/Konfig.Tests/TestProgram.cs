@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CyreTro.Http;
 using ICSharpCode.SharpZipLib.Zip;
 using Peldevio.Konfig;
@@ -67,6 +69,19 @@ namespace Konfig.Tests
                 catch (WebException e) { return e.Response != null; }
             });
             return aFramework;
+        }
+
+        // Answers a test server's request with the file of that name, or 404.
+        public static Task Answer(IDictionary<string, object> e, IDictionary<string, byte[]> aFiles)
+        {
+            byte[] body;
+            if (!aFiles.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
+            {
+                e["owin.ResponseStatusCode"] = 404;
+                body = new byte[0];
+            }
+            ((Stream)e["owin.ResponseBody"]).Write(body, 0, body.Length);
+            return Task.FromResult(0);
         }
 
         public static byte[] Utf8(string aText) { return Encoding.UTF8.GetBytes(aText); }

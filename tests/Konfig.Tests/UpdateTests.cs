@@ -59,10 +59,13 @@ namespace Konfig.Tests
 
             public string Uri(string aName) { return iServer.GetUri(new[] { aName }); }
 
-            // Selects the player on the main page.
+            // Selects the player on the main page, as its browser script does.
             public void Select(string aUdn)
             {
-                Program.Model.MainPage.OnReceive(null, "Select", aUdn);
+                using (var main = new TestBrowser(Program.Model.PageServer.PageUri(Program.Model.MainPage)))
+                {
+                    main.Send("Select", aUdn);
+                }
             }
 
             // The page's updater with this id once it meets the condition; every state of it is kept in Seen.
@@ -85,17 +88,10 @@ namespace Konfig.Tests
 
             Task Serve(IDictionary<string, object> e)
             {
-                byte[] body;
                 System.Threading.WaitHandle hold;
                 if (Holds.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out hold))
                     hold.WaitOne(60000);
-                if (!Files.TryGetValue(((string)e["owin.RequestPath"]).TrimStart('/'), out body))
-                {
-                    e["owin.ResponseStatusCode"] = 404;
-                    body = new byte[0];
-                }
-                ((Stream)e["owin.ResponseBody"]).Write(body, 0, body.Length);
-                return Task.FromResult(0);
+                return TestProgram.Answer(e, Files);
             }
 
             public void Dispose()
