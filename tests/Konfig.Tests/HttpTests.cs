@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using CyreTro.Http;
 using CyreTro.Http.Owin;
 using Xunit;
 
@@ -41,6 +43,47 @@ namespace Konfig.Tests
                 Assert.NotEqual("0", address["port"]);
                 using (var client = new WebClient())
                     Assert.Equal("POST /echo data", client.UploadString(uri, "data"));
+            }
+
+            // An app whose task fails answers 500.
+            address["port"] = "0";
+            using (ServerFactory.Create(e => Task.Run(() => { throw new InvalidOperationException(); }), properties))
+            {
+                var failed = Assert.Throws<WebException>(() => new WebClient().DownloadString("http://127.0.0.1:" + address["port"] + "/"));
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)failed.Response).StatusCode);
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void HttpFrameworkThatCouldNotListenServesOnTheNextPortGiven()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                using (var framework = new HttpFramework(e => Answer(e, "served"), 4, (uint)((IPEndPoint)taken.LocalEndpoint).Port, "127.0.0.1"))
+                {
+                    framework.Start();
+                    framework.Port = (uint)FreePort();
+                    TestProgram.WaitFor(() =>
+                    {
+                        try { return new WebClient().DownloadString(framework.GetUri(new[] { "x" })) == "served"; }
+                        catch (WebException) { return false; }
+                    });
+                }
+            }
+            finally
+            {
+                taken.Stop();
             }
         }
     }

@@ -121,7 +121,25 @@ namespace CyreTro.Http
 
                 iProperties.Add("cyretro.MaxConnections", iMaxConnections);
 
-                iServer = Owin.ServerFactory.Create(iRequestHandler, iProperties);
+                try
+                {
+                    iServer = Owin.ServerFactory.Create(iRequestHandler, iProperties);
+                }
+                catch (Exception)
+                {
+                    lock (iLock)
+                    {
+                        iServer = null;
+                        // A change made meanwhile is tried at once; else a later one restarts it.
+                        if (!iRestartAgain)
+                        {
+                            iRestarting = false;
+                            throw;
+                        }
+                        iRestartAgain = false;
+                    }
+                    continue;
+                }
 
                 // Post beginning of server, update variables.
 

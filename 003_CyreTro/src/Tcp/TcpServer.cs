@@ -60,10 +60,11 @@ namespace CyreTro.Tcp
 
         private void DisposeSocket()
         {
+            // Cancelled first, so the accept that the close ends starts no other.
+            iCancellationTokenSource.Cancel();
+
             iListenSocket.Close();
             iListenSocket.Dispose();
-
-            iCancellationTokenSource.Cancel();
 
             for (int i = 0; i < kMaxAcceptEventArgs; i++)
             {
@@ -183,8 +184,9 @@ namespace CyreTro.Tcp
                 }
                 session.Run(socket, this.SessionComplete);
             }
-            else if (aArgs.SocketError == SocketError.ConnectionReset)
+            else if (!iCancellationTokenSource.IsCancellationRequested)
             {
+                // A reset connection, or no resources for this one: accept the next.
                 this.BeginAccept();
                 aArgs.AcceptSocket = null;
             }
@@ -253,6 +255,8 @@ namespace CyreTro.Tcp
                 if (!iSuspended)
                 {
                     this.DisposeSocket();
+                    // A second Dispose finds nothing left to close.
+                    iSuspended = true;
                 }
             }
         }

@@ -161,6 +161,8 @@ namespace CyreTro.Http.Owin
                     catch (Exception e)
                     {
                         Console.WriteLine(e.StackTrace);
+                        // The app failed: the client is told so, as when it throws at once.
+                        environment.SetStatusCode(500);
                     }
                     aCallback();
                 });
