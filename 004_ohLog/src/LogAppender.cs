@@ -94,9 +94,9 @@ namespace ohLog
 			if (iIsDisposed)
 				throw new ObjectDisposedException("LogAppender");
 
-			string message = aFormat;
+			string message = String.Format (aFormat, aArg);
 			if (iLogFormatter != null)
-				message = iLogFormatter.Format(new Records.LogRecord(String.Format (aFormat, aArg), aProperties));
+				message = iLogFormatter.Format(new Records.LogRecord(message, aProperties));
 
 			iLogEntryCount++;
 
@@ -188,8 +188,9 @@ namespace ohLog
 		/// </summary>
 		public virtual void Dispose()
 		{
+			// A second Dispose, as a using block after an explicit one, does nothing.
 			if (iIsDisposed)
-				throw new ObjectDisposedException("LogAppender");
+				return;
 
 			iIsDisposed = true;
 		}

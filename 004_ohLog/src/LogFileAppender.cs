@@ -46,6 +46,9 @@ namespace ohLog
 		{
 			lock (iLock)
 			{
+				if (iIsDisposed)
+					return;
+
 				if (iFlushModerator != null)
 					iFlushModerator.Dispose ();
 

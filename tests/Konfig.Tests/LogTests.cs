@@ -24,6 +24,8 @@ namespace Konfig.Tests
                 Assert.Contains("value 42", text);
                 Assert.Contains("boom", text);
                 appender.Write("after reopen");
+                // The using block disposes it a second time.
+                appender.Dispose();
             }
             string written = File.ReadAllText(file);
             Assert.Contains("first", written);
