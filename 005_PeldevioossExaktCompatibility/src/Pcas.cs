@@ -24,6 +24,11 @@ namespace Peldevio.ossExaktCompatibility
 
         public static bool operator ==(Pcas aA, Pcas aB)
         {
+            // null equals only null
+            if (ReferenceEquals(aA, null) || ReferenceEquals(aB, null))
+            {
+                return ReferenceEquals(aA, aB);
+            }
 
             if (aA.iPcas.Length == 1 && aB.iPcas.Length > 1)
             {

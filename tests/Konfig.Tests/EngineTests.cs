@@ -54,12 +54,17 @@ namespace Konfig.Tests
             {
                 DriveUnits = new[] { new SpeakerMetricsV1.DriveUnit { Name = "bass", Position = new Vector { X = 0.3, Y = 0.5, Z = 0.4 }, RoomModeSource = true } }
             };
-            var sources = new IRoomModeSources[] { new RoomModeSourcesFlat(new Identity(), Serialiser.Serialise(metrics)) };
+            var source = new RoomModeSourcesFlat(new Identity(), Serialiser.Serialise(metrics));
             var wall = new SurfaceAbsorption(0.1, Enumerable.Empty<SurfaceAbsorption.Feature>());
-            var result = new Optimiser().OptimiseRoomModes(new Vector { X = 5, Y = 4, Z = 2.5 }, wall, wall, wall, wall, wall, wall,
+            Func<IRoomModeSources[], RoomModeOutputsV1> optimise = sources => new Optimiser().OptimiseRoomModes(new Vector { X = 5, Y = 4, Z = 2.5 }, wall, wall, wall, wall, wall, wall,
                 new Vector { X = 3.5, Y = 2.2, Z = 1.1 }, sources);
+            var result = optimise(new IRoomModeSources[] { source });
             Assert.NotEmpty(result.RoomModes);
             Assert.All(result.RoomModes, m => Assert.True(m.Filter.GainDb < 0 && m.Filter.FrequencyHz > 0 && m.Filter.FrequencyHz <= 80));
+
+            // Levels are per source: a second source in the same place changes no filter.
+            var pair = optimise(new IRoomModeSources[] { source, source });
+            Assert.Equal(result.RoomModes.Select(m => Math.Round(m.Filter.GainDb, 6)), pair.RoomModes.Select(m => Math.Round(m.Filter.GainDb, 6)));
         }
 
         [Fact]

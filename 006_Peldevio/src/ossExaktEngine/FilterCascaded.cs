@@ -46,7 +46,7 @@ namespace Peldevio.ossExaktEngine
         /// Processes the IFilter by calling the argument's Process method with itself as an argument: aProcessor.Process(this).  (See the GoF Visitor pattern.)
         /// </summary>
         /// <param name="aProcessor">The IFilterProcessor whose Process method will be called.</param>
-        public void Process(IFilterProcessor aProcessor) { foreach (var filter in iFilters) { filter.Process(aProcessor); } }
+        public void Process(IFilterProcessor aProcessor) { aProcessor.Process(this); }
 
         /// <summary>
         /// Returns an array of all the filters

@@ -408,8 +408,8 @@ namespace Peldevio.ossExaktOptimisation
             double lReal = (lRealTotal + lRealDirect) / this.iSourceReceiverDists.Length;
             double lImag = (lImagTotal + lImagDirect) / this.iSourceReceiverDists.Length;
 
-            double lRealDirect2 = lRealDirect/2;
-            double lImagDirect2 = lImagDirect/2;
+            double lRealDirect2 = lRealDirect / this.iSourceReceiverDists.Length;
+            double lImagDirect2 = lImagDirect / this.iSourceReceiverDists.Length;
 
             aPressureTotal = 10 * Math.Log10(lReal * lReal + lImag * lImag);
             aPressureDirect = 10 * Math.Log10(lRealDirect2 * lRealDirect2 + lImagDirect2 * lImagDirect2);
