@@ -13,15 +13,33 @@ namespace Peldevio.ossExaktReprog
         public Compiler(string aPath)
         {
             iAppDomain = AppDomain.CreateDomain("exaktcompiler", null, AppDomain.CurrentDomain.SetupInformation);
-            iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
-            iProxy.Load(aPath);
+            try
+            {
+                iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
+                iProxy.Load(aPath);
+            }
+            catch (Exception)
+            {
+                // The caller gets no object to dispose, so the domain is unloaded here.
+                AppDomain.Unload(iAppDomain);
+                throw;
+            }
         }
         
         public Compiler(byte[] aAssembly)
         {
             iAppDomain = AppDomain.CreateDomain("exaktcompiler", null, AppDomain.CurrentDomain.SetupInformation);
-            iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
-            iProxy.Load(aAssembly);
+            try
+            {
+                iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
+                iProxy.Load(aAssembly);
+            }
+            catch (Exception)
+            {
+                // The caller gets no object to dispose, so the domain is unloaded here.
+                AppDomain.Unload(iAppDomain);
+                throw;
+            }
         }
 
         public void Dispose()
@@ -144,6 +162,12 @@ namespace Peldevio.ossExaktReprog
         class Proxy : MarshalByRefObject
         {
             private Assembly iAssembly;
+
+            // The proxy lives as long as its domain, which Dispose unloads: no lease ends it first.
+            public override Object InitializeLifetimeService()
+            {
+                return null;
+            }
 
             public void Load(string aPath)
             {

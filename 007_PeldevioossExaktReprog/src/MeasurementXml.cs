@@ -10,13 +10,12 @@ namespace Peldevio.ossExaktReprog
         {
             var request = (HttpWebRequest)WebRequest.Create(aUri);
             request.Accept = "application/vnd.peldevio.device-measurements+xml; version="+aVersion;
-            var response = request.GetResponse();
-            var stream = response.GetResponseStream();
-            var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
-            Xml = reader.ReadToEnd();
-            reader.Close();
-            stream.Close();
-            response.Close();
+            using (var response = request.GetResponse())
+            using (var stream = response.GetResponseStream())
+            using (var reader = new StreamReader(stream, System.Text.Encoding.UTF8))
+            {
+                Xml = reader.ReadToEnd();
+            }
             RootPath = aUri.AbsoluteUri;
         }
 

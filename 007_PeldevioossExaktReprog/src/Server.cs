@@ -137,6 +137,12 @@ namespace Peldevio.ossExaktReprog
                 response.Stream.Write(bytes, 0, bytes.Length);
                 response.Close();
             }
+            catch (Exception)
+            {
+                // The client dropped the connection or the resource could not be read: the
+                // connection is closed with nothing more sent.
+                try { response.Close(); } catch (Exception) { }
+            }
 		}
 
         private object iLock;
@@ -230,62 +236,72 @@ namespace Peldevio.ossExaktReprog
                 return;
             }
 
-            var stream = iClient.GetStream();
-            var memory = new MemoryStream();
-            byte[] request = null;
-
-            do
+            try
             {
-                var buffer = new byte[1024];
-                var readLength = stream.Read(buffer, 0, buffer.Length);
-                if (readLength == 0)
-                {
-                    break;
-                }
-                memory.Write(buffer, 0, readLength);
-                var bytes = memory.ToArray();
+                var stream = iClient.GetStream();
+                var memory = new MemoryStream();
+                byte[] request = null;
 
-                // don't let a request get too large
-                if (bytes.Length > 8192)
+                do
                 {
-                    break;
+                    var buffer = new byte[1024];
+                    var readLength = stream.Read(buffer, 0, buffer.Length);
+                    if (readLength == 0)
+                    {
+                        break;
+                    }
+                    memory.Write(buffer, 0, readLength);
+                    var bytes = memory.ToArray();
+
+                    // don't let a request get too large
+                    if (bytes.Length > 8192)
+                    {
+                        break;
+                    }
+
+                    // if we find the end of this request, we have a request
+                    var requestLength = RequestLength(bytes);
+                    if (requestLength != -1)
+                    {
+                        request = new byte[requestLength];
+                        Array.Copy(bytes, request, requestLength);
+                        break;
+                    }
+                }
+                while (true);
+
+                if (request != null)
+                {
+                    // this should be a GET request followed by an empty line
+                    var requestString = System.Text.Encoding.UTF8.GetString(request);
+                    var lines = requestString.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                    var words = lines[0].Split(new char[] { ' ' });
+
+                    if (words.Length == 3 && words[0].ToUpper() == "GET")
+                    {
+                        iUri = new Uri(iBaseUri, words[1]);
+                        iResponse = new ResponseTcpListener(iClient);
+                        iClient = null;
+                        return;
+                    }
                 }
 
-                // if we find the end of this request, we have a request
-                var requestLength = RequestLength(bytes);
-                if (requestLength != -1)
-                {
-                    request = new byte[requestLength];
-                    Array.Copy(bytes, request, requestLength);
-                    break;
-                }
+                // bad request
+                iUri = new Uri(iBaseUri, "");
+                iResponse = null;
+                var response = String.Format("HTTP/1.0 500 Internal Server Error\r\n\r\n");
+                var bytes2 = System.Text.Encoding.UTF8.GetBytes(response);
+                stream.Write(bytes2, 0, bytes2.Length);
+                iClient.Close();
+                iClient = null;
             }
-            while (true);
-
-            if (request != null)
+            catch (IOException)
             {
-                // this should be a GET request followed by an empty line
-                var requestString = System.Text.Encoding.UTF8.GetString(request);
-                var lines = requestString.Split(new string[] { "\r\n" }, StringSplitOptions.None);
-                var words = lines[0].Split(new char[] { ' ' });
-
-                if (words.Length == 3 && words[0].ToUpper() == "GET")
-                {
-                    iUri = new Uri(iBaseUri, words[1]);
-                    iResponse = new ResponseTcpListener(iClient);
-                    iClient = null;
-                    return;
-                }
+                // The client reset the connection: there is no request to answer.
+                iClient.Close();
+                iClient = null;
+                iResponse = null;
             }
-
-            // bad request
-            iUri = new Uri(iBaseUri, "");
-            iResponse = null;
-            var response = String.Format("HTTP/1.0 500 Internal Server Error\r\n\r\n");
-            var bytes2 = System.Text.Encoding.UTF8.GetBytes(response);
-            stream.Write(bytes2, 0, bytes2.Length);
-            iClient.Close();
-            iClient = null;
         }
 
         int RequestLength(byte[] aRequest)
@@ -319,28 +335,38 @@ namespace Peldevio.ossExaktReprog
         public Stream Stream { get { return iStream; } }
         public void Close()
         {
-            string reason;
-            if (iStatusCode == 200)
+            try
             {
-                reason = "OK";
-            }
-            else if (iStatusCode == 404)
-            {
-                reason = "Not Found";
-            }
-            else
-            {
-                throw new InvalidOperationException();
-            }
+                string reason;
+                if (iStatusCode == 200)
+                {
+                    reason = "OK";
+                }
+                else if (iStatusCode == 404)
+                {
+                    reason = "Not Found";
+                }
+                else
+                {
+                    throw new InvalidOperationException();
+                }
 
-            var header = String.Format("HTTP/1.0 {0} {1}\r\nContent-Length: {2}\r\n\r\n", iStatusCode, reason, iContentLength);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(header);
-            var bytes2 = iStream.ToArray();
+                var header = String.Format("HTTP/1.0 {0} {1}\r\nContent-Length: {2}\r\n\r\n", iStatusCode, reason, iContentLength);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(header);
+                var bytes2 = iStream.ToArray();
 
-            var stream = iClient.GetStream();
-            stream.Write(bytes, 0, bytes.Length);
-            stream.Write(bytes2, 0, bytes2.Length);
-            iClient.Close();
+                var stream = iClient.GetStream();
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Write(bytes2, 0, bytes2.Length);
+            }
+            catch (IOException)
+            {
+                // The client went away: there is no one left to answer.
+            }
+            finally
+            {
+                iClient.Close();
+            }
         }
 
         private System.Net.Sockets.TcpClient iClient;
