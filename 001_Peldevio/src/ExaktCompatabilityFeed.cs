@@ -142,8 +142,8 @@ Peldevio.Konfig
 
             try
             {
-                // The reader takes the filter as it stands now. A later SetUpdateTypes reaches
-                // this data through iCompatability.SetUpdateTypes.
+                // The reader takes the filter as it stands now. A SetUpdateTypes during the parse
+                // reaches this data when it is swapped in.
                 var aReader = new ExaktCompatabilityFeedReader(iUpdateTypes);
 
                 iFeed.Read(aReader);
@@ -163,6 +163,7 @@ Peldevio.Konfig
             {
                 lock (iLock)
                 {
+                    compatability.SetUpdateTypes(iUpdateTypes);
                     iCompatability = compatability;
                 }
 

@@ -34,7 +34,8 @@ namespace Konfig.Tests
             readonly Task iPump;
             readonly ConcurrentDictionary<string, byte[]> iFiles = new ConcurrentDictionary<string, byte[]>();
 
-            public Rig()
+            // aPlayer, where given, changes the player's description.
+            public Rig(Func<string, string> aPlayer = null)
             {
                 iFiles["exakt.json"] = Encoding.UTF8.GetBytes("[" + string.Join(",", new[] {
                     Artifact("bs", "bitstream", "\"exaktlink\":\"3\",\"exaktengine\":\"2\",\"pcas\":\"2101\",\"channels\":\"1\""),
@@ -53,8 +54,9 @@ namespace Konfig.Tests
                 iServer = TestProgram.Serve(new HttpFramework(e => TestProgram.Answer(e, iFiles), 8, 0, "127.0.0.1"));
                 iFiles["assets.json"] = Encoding.UTF8.GetBytes("[{\"name\":\"a\",\"md5\":\"" + TestProgram.Md5(iFiles["assets.zip"]) + "\",\"type\":\"konfig\",\"uri\":\"" + iServer.GetUri(new[] { "assets.zip" }) + "\"}]");
                 string devices = TestProgram.TempFolder("konfig-devices");
-                File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
-                    .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>"))));
+                string player = File.ReadAllText(Path.Combine(SimulatedDevice.Folder, "player-lounge.xml"))
+                    .Replace("<BuildArtifact><Id>bookshelf-one-100</Id></BuildArtifact>", string.Concat(new[] { "bs", "cp", "sd", "ps" }.Select(id => "<BuildArtifact><Id>" + id + "</Id></BuildArtifact>")));
+                File.WriteAllText(Path.Combine(devices, "player-lounge.xml"), aPlayer == null ? player : aPlayer(player));
                 Environment.SetEnvironmentVariable("KONFIG_DEVICES", devices);
                 Program = new TestProgram();
                 Program.Model.Preferences.ExaktFeed = iServer.GetUri(new[] { "exakt.json" });
@@ -180,6 +182,23 @@ namespace Konfig.Tests
                 TestProgram.WaitFor(() => (string)rig.Hub["speakerTestDeviceId"] == "" && (bool)rig.Hub["speakerTestAllowed"]);
                 Assert.Contains("Playlist.Stop", rig.Log);
                 Assert.Equal("Configuration.SetParameter Channels/exakt/2000101 FL", rig.Log.Last(l => l.StartsWith("Configuration.SetParameter Channels/exakt/2000101")));
+            }
+        }
+    
+        [Fact]
+        public void SpeakerTestThatCannotPlayLeavesTheSpeakersOnTheirChannelsAndFollowed()
+        {
+            // A player without its Playlist service cannot play the sample track.
+            using (var rig = new Rig(xml => System.Text.RegularExpressions.Regex.Replace(xml, "<service><serviceType>urn:av-cyretro-org:service:Playlist:1</serviceType>.*?</service>", "")))
+            {
+                rig.Ready();
+                rig.Send("StartSpeakerTest", new { deviceId = "exakt/2000102", inputChannel = 0 });
+                TestProgram.WaitFor(() => rig.Log.Contains("Configuration.SetParameter Channels/exakt/2000101 OFF")
+                    && rig.Log.Last(l => l.StartsWith("Configuration.SetParameter Channels/exakt/2000101")) == "Configuration.SetParameter Channels/exakt/2000101 FL");
+
+                // The hub follows its speakers again.
+                rig.Send("DeviceMessage", new { name = "Channel", deviceId = "exakt/2000101", speaker = 0, channel = "FrontRight" });
+                TestProgram.WaitFor(() => (string)rig.Devices["exakt/2000101"]["Speakers"][0]["Channel"] == "FrontRight");
             }
         }
     }

@@ -76,6 +76,8 @@ namespace Peldevio.Konfig
                 }
 
                 this.iUpdaters = new IUpdater[0];
+                // A check still running drops its updaters, as one overtaken does.
+                this.iCheckTaken = int.MaxValue;
             }
         }
 

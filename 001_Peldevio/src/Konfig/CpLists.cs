@@ -287,6 +287,12 @@ namespace Peldevio.Konfig
         {
             lock (iLock)
             {
+                // A device without the privacy service cannot take the details.
+                if (iProxyPrivacy == null)
+                {
+                    aError();
+                    return;
+                }
                 iProxyPrivacy.SetPolicyDetails(aPrivacyDetails, p => aOk(), p => aError());
             }
         }

@@ -843,9 +843,9 @@ namespace Peldevio.Konfig
             var releaseNotesResource = releaseNotesResourceHead +
                                        string.Format(releaseNotesResourceBody, aSoftwareVersion, aConfiguration.Date.ToString("MMM dd, yyyy"), updatesString);
 
-            // The page is stored as ASCII bytes on the local resource server, and the returned URI
-            // string becomes ReleaseNotesUri in Json.
-            return ExaktServer.Instance.AddResource(System.Text.Encoding.ASCII.GetBytes(releaseNotesResource)).OriginalString;
+            // The page is stored in the iso-8859-1 its head declares on the local resource server,
+            // and the returned URI string becomes ReleaseNotesUri in Json.
+            return ExaktServer.Instance.AddResource(System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(releaseNotesResource)).OriginalString;
         }
 
         private readonly ICpDeviceReprogrammable iDevice;

@@ -12,20 +12,20 @@ namespace Peldevio.Konfig
         public override ossExaktXml.FilterShelf1 Clamp(ossExaktXml.FilterShelf1 aFilter)
         {
             Peldevio.ossExaktXml.FilterShelf1 clampedFilter = new Peldevio.ossExaktXml.FilterShelf1();
+            clampedFilter.GainDb = Clamp(aFilter.GainDb, iMinGainDb, iMaxGainDb);
 
-            double halfGainFrequency = ExaktFilterShelf1.FilterFrequencyToHalfGainFrequency(aFilter.FrequencyHz, aFilter.GainDb, aFilter.LowShelf);
+            double halfGainFrequency = ExaktFilterShelf1.FilterFrequencyToHalfGainFrequency(aFilter.FrequencyHz, clampedFilter.GainDb, aFilter.LowShelf);
 
             double clampedHalfGainFrequency = Clamp(halfGainFrequency, iMinFrequencyHz, iMaxFrequencyHz);
 
             if (halfGainFrequency != clampedHalfGainFrequency)
             {
-                clampedFilter.FrequencyHz = ExaktFilterShelf1.HalfGainFrequencyToFilterFrequency(clampedHalfGainFrequency, aFilter.GainDb, aFilter.LowShelf);
+                clampedFilter.FrequencyHz = ExaktFilterShelf1.HalfGainFrequencyToFilterFrequency(clampedHalfGainFrequency, clampedFilter.GainDb, aFilter.LowShelf);
             }
             else
             {
                 clampedFilter.FrequencyHz = aFilter.FrequencyHz;
             }
-            clampedFilter.GainDb = Clamp(aFilter.GainDb, iMinGainDb, iMaxGainDb);
             clampedFilter.LowShelf = aFilter.LowShelf;
 
             return (clampedFilter);

@@ -166,7 +166,22 @@ namespace Peldevio.Konfig
                         aCallback();
                     })
                     .ContinueWith(
-                        t => UserLog.WriteLine(String.Format("Uncaught test exception {0}", t.Exception)),
+                        t =>
+                        {
+                            UserLog.WriteLine(String.Format("Uncaught test exception {0}", t.Exception));
+                            // The test did not start: the hub follows its devices again, on the
+                            // channels it had.
+                            lock (iLock)
+                            {
+                                if (iPlayback != null)
+                                {
+                                    iPlayback.Dispose();
+                                    iPlayback = null;
+                                }
+                                iEventStateChanges = true;
+                                SetChannelMap(iStateSnapshot.ChannelMap);
+                            }
+                        },
                             TaskContinuationOptions.OnlyOnFaulted);
             }
         }

@@ -84,6 +84,11 @@ namespace Peldevio.Konfig
             if (write)
             {
                 Save(Path.GetDirectoryName(aFilename));
+                // The rewritten file is named after the Id: a file of another name goes.
+                if (Path.GetFileName(aFilename) != Id.ToString() + ".xml")
+                {
+                    File.Delete(aFilename);
+                }
             }
         }
 
@@ -249,6 +254,8 @@ namespace Peldevio.Konfig
                     }
                     catch (Exception) // ignore the file if it can't be decoded or saved - it may be a corrupt or alien file
                     {
+                        // the file written for it goes too (an existing file is never written)
+                        File.Delete(file);
                     }
                 }
                 zip.Close();

@@ -141,6 +141,11 @@ namespace Peldevio.Konfig
 
         public Task<Action<IUpdateListener>> CreateUpdater(string aOptimisationXml, string aOptimisationConfigurationXml, IExaktFirmwareCache aCache)
         {
+            // With no compiler for the engine version the updater's task fails, as a failed fetch does.
+            if (iCompiler == null)
+            {
+                return Task.FromException<Action<IUpdateListener>>(new InvalidOperationException("No compiler for Exakt engine version " + iDevice.ExaktEngineVersion));
+            }
             return aCache.Artifact(iCompiler.Uri)
                 .ContinueWith(t =>
                 {

@@ -60,6 +60,7 @@ namespace Peldevio.Konfig
                 string settings = String.Empty;
                 iProxyExakt.DeviceSettings(Info.Id, (ProxyExakt p, string s) => { settings = s; ev.Set(); }, (ProxyExakt p) => ev.Set());
                 ev.WaitOne();
+                ev.Dispose();
 
                 if (String.IsNullOrEmpty(settings))
                     throw new ProxyError();

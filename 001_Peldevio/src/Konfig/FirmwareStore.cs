@@ -161,6 +161,12 @@ namespace Peldevio.Konfig
             /// </summary>
             public void Dispose()
             {
+                // A download nobody waited for still has its retriever.
+                if (iRetriever != null)
+                {
+                    iRetriever.Dispose();
+                }
+
                 try
                 {
                     File.Delete(Filename);

@@ -29,6 +29,7 @@ namespace Peldevio.Konfig
         private readonly object iLock;
         private readonly INetworkManager iNetworkManager;
         private readonly Action<Action> iRefreshAction;
+        private readonly EventHandler<EventArgs> iAdapterListChanged;
 
         private HttpWebRequest iWebRequest;
         private ENetworkConnectivityStatus iStatus;
@@ -47,10 +48,11 @@ namespace Peldevio.Konfig
             iNetworkManager = aNetworkManager;
             // This handler runs the check on the thread that raised the event, so that thread
             // waits for the HTTP request and any DNS lookup.
-            iNetworkManager.AdapterListChanged += (o, e) =>
+            iAdapterListChanged = (o, e) =>
             {
                 CheckStatus(aUri);
             };
+            iNetworkManager.AdapterListChanged += iAdapterListChanged;
 
             // Runs a check on a new task and calls the given callback once it has finished; both
             // the constructor and Refresh go through this.
@@ -67,6 +69,7 @@ namespace Peldevio.Konfig
 
         public void Dispose()
         {
+            iNetworkManager.AdapterListChanged -= iAdapterListChanged;
             lock (iLock)
             {
                 // Aborting the in-flight request makes its pending GetResponse throw, so a check

@@ -5,7 +5,7 @@
  * Progress goes to the status callback. Stop clears iRunning and sends the stop on a second
  * thread, and a change of the server URI restarts playback with a fresh link. iRunning and
  * iDisposed are read under iLock between every blocking call, so Stop or Dispose can cut the start
- * sequence short.
+ * sequence short, and a start thread that a newer Start has replaced ends at its next check.
  */
 using System;
 using System.IO;
@@ -78,10 +78,10 @@ namespace Peldevio.Konfig
             {
                 // Start may only be called while stopped, so Stop must come between two Starts.
                 Assert.Check(!iRunning);
+                Assert.Check(System.IO.File.Exists(aFilename));
                 // The handler is added here and removed in Stop, so URI changes only restart
                 // playback that is active.
                 iHttpServer.EventUriChanged += EventUriChanged;
-                Assert.Check(System.IO.File.Exists(aFilename));
 
                 iFilename = aFilename;
 
@@ -98,53 +98,54 @@ namespace Peldevio.Konfig
                     try
                     {
                         // Each check between the blocking calls below ends the thread without a
-                        // status report once Stop or Dispose has run.
+                        // status report once Stop or Dispose has run, or a newer Start has
+                        // replaced this thread.
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iProductService.SyncSetStandby(false);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iProductService.SyncSetSourceIndex(0);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iVolumeService.SyncSetMute(false);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iVolumeService.SyncSetVolume(kDefaultVolume);
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iPlaylistService.SyncSetRepeat(true);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iPlaylistService.SyncDeleteAll();
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return;  }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return;  }
                         }
 
                         string filename;
@@ -162,7 +163,7 @@ namespace Peldevio.Konfig
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning) { return; }
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
                         }
 
                         iPlaylistService.SyncPlay();
@@ -172,9 +173,14 @@ namespace Peldevio.Konfig
                     }
                     catch (Exception e)
                     {
-                        // Any failure from the proxies or the metadata path is logged and reported
-                        // as Error, and then the thread ends.
+                        // Any failure from the proxies or the metadata path is logged and, while
+                        // this start is current, reported as Error; then the thread ends.
                         UserLog.WriteLine("Exception in start playback: " + e.ToString());
+                        // A start cut short (its proxies disposed, say) reports nothing either.
+                        lock (iLock)
+                        {
+                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                        }
                         SetStatus(EPlaybackStatus.Error);
                     }
                 });

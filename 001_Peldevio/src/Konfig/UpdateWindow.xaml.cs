@@ -29,6 +29,9 @@ namespace Peldevio.Konfig
         /// </summary>
         private string iWebViewUri;
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr aObject);
+
         public UpdateWindow(System.Drawing.Icon aIcon, System.Drawing.Bitmap aImage, AutoUpdaterViewModel aViewModel)
         {
             InitializeComponent();
@@ -45,7 +48,10 @@ namespace Peldevio.Konfig
             iconStream.Seek(0, System.IO.SeekOrigin.Begin);
             Icon = System.Windows.Media.Imaging.BitmapFrame.Create(iconStream);
 
-            Image.Source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(aImage.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            // The source is a copy, so the bitmap handle is deleted once it is made.
+            IntPtr hbitmap = aImage.GetHbitmap();
+            Image.Source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hbitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(hbitmap);
 
             // Records the full 460 from the layout before shrinking, so the window always opens
             // with the details pane hidden.
