@@ -11,28 +11,22 @@ namespace Peldevio.ossExaktReprog
     public class Compiler : IDisposable
     {
         public Compiler(string aPath)
+            : this(p => p.Load(aPath))
         {
-            iAppDomain = AppDomain.CreateDomain("exaktcompiler", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
-                iProxy.Load(aPath);
-            }
-            catch (Exception)
-            {
-                // The caller gets no object to dispose, so the domain is unloaded here.
-                AppDomain.Unload(iAppDomain);
-                throw;
-            }
         }
         
         public Compiler(byte[] aAssembly)
+            : this(p => p.Load(aAssembly))
+        {
+        }
+
+        private Compiler(Action<Proxy> aLoad)
         {
             iAppDomain = AppDomain.CreateDomain("exaktcompiler", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 iProxy = (Proxy)iAppDomain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
-                iProxy.Load(aAssembly);
+                aLoad(iProxy);
             }
             catch (Exception)
             {

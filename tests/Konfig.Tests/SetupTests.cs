@@ -184,7 +184,7 @@ namespace Konfig.Tests
                 Assert.Equal("Configuration.SetParameter Channels/exakt/2000101 FL", rig.Log.Last(l => l.StartsWith("Configuration.SetParameter Channels/exakt/2000101")));
             }
         }
-    
+
         [Fact]
         public void SpeakerTestThatCannotPlayLeavesTheSpeakersOnTheirChannelsAndFollowed()
         {

@@ -95,6 +95,9 @@ namespace Peldevio.Konfig
 
                 iThreadStartPlayback = new Thread(() =>
                 {
+                    // Called under iLock.
+                    bool Ended() { return iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread; }
+
                     try
                     {
                         // Each check between the blocking calls below ends the thread without a
@@ -102,50 +105,50 @@ namespace Peldevio.Konfig
                         // replaced this thread.
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iProductService.SyncSetStandby(false);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iProductService.SyncSetSourceIndex(0);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iVolumeService.SyncSetMute(false);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iVolumeService.SyncSetVolume(kDefaultVolume);
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iPlaylistService.SyncSetRepeat(true);
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iPlaylistService.SyncDeleteAll();
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return;  }
+                            if (Ended()) { return;  }
                         }
 
                         string filename;
@@ -163,7 +166,7 @@ namespace Peldevio.Konfig
 
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
 
                         iPlaylistService.SyncPlay();
@@ -179,7 +182,7 @@ namespace Peldevio.Konfig
                         // A start cut short (its proxies disposed, say) reports nothing either.
                         lock (iLock)
                         {
-                            if (iDisposed || !iRunning || iThreadStartPlayback != Thread.CurrentThread) { return; }
+                            if (Ended()) { return; }
                         }
                         SetStatus(EPlaybackStatus.Error);
                     }
