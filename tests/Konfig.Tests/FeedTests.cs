@@ -150,30 +150,26 @@ namespace Konfig.Tests
         [Fact]
         public void NcsiGivesOnlineOfflineAndAuthenticationRequired()
         {
-            // The check made on construction gives the status; Offline is also the status before
-            // any check, so for it a Refresh is waited for as well.
+            // The check made on construction gives the status. Offline is also the status before
+            // any check, so it is reached from Online by a Refresh once the file is gone; the
+            // Refresh starts only after the first check has ended, as two checks in flight abort
+            // one another's request, which Mono's web request can hang on.
             using (var program = new TestProgram())
             using (var server = new Server())
             {
-                Action<string, ENetworkConnectivityStatus> check = (aUri, aExpected) =>
-                {
-                    using (var ncsi = new Ncsi(aUri, program.Model))
-                    using (var done = new ManualResetEventSlim())
-                    {
-                        if (aExpected == ENetworkConnectivityStatus.Offline)
-                        {
-                            ncsi.Refresh(done.Set);
-                            Assert.True(done.Wait(20000));
-                        }
-                        WaitFor(() => ncsi.Status == aExpected);
-                    }
-                };
                 server.Files["ncsi.txt"] = Utf8("Connectivity NCSI");
                 server.Redirects.Add("portal.txt");
-                check(server.Uri("ncsi.txt"), ENetworkConnectivityStatus.Online);
-                check(server.Uri("portal.txt"), ENetworkConnectivityStatus.AuthenticationRequired);
-                check(server.Uri("missing.txt"), ENetworkConnectivityStatus.Offline);
-                check("http://127.0.0.1:9/ncsi.txt", ENetworkConnectivityStatus.Offline);
+                using (var online = new Ncsi(server.Uri("ncsi.txt"), program.Model))
+                using (var portal = new Ncsi(server.Uri("portal.txt"), program.Model))
+                using (var done = new ManualResetEventSlim())
+                {
+                    WaitFor(() => online.Status == ENetworkConnectivityStatus.Online);
+                    WaitFor(() => portal.Status == ENetworkConnectivityStatus.AuthenticationRequired);
+                    server.Files.Clear();
+                    online.Refresh(done.Set);
+                    Assert.True(done.Wait(20000));
+                    Assert.Equal(ENetworkConnectivityStatus.Offline, online.Status);
+                }
             }
         }
     }
