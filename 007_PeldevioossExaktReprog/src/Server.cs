@@ -236,72 +236,73 @@ namespace Peldevio.ossExaktReprog
                 return;
             }
 
-            try
+            var stream = iClient.GetStream();
+            var memory = new MemoryStream();
+            byte[] request = null;
+
+            do
             {
-                var stream = iClient.GetStream();
-                var memory = new MemoryStream();
-                byte[] request = null;
-
-                do
+                var buffer = new byte[1024];
+                int readLength;
+                try
                 {
-                    var buffer = new byte[1024];
-                    var readLength = stream.Read(buffer, 0, buffer.Length);
-                    if (readLength == 0)
-                    {
-                        break;
-                    }
-                    memory.Write(buffer, 0, readLength);
-                    var bytes = memory.ToArray();
-
-                    // don't let a request get too large
-                    if (bytes.Length > 8192)
-                    {
-                        break;
-                    }
-
-                    // if we find the end of this request, we have a request
-                    var requestLength = RequestLength(bytes);
-                    if (requestLength != -1)
-                    {
-                        request = new byte[requestLength];
-                        Array.Copy(bytes, request, requestLength);
-                        break;
-                    }
+                    readLength = stream.Read(buffer, 0, buffer.Length);
                 }
-                while (true);
-
-                if (request != null)
+                catch (IOException)
                 {
-                    // this should be a GET request followed by an empty line
-                    var requestString = System.Text.Encoding.UTF8.GetString(request);
-                    var lines = requestString.Split(new string[] { "\r\n" }, StringSplitOptions.None);
-                    var words = lines[0].Split(new char[] { ' ' });
+                    // The client reset the connection: there is no request to answer.
+                    iClient.Close();
+                    iClient = null;
+                    return;
+                }
+                if (readLength == 0)
+                {
+                    break;
+                }
+                memory.Write(buffer, 0, readLength);
+                var bytes = memory.ToArray();
 
-                    if (words.Length == 3 && words[0].ToUpper() == "GET")
-                    {
-                        iUri = new Uri(iBaseUri, words[1]);
-                        iResponse = new ResponseTcpListener(iClient);
-                        iClient = null;
-                        return;
-                    }
+                // don't let a request get too large
+                if (bytes.Length > 8192)
+                {
+                    break;
                 }
 
-                // bad request
-                iUri = new Uri(iBaseUri, "");
-                iResponse = null;
-                var response = String.Format("HTTP/1.0 500 Internal Server Error\r\n\r\n");
-                var bytes2 = System.Text.Encoding.UTF8.GetBytes(response);
-                stream.Write(bytes2, 0, bytes2.Length);
-                iClient.Close();
-                iClient = null;
+                // if we find the end of this request, we have a request
+                var requestLength = RequestLength(bytes);
+                if (requestLength != -1)
+                {
+                    request = new byte[requestLength];
+                    Array.Copy(bytes, request, requestLength);
+                    break;
+                }
             }
-            catch (IOException)
+            while (true);
+
+            if (request != null)
             {
-                // The client reset the connection: there is no request to answer.
-                iClient.Close();
-                iClient = null;
-                iResponse = null;
+                // this should be a GET request followed by an empty line
+                var requestString = System.Text.Encoding.UTF8.GetString(request);
+                var lines = requestString.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                var words = lines[0].Split(new char[] { ' ' });
+
+                if (words.Length == 3 && words[0].ToUpper() == "GET")
+                {
+                    iUri = new Uri(iBaseUri, words[1]);
+                    iResponse = new ResponseTcpListener(iClient);
+                    iClient = null;
+                    return;
+                }
             }
+
+            // bad request
+            iUri = new Uri(iBaseUri, "");
+            iResponse = null;
+            var response = String.Format("HTTP/1.0 500 Internal Server Error\r\n\r\n");
+            var bytes2 = System.Text.Encoding.UTF8.GetBytes(response);
+            stream.Write(bytes2, 0, bytes2.Length);
+            iClient.Close();
+            iClient = null;
         }
 
         int RequestLength(byte[] aRequest)
@@ -335,26 +336,26 @@ namespace Peldevio.ossExaktReprog
         public Stream Stream { get { return iStream; } }
         public void Close()
         {
+            string reason;
+            if (iStatusCode == 200)
+            {
+                reason = "OK";
+            }
+            else if (iStatusCode == 404)
+            {
+                reason = "Not Found";
+            }
+            else
+            {
+                throw new InvalidOperationException();
+            }
+
+            var header = String.Format("HTTP/1.0 {0} {1}\r\nContent-Length: {2}\r\n\r\n", iStatusCode, reason, iContentLength);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(header);
+            var bytes2 = iStream.ToArray();
+
             try
             {
-                string reason;
-                if (iStatusCode == 200)
-                {
-                    reason = "OK";
-                }
-                else if (iStatusCode == 404)
-                {
-                    reason = "Not Found";
-                }
-                else
-                {
-                    throw new InvalidOperationException();
-                }
-
-                var header = String.Format("HTTP/1.0 {0} {1}\r\nContent-Length: {2}\r\n\r\n", iStatusCode, reason, iContentLength);
-                var bytes = System.Text.Encoding.UTF8.GetBytes(header);
-                var bytes2 = iStream.ToArray();
-
                 var stream = iClient.GetStream();
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Write(bytes2, 0, bytes2.Length);
