@@ -60,13 +60,13 @@ namespace CyreTro.Http.Owin
                 if (port < 0 || port > 65535)
                     throw new ApplicationException("port property invalid");
 
-                List<HttpServer> ss = new List<HttpServer>();
-                serverLookup[address] = ss;
+                List<HttpServer> servers = new List<HttpServer>();
+                serverLookup[address] = servers;
 
                 if (hostname.Length == 0)
                 {
                     HttpServer server = new HttpServer(IPAddress.Any, (uint)port, maxConnections, this);
-                    ss.Add(server);
+                    servers.Add(server);
                     iServers.Add(server);
                     port = (int)server.Port; // In case value was allocated by server constructor.
                     address["port"] = port.ToString();
@@ -80,17 +80,17 @@ namespace CyreTro.Http.Owin
                     {
                         IPAddress localAddress = localIpV4Addresses.First();
                         HttpServer server = new HttpServer(localAddress, (uint)port, maxConnections, this);
-                        ss.Add(server);
+                        servers.Add(server);
                         iServers.Add(server);
                         port = (int)server.Port; // In case value was allocated by server constructor.
                         address["port"] = port.ToString();
 
-                        ss.Add(server);
+                        servers.Add(server);
                         foreach (IPAddress localIpV4Address in localIpV4Addresses.Skip(1))
                         {
                             server = new HttpServer(localIpV4Address, (uint)port, maxConnections, this);
                             iServers.Add(server);
-                            ss.Add(server);
+                            servers.Add(server);
                         }
                     }
                 }
@@ -112,8 +112,8 @@ namespace CyreTro.Http.Owin
                 }
                 foreach (IDictionary<string, object> address in addresses)
                 {
-                    IList<HttpServer> ss = serverLookup[address];
-                    if (ss.Count > 0)
+                    IList<HttpServer> servers = serverLookup[address];
+                    if (servers.Count > 0)
                         address["port"] = serverLookup[address][0].Port.ToString();
                 }
             });
