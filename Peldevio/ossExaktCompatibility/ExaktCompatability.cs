@@ -231,23 +231,21 @@ namespace Peldevio.ossExaktCompatibility
 
 		public IEnumerable<IBuildArtifact> GetCompilers(String aExaktEngine)
 		{
-			var lCompilers = from a in iArtifacts
+			return from a in iArtifacts
 								where
 									a.Type == kTypeCompiler &&
 									aExaktEngine == a.Attributes["exaktengine"] &&
 									this.Quality.Contains(a.Quality)
 								select a;
-			return lCompilers;
 		}
 
 		public IEnumerable<IBuildArtifact> GetPhysicalSpeakerDesigns()
 		{
-			var lPhysspeakers = from a in iArtifacts
+			return from a in iArtifacts
 								where
 									a.Type == kTypePhysicalSpeakerDesign &&
 									this.Quality.Contains(a.Quality)
 								select a;
-			return lPhysspeakers;
 		}
 
 		public RoomConfiguration GetRoomConfiguration(String[] aIds)
