@@ -290,9 +290,9 @@ namespace Peldevio.ossExaktCompatibility
 				return lSortedList;
 			}
 
-			IEnumerable<DateTime> lDatesDistinctSorted1 = from t in aListT select iDateT(t);
-			IEnumerable<DateTime> lDatesDistinctSorted2 = from u in aListU select iDateU(u);
-			IEnumerable<DateTime> lDatesDistinctSorted = (lDatesDistinctSorted1.Concat(lDatesDistinctSorted2)).Distinct().OrderBy(d => d);
+			IEnumerable<DateTime> lDatesT = from t in aListT select iDateT(t);
+			IEnumerable<DateTime> lDatesU = from u in aListU select iDateU(u);
+			IEnumerable<DateTime> lDatesDistinctSorted = (lDatesT.Concat(lDatesU)).Distinct().OrderBy(d => d);
 
 			foreach (var lDate in lDatesDistinctSorted)
 			{
