@@ -103,7 +103,7 @@ namespace Peldevio.ossExaktCompatibility
             if (invalid.Count() > 0)
             {
                 throw new ExaktJsonException("Exakt bitstream artifacts must contain 'exaktlink', 'exaktengine', 'pcas' and 'channels' attributes: " + string.Join(",", invalid.Select(a => a.Id)));
-            };
+            }
 
             // Check fallback artifacts
             invalid = from a in aArtifacts.Where(a => a.Type == "fallback")
