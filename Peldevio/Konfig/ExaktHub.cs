@@ -116,7 +116,7 @@ namespace Peldevio.Konfig
             }
         }
         public string SerialNumber { get { return iState.ProductId; } }
-        public string FirmwareVersion { get { return iState.FirwareVersion; } }
+        public string FirmwareVersion { get { return iState.FirmwareVersion; } }
         public string Udn { get { return iUdn; } }
         public string ExaktLinkVersion { get { lock (iLock) { return iState.ExaktLinkVersion; } } }
 

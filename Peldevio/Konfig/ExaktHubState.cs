@@ -71,7 +71,7 @@ namespace Peldevio.Konfig
         }
 
         public string ProductId { get { return iProxyVolkano.ProductId; } }
-        public string FirwareVersion { get { return iProxyVolkano.SoftwareVersion; } }
+        public string FirmwareVersion { get { return iProxyVolkano.SoftwareVersion; } }
         public string ExaktLinkVersion { get { return iProxyExakt.ExaktLinkVersion; } }
 
         public DeviceListV1 DeviceList { get { return iProxyExakt.DeviceList; } }
