@@ -144,12 +144,12 @@ Peldevio.Konfig
             {
                 // The reader takes the filter as it stands now. A SetUpdateTypes during the parse
                 // reaches this data when it is swapped in.
-                var aReader = new ExaktCompatabilityFeedReader(iUpdateTypes);
+                var reader = new ExaktCompatabilityFeedReader(iUpdateTypes);
 
-                iFeed.Read(aReader);
+                iFeed.Read(reader);
 
                 compatability =
-                    aReader.ExaktCompatability;
+                    reader.ExaktCompatability;
             }
 
             catch (Exception ex)

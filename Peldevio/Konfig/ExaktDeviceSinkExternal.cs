@@ -52,10 +52,10 @@ namespace Peldevio.Konfig
             }
 
             // grab optimisation configuration xml
-            XmlNode lOptimisationConfiguratioNode = lDoc.SelectSingleNode("/eq/Configuration");
-            if (lOptimisationConfiguratioNode != null)
+            XmlNode lOptimisationConfigurationNode = lDoc.SelectSingleNode("/eq/Configuration");
+            if (lOptimisationConfigurationNode != null)
             {
-                iOptimisationConfigurationXml = lOptimisationConfiguratioNode.OuterXml;
+                iOptimisationConfigurationXml = lOptimisationConfigurationNode.OuterXml;
             }
         }
         else
@@ -279,17 +279,17 @@ namespace Peldevio.Konfig
         private ExaktDeviceSinkExternalConfiguration(IEnumerable<string> aBuildArtifacts, IExaktCompatability aExaktCompatibility, IEnumerable<EExaktChannel> aExaktChannels)
         {
             // try find room configuration
-            RoomConfiguration lUserConfiguration = (aExaktCompatibility != null ? aExaktCompatibility.GetRoomConfiguration(aBuildArtifacts.ToArray()) : null);
+            RoomConfiguration lRoomConfiguration = (aExaktCompatibility != null ? aExaktCompatibility.GetRoomConfiguration(aBuildArtifacts.ToArray()) : null);
             
             // if we found room configuration, is it a usable configuration?
-            if (lUserConfiguration != null && !lUserConfiguration.IsPtest())
+            if (lRoomConfiguration != null && !lRoomConfiguration.IsPtest())
             {
-                iRoomConfiguration = lUserConfiguration;
-                iUserConfiguration = new UserConfiguration(lUserConfiguration);
+                iRoomConfiguration = lRoomConfiguration;
+                iUserConfiguration = new UserConfiguration(lRoomConfiguration);
             }
-            else if (lUserConfiguration != null)
+            else if (lRoomConfiguration != null)
             {
-                iRoomConfiguration = lUserConfiguration;
+                iRoomConfiguration = lRoomConfiguration;
                 iUserConfiguration = null;
             }
             else

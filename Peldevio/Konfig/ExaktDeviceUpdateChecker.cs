@@ -44,20 +44,20 @@ namespace Peldevio.Konfig
 
         private static ExaktSoftwareUpdate GetUpdate(IExaktDeviceSinkExternal aExaktDevice, IEnumerable<RoomConfiguration> aAvailableConfigurations)
         {
-            RoomConfiguration currentConfigurationId = aExaktDevice.Configuration.RoomConfiguration;
+            RoomConfiguration currentConfiguration = aExaktDevice.Configuration.RoomConfiguration;
 
             // Get the latest configuration available
-            RoomConfiguration lastestConfigurationId = aAvailableConfigurations.OrderByDescending(c => c.Date).FirstOrDefault();
-            if (lastestConfigurationId == null)
+            RoomConfiguration latestConfiguration = aAvailableConfigurations.OrderByDescending(c => c.Date).FirstOrDefault();
+            if (latestConfiguration == null)
             {
                 return null;
             }
 
             // If the latest configuration is different to the current one then the device needs a software update
-            RoomConfiguration deviceUpdateConfigurationId = null;
-            if (currentConfigurationId == null || !lastestConfigurationId.RepresentedBy(currentConfigurationId.Ids()))
+            RoomConfiguration deviceUpdateConfiguration = null;
+            if (currentConfiguration == null || !latestConfiguration.RepresentedBy(currentConfiguration.Ids()))
             {
-                deviceUpdateConfigurationId = lastestConfigurationId;
+                deviceUpdateConfiguration = latestConfiguration;
             }
 
             // Check if there are newer measurements (between devices) available than are currently stored on a device
@@ -69,11 +69,11 @@ namespace Peldevio.Konfig
                     if (aExaktDevice.Configuration.MeasurementDates.ContainsKey(speaker.SerialNumber))
                     {
                         DateTime deviceDate = aExaktDevice.Configuration.MeasurementDates[speaker.SerialNumber];
-                        var exaktMeasurements = new ExaktMeasurements(lastestConfigurationId, speaker.SerialNumber);
+                        var exaktMeasurements = new ExaktMeasurements(latestConfiguration, speaker.SerialNumber);
                         measurements.Add(new Tuple<IExaktMeasurements, bool>(exaktMeasurements, deviceDate < exaktMeasurements.LastUpdate));
                         if (deviceDate < exaktMeasurements.LastUpdate)
                         {
-                            deviceUpdateConfigurationId = lastestConfigurationId;
+                            deviceUpdateConfiguration = latestConfiguration;
                         }
                     }
                 }
@@ -89,7 +89,7 @@ namespace Peldevio.Konfig
             }
 
             // No update is required
-            if (deviceUpdateConfigurationId == null)
+            if (deviceUpdateConfiguration == null)
             {
                 return null;
             }
@@ -97,7 +97,7 @@ namespace Peldevio.Konfig
             // Use the object model to abstract the update process
 
             UserLog.WriteLine("CpDeviceUpdateList: DeviceUpdateable+             Id{" + aExaktDevice.Serial + "}");
-            return new ExaktSoftwareUpdate(deviceUpdateConfigurationId, measurements);
+            return new ExaktSoftwareUpdate(deviceUpdateConfiguration, measurements);
         }
     }
 }

@@ -10,9 +10,9 @@ namespace Peldevio.Konfig
             iMaxFrequencyHz = aDefault.FrequencyHz + 2;
             iMinGainDb = aDefault.GainDb < 0 ? aDefault.GainDb * 2 : -50;
             iMaxGainDb = 0;
-            var maxBandwidthOcts = BandwidthOctsQConverter.QToBandwidthOcts(aDefault.Q);
-            iMinQ = BandwidthOctsQConverter.BandwidthOctsToQ(maxBandwidthOcts * 1.1);
-            iMaxQ = BandwidthOctsQConverter.BandwidthOctsToQ(maxBandwidthOcts * 0.9);
+            var defaultBandwidthOcts = BandwidthOctsQConverter.QToBandwidthOcts(aDefault.Q);
+            iMinQ = BandwidthOctsQConverter.BandwidthOctsToQ(defaultBandwidthOcts * 1.1);
+            iMaxQ = BandwidthOctsQConverter.BandwidthOctsToQ(defaultBandwidthOcts * 0.9);
         }
     }
 }

@@ -19,23 +19,23 @@ namespace Peldevio.Konfig
 
         public bool Exists(RoomConfiguration aRoomConfiguration)
         {
-            var devices = new List<IBuildArtifact>();
+            var artifacts = new List<IBuildArtifact>();
 
-            devices.Add(aRoomConfiguration.Bitstream);
-            devices.Add(aRoomConfiguration.Compiler);
-            devices.Add(aRoomConfiguration.SpeakerDesign);
+            artifacts.Add(aRoomConfiguration.Bitstream);
+            artifacts.Add(aRoomConfiguration.Compiler);
+            artifacts.Add(aRoomConfiguration.SpeakerDesign);
             if (!string.IsNullOrEmpty(aRoomConfiguration.PhysicalSpeakerDesign.Uri) &&
                 aRoomConfiguration.PhysicalSpeakerDesign.Uri != "None")
             {
-                devices.Add(aRoomConfiguration.PhysicalSpeakerDesign);
+                artifacts.Add(aRoomConfiguration.PhysicalSpeakerDesign);
             }
 
             if (aRoomConfiguration.Fallback != null)
             {
-                devices.Add(aRoomConfiguration.Fallback);
+                artifacts.Add(aRoomConfiguration.Fallback);
             }
 
-            return devices.All(a => this.Exists(a));
+            return artifacts.All(a => this.Exists(a));
         }
 
         public bool Exists(IBuildArtifact aBuildArtifact)

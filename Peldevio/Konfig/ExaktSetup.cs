@@ -301,14 +301,14 @@ namespace Peldevio.Konfig
         {
             get
             {
-                var hasPending = iDeviceList.Where(d => d.HasPending).Count() == 0;
+                var nonePending = iDeviceList.Where(d => d.HasPending).Count() == 0;
 
                 var hasExternal = !iHub.HasInternal || iHub.Devices.Any(d => d is ExaktDeviceSinkExternal);
 
                 var showPleaseWait = !iHub.Ready;
 
                 var jsonObject = new JsonObject();
-                jsonObject.Add("speakerTestAllowed", new JsonValueBool(hasPending && !iTestTransitioning));
+                jsonObject.Add("speakerTestAllowed", new JsonValueBool(nonePending && !iTestTransitioning));
                 jsonObject.Add("speakerTestDeviceId", new JsonValueString(iTestDeviceId));
                 jsonObject.Add("speakerTestInputChannel", new JsonValueUint(iTestInputChannel));
                 jsonObject.Add("hasExternalSinks", new JsonValueBool(hasExternal));
