@@ -28,8 +28,7 @@ namespace Peldevio.Konfig
 			Assert.Check(aDevice.Speakers.ElementAt(1).Index == 1);
 
 			uint[] inputChannelToSpeakerIndexMap = new uint[] { 0, 1 };
-			IEnumerable<string> eqs = Create(aOptimisationXml, aOptimisationConfigurationXml, aDevice.Id, inputChannelToSpeakerIndexMap);
-			return eqs;
+			return Create(aOptimisationXml, aOptimisationConfigurationXml, aDevice.Id, inputChannelToSpeakerIndexMap);
 		}
 
 
@@ -42,8 +41,7 @@ namespace Peldevio.Konfig
 		public IEnumerable<string> Create(string aOptimisationXml, string aOptimisationConfigurationXml, string aDeviceId, IExaktDeviceSinkExternalConfiguration aConfiguration)
 		{
 			IEnumerable<uint> inputChannelToSpeakerIndexMap = aConfiguration.InputChannels.Select(ic => ic.SpeakerIndex);
-			IEnumerable<string> eqs = Create(aOptimisationXml, aOptimisationConfigurationXml, aDeviceId, inputChannelToSpeakerIndexMap);
-			return eqs;
+			return Create(aOptimisationXml, aOptimisationConfigurationXml, aDeviceId, inputChannelToSpeakerIndexMap);
 		}
 
 
