@@ -91,8 +91,6 @@ namespace Peldevio.Konfig
                 // thread starts.
                 SetStatus(EPlaybackStatus.Initialising);
 
-                iRunning = true;
-
                 iThreadStartPlayback = new Thread(() =>
                 {
                     // Called under iLock.
@@ -103,11 +101,6 @@ namespace Peldevio.Konfig
                         // Each check between the blocking calls below ends the thread without a
                         // status report once Stop or Dispose has run, or a newer Start has
                         // replaced this thread.
-                        lock (iLock)
-                        {
-                            if (Ended()) { return; }
-                        }
-
                         lock (iLock)
                         {
                             if (Ended()) { return; }
