@@ -21,7 +21,7 @@ namespace Peldevio.Konfig
         /// Matches the browser panel below the buttons, which is 300 high plus a 10 bottom margin.
         /// Removing it leaves 460 - 310 = 150, enough for only the message and the buttons.
         /// </summary>
-        private const double iDetailsHeight = 310.0;
+        private const double kDetailsHeight = 310.0;
 
         /// <summary>
         /// Holds the last address given to the browser, so repeated change events with the same
@@ -56,7 +56,7 @@ namespace Peldevio.Konfig
             // Records the full 460 from the layout before shrinking, so the window always opens
             // with the details pane hidden.
             iWindowHeightWithDetails = Height;
-            Height -= iDetailsHeight;
+            Height -= kDetailsHeight;
 
             // Pulls the view model's current state once, because EventChanged only reports later
             // changes; this call may already show the window.
@@ -80,7 +80,7 @@ namespace Peldevio.Konfig
             // Toggles between exactly two heights, 150 and 460. The window cannot be resized, so
             // Height only holds values set in this class.
             if (Height == iWindowHeightWithDetails) {
-                Height = iWindowHeightWithDetails - iDetailsHeight;
+                Height = iWindowHeightWithDetails - kDetailsHeight;
             }
             else {
                 Height = iWindowHeightWithDetails;
