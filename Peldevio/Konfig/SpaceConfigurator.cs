@@ -13,11 +13,11 @@ namespace Peldevio.Konfig
             var assetPsds = aAssetManager.PhysicalSpeakerDesigns
                 .Select(p => new PhysicalSpeakerDesignAssets(p))
                 .Cast<IPhysicalSpeakerDesign>().ToArray();
-            var ariPsds = aAssetManager.SpeakerVariants
+            var variantPsds = aAssetManager.SpeakerVariants
                 .Where(p => assetPsds.FirstOrDefault(ap => ap.SpeakerTypeId == p.SpeakerTypeId) == null)
                 .Select(p => new PhysicalSpeakerDesignPoint(p.SpeakerTypeId, ESpaceType.PointRecognised))
                 .Cast<IPhysicalSpeakerDesign>().ToArray();
-            PhysicalSpeakerDesigns = assetPsds.Concat(ariPsds).ToArray();
+            PhysicalSpeakerDesigns = assetPsds.Concat(variantPsds).ToArray();
             OtherPhysicalSpeakerDesign = new PhysicalSpeakerDesignPoint(new SpeakerTypeId("other", "other"), ESpaceType.PointUnrecognised);
             AllPhysicalSpeakerDesigns = PhysicalSpeakerDesigns.Concat(new[] { OtherPhysicalSpeakerDesign }).ToArray();
         }
