@@ -369,8 +369,8 @@ namespace Peldevio.Konfig
         public void SetParameters(JObject aJson, SpaceConfigurator aSpaceConfigurator)
         {
             iOptimisation.Parameters.HaveChanged = true;
-            iOptimisation.Parameters.RoomDimensions = ((JToken)aJson["RoomDimensions"]).ToVectorNullable();
-            iOptimisation.Parameters.ListeningPosition = ((JToken)aJson["ListeningPosition"]).ToVectorNullable();
+            iOptimisation.Parameters.RoomDimensions = aJson["RoomDimensions"].ToVectorNullable();
+            iOptimisation.Parameters.ListeningPosition = aJson["ListeningPosition"].ToVectorNullable();
             iOptimisation.Parameters.ListeningPosition.Z = 0.92;
 
             iOptimisation.Parameters.Surfaces = aJson["Surfaces"].Select(json => new OptimisationV4.Surface
@@ -378,7 +378,7 @@ namespace Peldevio.Konfig
                 Name = (string)json["name"],
                 Type = (string)json["type"],
                 ConstructionType = (string)json["constructionType"],
-                Features = ((JToken)json["features"]).Select(jsonFeature =>
+                Features = json["features"].Select(jsonFeature =>
                 {
                     var feature = new OptimisationV4.Feature();
                     if (jsonFeature["type"] != null)
@@ -397,10 +397,10 @@ namespace Peldevio.Konfig
                 }).ToArray()
             }).ToArray();
 
-            iOptimisation.Parameters.AdditionalSubwoofers = ((JToken)aJson["Subwoofers"]).Select(json =>
+            iOptimisation.Parameters.AdditionalSubwoofers = aJson["Subwoofers"].Select(json =>
                 new OptimisationV4.AdditionalSubwoofer
                 {
-                    Position = ((JToken)json["Position"]).ToVectorNullable(),
+                    Position = json["Position"].ToVectorNullable(),
                     ManufacturerId = json["TypeId"].HasValues ? (string)json["TypeId"]["manufacturerId"] : null,
                     ModelId = json["TypeId"].HasValues ? (string)json["TypeId"]["modelId"] : null,
                 }).ToArray();
@@ -414,8 +414,8 @@ namespace Peldevio.Konfig
                 if (speaker != null)
                 {
                     speaker.FinalEnabled = (bool)json["FinalEnabled"];
-                    speaker.FinalPosition = speaker.FinalEnabled ? ((JToken)json["FinalPosition"]).ToVectorNullable() : null;
-                    speaker.IdealPosition = ((JToken)json["IdealPosition"]).ToVectorNullable();
+                    speaker.FinalPosition = speaker.FinalEnabled ? json["FinalPosition"].ToVectorNullable() : null;
+                    speaker.IdealPosition = json["IdealPosition"].ToVectorNullable();
                     speaker.ManufacturerId = json["TypeId"].HasValues ? (string)json["TypeId"]["manufacturerId"] : null;
                     speaker.ModelId = json["TypeId"].HasValues ? (string)json["TypeId"]["modelId"] : null;
                     speaker.SpaceType = string.IsNullOrEmpty(speaker.ManufacturerId) || string.IsNullOrEmpty(speaker.ModelId) ? ESpaceType.Unset :

@@ -32,7 +32,7 @@ namespace Peldevio.Konfig
                 {
                     Outputs = new RoomModeOutputsV1()
                     {
-                        RoomModes = ((IEnumerable<OptimisationV0.RoomModeFilter>)optV0Left.RoomModeFilters).Select(rm =>
+                        RoomModes = optV0Left.RoomModeFilters.Select(rm =>
                             new RoomModeOutputsV1.RoomMode()
                                 {
                                     Filter = new FilterBell()
