@@ -38,7 +38,7 @@ namespace Peldevio.Konfig
 		/// <returns>A <see cref="OptimisationV4"/> object.</returns>
 		protected override OptimisationV4 Migrate(OptimisationV3 aOptimisationPrev)
 		{
-			var optimisation = new OptimisationV4
+			return new OptimisationV4
 			{
 				BassFilter = aOptimisationPrev.BassFilter,
 				TrebleFilter = aOptimisationPrev.TrebleFilter,
@@ -104,8 +104,6 @@ namespace Peldevio.Konfig
 					}
 				).ToArray()
 			};
-
-			return optimisation;
 		}
 	}
 }
