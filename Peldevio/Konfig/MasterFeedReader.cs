@@ -60,9 +60,9 @@ namespace Peldevio.Konfig
                 return string.Empty;
             }
 
-            Uri masterUri = new Uri(new Uri(aMasterUri, UriKind.Absolute), aFeedUri);
+            Uri absoluteUri = new Uri(new Uri(aMasterUri, UriKind.Absolute), aFeedUri);
 
-            return masterUri.AbsoluteUri;
+            return absoluteUri.AbsoluteUri;
         }
     }
 }

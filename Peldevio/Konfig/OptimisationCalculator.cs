@@ -109,10 +109,10 @@ namespace Peldevio.Konfig
             }).ToArray();
 
             // Speaker delay optimisation
-            var speakerPeakerDelayInfo = allSpeakerData.Where(s => s.exaktOptimiserSpeaker.SupportsSpeakerDelay).Select(s
+            var speakerDelayInfo = allSpeakerData.Where(s => s.exaktOptimiserSpeaker.SupportsSpeakerDelay).Select(s
                 => new Optimiser.SpeakerDelayInfo(s.actualXform, s.metricsXml, s.exaktOptimiserSpeaker.FilterDelays));
 
-            var speakerDelays = optimiser.OptimiseSpeakerDelay(speakerPeakerDelayInfo, aParameters.ListeningPosition.ToVector());
+            var speakerDelays = optimiser.OptimiseSpeakerDelay(speakerDelayInfo, aParameters.ListeningPosition.ToVector());
 
             ret.SpeakerDelayOptimisations = allSpeakerData.Where(s => s.exaktOptimiserSpeaker.SupportsSpeakerDelay).Select((s, i) =>
             {

@@ -73,13 +73,13 @@ namespace Peldevio.Konfig
 		/// <returns>An <see cref="OptimisationConfigurationV2"/> object.</returns>
 		public OptimisationConfigurationV2 Create(string aOptimisationConfigurationXml, string aOptimisationXml)
 		{
-			int v1 = OptimisationConfiguration.GetVersion(aOptimisationConfigurationXml);
-			Assert.Check(v1 > 0 && v1 <= Version);
+			int configurationVersion = OptimisationConfiguration.GetVersion(aOptimisationConfigurationXml);
+			Assert.Check(configurationVersion > 0 && configurationVersion <= Version);
 
-			if (v1 == 1)
+			if (configurationVersion == 1)
 			{
-				int v2 = Optimisation.GetVersion(aOptimisationXml);
-				if (v2 > 0 && v2 <= 3)
+				int optimisationVersion = Optimisation.GetVersion(aOptimisationXml);
+				if (optimisationVersion > 0 && optimisationVersion <= 3)
 				{
 					var optimisation = new OptimisationV3Factory().Create(aOptimisationXml);
 					return new OptimisationConfigurationV2{ Enabled = optimisation.Enabled };
@@ -89,7 +89,7 @@ namespace Peldevio.Konfig
 					return new OptimisationConfigurationV2 { Enabled = true };
 				}
 			}
-			else if (v1 == 2)
+			else if (configurationVersion == 2)
 			{
 				return Serialiser.Deserialise<OptimisationConfigurationV2>(aOptimisationConfigurationXml);
 			}
