@@ -15,14 +15,14 @@ namespace ohLog.Prependers
 	// adds a property with a key and value to each Write record
 	public class LogPropertyPrepender : ILogPrepender
 	{
-		private readonly ILogPrepender	iLogPropertyPrepender;
+		private readonly ILogPrepender	iLogPrepender;
 		private readonly string			iKey;
 		private readonly Object			iValue;
 
 		// Constructors
-		public LogPropertyPrepender(ILogPrepender aLogPropertyPrepender, string aKey, Object aValue)
+		public LogPropertyPrepender(ILogPrepender aLogPrepender, string aKey, Object aValue)
 		{
-			iLogPropertyPrepender = aLogPropertyPrepender;
+			iLogPrepender = aLogPrepender;
 			iKey = aKey;
 			iValue = aValue;
 		}
@@ -39,25 +39,25 @@ namespace ohLog.Prependers
 			// Get() is lazy, so a new LogProperty is built each time the sequence is enumerated.
 			// If an outer prepender adds user=bob around an inner one that adds req=7, the inner
 			// one's target receives req, then user, then the caller's properties.
-			iLogPropertyPrepender.Write(aMessage, Get().Concat(aProperties));
+			iLogPrepender.Write(aMessage, Get().Concat(aProperties));
 		}
 
 		// Implements ILogPrepender.
 		public void Write(string aFormat, IEnumerable<LogProperty> aProperties, params object[] aArgs)
 		{
-			iLogPropertyPrepender.Write(aFormat, Get().Concat(aProperties), aArgs);
+			iLogPrepender.Write(aFormat, Get().Concat(aProperties), aArgs);
 		}
 
 		// Implements ILogPrepender.
 		public void Write(string aMessage, IDictionary<string, object> aParams, IEnumerable<LogProperty> aProperties)
 		{
-			iLogPropertyPrepender.Write(aMessage, aParams, Get().Concat(aProperties));
+			iLogPrepender.Write(aMessage, aParams, Get().Concat(aProperties));
 		}
 
 		// Implements ILogPrepender.
 		public void Write(string aMessage, Exception aException, IEnumerable<LogProperty> aProperties)
 		{
-			iLogPropertyPrepender.Write(aMessage, aException, Get().Concat(aProperties));
+			iLogPrepender.Write(aMessage, aException, Get().Concat(aProperties));
 		}
 	}
 }
