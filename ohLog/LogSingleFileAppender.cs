@@ -130,8 +130,7 @@ namespace ohLog
 					folder = await folder.CreateFolderAsync (folderName, EFileSystemCollisionOption.OpenIfExists);
 			}
 
-			IFile logFile = await folder.CreateFileAsync (aFilename, EFileSystemCollisionOption.ReplaceExisting);
-			return logFile;
+			return await folder.CreateFileAsync (aFilename, EFileSystemCollisionOption.ReplaceExisting);
 		}
 	}
 }

@@ -29,8 +29,7 @@ namespace ohLog.Prependers
 
 		private IEnumerable<LogProperty> Get()
 		{
-			var lProperty = new LogProperty{Key = iKey, Value = iValue};
-			yield return lProperty;
+			yield return new LogProperty{Key = iKey, Value = iValue};
 		}
 
 		// Implements ILogPrepender.
