@@ -11,7 +11,7 @@ namespace ohLog
 	/// </summary>
 	public class AppenderHandler : ILogPrepender
 	{
-		const string iLogErrorMessageFormat = "Log Error: {0}";
+		const string kLogErrorMessageFormat = "Log Error: {0}";
 
 		readonly object iLock;
 		readonly List<ILogAppender> iAppenderList;
