@@ -69,13 +69,13 @@ namespace Peldevio.ossExaktOptimisation
 
         public BoundaryOutputsV1 OptimiseBoundary(Vector aRoomDimensions, Vector aIdealPosition, Vector aFinalPosition)
         {
-            double idealSpeakerToRealWall = aIdealPosition.X;
+            double idealSpeakerToRearWall = aIdealPosition.X;
             double finalSpeakerToRearWall = aFinalPosition.X;
 
             // if the position is close to a wall then measurements are only made to that wall and the mode towards the centre
             if (aIdealPosition.X > aRoomDimensions.X * 0.5)
             {
-                idealSpeakerToRealWall = aRoomDimensions.X - aIdealPosition.X;
+                idealSpeakerToRearWall = aRoomDimensions.X - aIdealPosition.X;
                 finalSpeakerToRearWall = aRoomDimensions.X - aFinalPosition.X;
             }
 
@@ -90,7 +90,7 @@ namespace Peldevio.ossExaktOptimisation
             }
 
             OptimiserBoundary optimiser = new OptimiserBoundary(
-                idealSpeakerToRealWall,
+                idealSpeakerToRearWall,
                 idealSpeakerToSideWall,
                 finalSpeakerToRearWall,
                 finalSpeakerToSideWall);
@@ -155,10 +155,10 @@ namespace Peldevio.ossExaktOptimisation
                     SpeakerMetricsV1 speakerMetrics = Serialiser.Deserialise<SpeakerMetricsV1>(s.MetricsXml);
                     SpeakerMetricsV1.DriveUnit close = speakerMetrics.DriveUnits.First(d => d.Name == closeDelay.DriveUnit);
                     // calc the distance from the listening position to the drive unit
-                    Vector closesPosition = s.Xform.Xform(close.Position);
-                    double xDiff = closesPosition.X - aListeningPosition.X;
-                    double yDiff = closesPosition.Y - aListeningPosition.Y;
-                    double zDiff = closesPosition.Z - aListeningPosition.Z;
+                    Vector closestPosition = s.Xform.Xform(close.Position);
+                    double xDiff = closestPosition.X - aListeningPosition.X;
+                    double yDiff = closestPosition.Y - aListeningPosition.Y;
+                    double zDiff = closestPosition.Z - aListeningPosition.Z;
                     return 1000000*Math.Sqrt(xDiff * xDiff + yDiff * yDiff + zDiff * zDiff) / 344;
                 });
 

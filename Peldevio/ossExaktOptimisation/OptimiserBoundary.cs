@@ -98,13 +98,13 @@ namespace Peldevio.ossExaktOptimisation
             }
         }
 
-        public OptimiserBoundary(double aIdealSpeakerToRealWall,
+        public OptimiserBoundary(double aIdealSpeakerToRearWall,
             double aIdealSpeakerToSideWall,
             double aFinalSpeakerToRearWall,
             double aFinalSpeakerToSideWall)
         {
             // no compensation is needed if the ideal and final positions are the same
-            if(aIdealSpeakerToRealWall == aFinalSpeakerToRearWall &&
+            if(aIdealSpeakerToRearWall == aFinalSpeakerToRearWall &&
                 aIdealSpeakerToSideWall == aFinalSpeakerToSideWall)
             {
                 Filter = null;
@@ -114,7 +114,7 @@ namespace Peldevio.ossExaktOptimisation
             // first work out the space around the speaker to its rear and side walls
 
             // There are 2 wall dimensions - to the rear wall and to the side wall
-            Power powerIdeal = new Power(aIdealSpeakerToRealWall, aIdealSpeakerToSideWall);
+            Power powerIdeal = new Power(aIdealSpeakerToRearWall, aIdealSpeakerToSideWall);
             Power powerFinal = new Power(aFinalSpeakerToRearWall, aFinalSpeakerToSideWall);
 
             LinearInterpolator.DFunc compensationFunc = f =>
@@ -139,7 +139,7 @@ namespace Peldevio.ossExaktOptimisation
 
             if (extrema.Count == 0)
             {
-                throw new OptimiserBoundaryException(aIdealSpeakerToRealWall,
+                throw new OptimiserBoundaryException(aIdealSpeakerToRearWall,
                     aIdealSpeakerToSideWall,
                     aFinalSpeakerToRearWall,
                     aFinalSpeakerToSideWall);
@@ -190,7 +190,7 @@ namespace Peldevio.ossExaktOptimisation
 
             if (crossings.Length == 0)
             {
-                throw new OptimiserBoundaryException(aIdealSpeakerToRealWall,
+                throw new OptimiserBoundaryException(aIdealSpeakerToRearWall,
                     aIdealSpeakerToSideWall,
                     aFinalSpeakerToRearWall,
                     aFinalSpeakerToSideWall);

@@ -280,7 +280,7 @@ namespace Peldevio.ossExaktOptimisation
             public uint Epsilon { get; set; }
             public double Damping{ get; set; }
             public double[] SourceSpatialDistribution { get; set; }
-            public double ReceiverSpatialDistibution { get; set; }
+            public double ReceiverSpatialDistribution { get; set; }
             public double[] A { get; set; }
             public double B { get; set; }
             public double Wn { get; set; }
@@ -322,7 +322,7 @@ namespace Peldevio.ossExaktOptimisation
                         Math.Cos(lMode.Nz * Math.PI * this.iSources[lSource].Z / aRoom.Z) ;
                 }
 
-                lModeInfo.ReceiverSpatialDistibution =
+                lModeInfo.ReceiverSpatialDistribution =
                         Math.Cos(lMode.Nx * Math.PI * aReceiver.X / aRoom.X) *
                         Math.Cos(lMode.Ny * Math.PI * aReceiver.Y / aRoom.Y) *
                         Math.Cos(lMode.Nz * Math.PI * aReceiver.Z / aRoom.Z);
@@ -333,7 +333,7 @@ namespace Peldevio.ossExaktOptimisation
                 lModeInfo.A = new double[this.iSources.Length];
                 for (int lSource = 0 ; lSource < this.iSources.Length ; lSource++)
                 {
-                    lModeInfo.A[lSource] = lModeInfo.Epsilon * lModeInfo.SourceSpatialDistribution[lSource] * lModeInfo.ReceiverSpatialDistibution;
+                    lModeInfo.A[lSource] = lModeInfo.Epsilon * lModeInfo.SourceSpatialDistribution[lSource] * lModeInfo.ReceiverSpatialDistribution;
                 }
                 lList.Add(lModeInfo);
             }
