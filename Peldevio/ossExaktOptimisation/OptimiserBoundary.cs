@@ -6,8 +6,8 @@ namespace Peldevio.ossExaktOptimisation
 {
     public class OptimiserBoundaryException : Exception
     {
-        public OptimiserBoundaryException(double p1, double p2, double p3, double p4)
-            : base(String.Format("params: {0} {1} {2} {3}", p1, p2, p3, p4))
+        public OptimiserBoundaryException(double aIdealSpeakerToRearWall, double aIdealSpeakerToSideWall, double aFinalSpeakerToRearWall, double aFinalSpeakerToSideWall)
+            : base(String.Format("params: {0} {1} {2} {3}", aIdealSpeakerToRearWall, aIdealSpeakerToSideWall, aFinalSpeakerToRearWall, aFinalSpeakerToSideWall))
         {
         }
     }
