@@ -124,7 +124,7 @@ namespace Peldevio.ossExaktOptimisation
                 delays.Add(new Delay()
                 {
                     DriveUnit = driveUnit.Name,
-                    Microseconds = Math.Sqrt(xDiff * xDiff + yDiff * yDiff + zDiff * zDiff) / 344
+                    Microseconds = Math.Sqrt(xDiff * xDiff + yDiff * yDiff + zDiff * zDiff) / RoomConstants.SpeedOfSound
                 });
             }
 
@@ -159,7 +159,7 @@ namespace Peldevio.ossExaktOptimisation
                     double xDiff = closestPosition.X - aListeningPosition.X;
                     double yDiff = closestPosition.Y - aListeningPosition.Y;
                     double zDiff = closestPosition.Z - aListeningPosition.Z;
-                    return 1000000*Math.Sqrt(xDiff * xDiff + yDiff * yDiff + zDiff * zDiff) / 344;
+                    return 1000000*Math.Sqrt(xDiff * xDiff + yDiff * yDiff + zDiff * zDiff) / RoomConstants.SpeedOfSound;
                 });
 
             // Get all the sample rates used by all the speakers and put them in ascending order

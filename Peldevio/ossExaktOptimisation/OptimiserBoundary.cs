@@ -22,9 +22,9 @@ namespace Peldevio.ossExaktOptimisation
 
             public Power(double aSpeakerToRearWall, double aSpeakerToSideWall)
             {
-                iC1 = 4.0 * Math.PI * aSpeakerToRearWall / 344;
-                iC2 = 4.0 * Math.PI * aSpeakerToSideWall / 344;
-                iC3 = 4.0 * Math.PI * Math.Sqrt(aSpeakerToRearWall * aSpeakerToRearWall + aSpeakerToSideWall * aSpeakerToSideWall) / 344;
+                iC1 = 4.0 * Math.PI * aSpeakerToRearWall / RoomConstants.SpeedOfSound;
+                iC2 = 4.0 * Math.PI * aSpeakerToSideWall / RoomConstants.SpeedOfSound;
+                iC3 = 4.0 * Math.PI * Math.Sqrt(aSpeakerToRearWall * aSpeakerToRearWall + aSpeakerToSideWall * aSpeakerToSideWall) / RoomConstants.SpeedOfSound;
             }
 
             public double Value(double aFrequency)

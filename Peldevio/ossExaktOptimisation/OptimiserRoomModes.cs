@@ -173,7 +173,7 @@ namespace Peldevio.ossExaktOptimisation
             this.SurfaceAbsorptionY = aSurfaceAbsorptionY1.Absorption(X*Z) + aSurfaceAbsorptionY2.Absorption(X*Z);
             this.SurfaceAbsorptionZ = aSurfaceAbsorptionZ1.Absorption(X*Y) + aSurfaceAbsorptionZ2.Absorption(X*Y);
 
-            double f = this.SurfaceArea * 344 / (16 * this.Volume);
+            double f = this.SurfaceArea * RoomConstants.SpeedOfSound / (16 * this.Volume);
             this.FrequencyLimit1 = Math.Sqrt(f*f - (EdgeLength/2752 - this.T60)*(4.0707584e+07 / (4 * Math.PI * this.Volume)) ) - f;
             this.FrequencyLimit2 = Math.Sqrt(f*f - (EdgeLength/2752 - 2*this.T60)*(4.0707584e+07 / (4 * Math.PI * this.Volume)) ) - f;
 
@@ -311,7 +311,7 @@ namespace Peldevio.ossExaktOptimisation
                 var lEpsilon_ny = (uint)((lMode.Ny == 0) ? 1 : 2);
                 var lEpsilon_nz = (uint)((lMode.Nz == 0) ? 1 : 2);
                 lModeInfo.Epsilon = lEpsilon_nx * lEpsilon_ny * lEpsilon_nz;
-                lModeInfo.Damping = 344 / (8 * aRoom.Volume) * (lEpsilon_nx * aRoom.SurfaceAbsorptionX + lEpsilon_ny * aRoom.SurfaceAbsorptionY + lEpsilon_nz * aRoom.SurfaceAbsorptionZ) / 2;
+                lModeInfo.Damping = RoomConstants.SpeedOfSound / (8 * aRoom.Volume) * (lEpsilon_nx * aRoom.SurfaceAbsorptionX + lEpsilon_ny * aRoom.SurfaceAbsorptionY + lEpsilon_nz * aRoom.SurfaceAbsorptionZ) / 2;
 
                 lModeInfo.SourceSpatialDistribution = new double[this.iSources.Length];
                 for (int lSource = 0 ; lSource < this.iSources.Length ; lSource++)
@@ -356,7 +356,7 @@ namespace Peldevio.ossExaktOptimisation
             this.iF2 = new double[this.iSources.Length];
             for (int lSource = 0 ; lSource < this.iSources.Length ; lSource++)
             {
-                this.iF2[lSource] = 1.2063953488372092 / (4 * Math.PI * this.iSourceReceiverDists[lSource] * Math.Sqrt(2));
+                this.iF2[lSource] = RoomConstants.AirDensity / (4 * Math.PI * this.iSourceReceiverDists[lSource] * Math.Sqrt(2));
             }
         }
 
