@@ -92,7 +92,7 @@ namespace Peldevio.ossExaktEngine
                 if (iSign == 0) {
                     lstValues.Add(i);
                 } else if (iSign == -iLastSign) {
-                    double dIndex = (double)(i - 1);
+                    double dIndex = i - 1;
                     dIndex += (aValue - aData[i - 1]) / (aData[i] - aData[i - 1]);
                     lstValues.Add(dIndex);
                 }

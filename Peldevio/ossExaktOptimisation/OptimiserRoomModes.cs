@@ -54,9 +54,8 @@ namespace Peldevio.ossExaktOptimisation
 
             foreach (double lFrequency in lMaxima)
             {
-                double lF = (double)lFrequency;
                 double lPressureTotal, lPressureDirect;
-                lRoomPressure.Pressure(lF, out lPressureTotal, out lPressureDirect);
+                lRoomPressure.Pressure(lFrequency, out lPressureTotal, out lPressureDirect);
                 if ((lPressureTotal - lPressureDirect) < 6)
                 {
                     continue;
@@ -67,7 +66,7 @@ namespace Peldevio.ossExaktOptimisation
                     double lPressureTotal1, lPressureDirect1;
                     lRoomPressure.Pressure(lRoomMode.FrequencyHz, out lPressureTotal1, out lPressureDirect1);
 
-                    double lDelta = Math.Abs(lF - lRoomMode.FrequencyHz);
+                    double lDelta = Math.Abs(lFrequency - lRoomMode.FrequencyHz);
                     double lDeltaPressure = Math.Abs(lPressureTotal - lPressureTotal1);
                     if (lDelta < 1 && lDeltaPressure < 1.5)
                     {

@@ -80,7 +80,7 @@ namespace Peldevio.ossExaktOptimisation
             FilterCollection filter = new FilterCollection();
             filter.Add(factory.CreateRollOn(design));
             filter.Add(factory.CreateRollOff(design));
-            filter.Add(design.Eq.Select(sos => (IFilter)factory.CreateEqFilter(sos)));
+            filter.Add(design.Eq.Select(sos => factory.CreateEqFilter(sos)));
             return filter;
         }
     }
