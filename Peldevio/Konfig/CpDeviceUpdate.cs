@@ -332,11 +332,11 @@ namespace Peldevio.Konfig
         {
             var updates = new List<IDeviceUpdate>();
 
-            IExaktCompatability compatibilty = this.iExaktCompatibilityFeed.ExaktCompatability;
+            IExaktCompatability compatibility = this.iExaktCompatibilityFeed.ExaktCompatability;
             IAssetManager assetManager = this.iAssetManagerFeed.AssetManager;
             foreach (IExaktDevice exaktDevice in aExaktDevices)
             {
-                IDeviceUpdate update = ExaktDeviceUpdateChecker.Check(this.iDevice, exaktDevice, aExaktLinkVersion, compatibilty, this.iExaktFirmwareCache, this.iUpdateListener, assetManager);
+                IDeviceUpdate update = ExaktDeviceUpdateChecker.Check(this.iDevice, exaktDevice, aExaktLinkVersion, compatibility, this.iExaktFirmwareCache, this.iUpdateListener, assetManager);
                 if (update != null)
                 {
                     updates.Add(update);
