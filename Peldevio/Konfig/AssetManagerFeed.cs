@@ -162,13 +162,13 @@ namespace Peldevio.Konfig
                     }
                 };
 
-                byte[] compatibilityHash = new byte[ assetInfo.Md5.Length / 2 ];
-                for( int i = 0; i < compatibilityHash.Length; i++ )
+                byte[] md5 = new byte[ assetInfo.Md5.Length / 2 ];
+                for( int i = 0; i < md5.Length; i++ )
                 {
-                    compatibilityHash[ i ] = Convert.ToByte( assetInfo.Md5.Substring( i * 2, 2 ), 16 );
+                    md5[ i ] = Convert.ToByte( assetInfo.Md5.Substring( i * 2, 2 ), 16 );
                 }
                 
-                iCache.Fetch( key, uri, progressDelegate, compatibilityHash )
+                iCache.Fetch( key, uri, progressDelegate, md5 )
                 .ContinueWith( t =>
                 {
                     EventHandler assetEv = null;
