@@ -611,7 +611,7 @@ namespace Peldevio.Konfig
 
         // Internals
 
-        private string CreateReleaseNotes(RoomConfiguration aConfiguration, string aSoftwareVersion, IEnumerable<Tuple<IExaktMeasurements, bool>> aMeasurements)
+        private string CreateReleaseNotes(RoomConfiguration aConfiguration, string aSpeakerDesignName, IEnumerable<Tuple<IExaktMeasurements, bool>> aMeasurements)
         {
             // Builds an HTML page from fixed templates, registers it and returns its URI. Build
             // artifacts are listed newest first. An artifact dated on the configuration's day
@@ -836,12 +836,11 @@ namespace Peldevio.Konfig
                                                measurement.Item2 ? "<li>Updated measurements</li>" : "<li>No change</li>");
             }
 
-            // The aSoftwareVersion passed in is the speaker design name, so the title reads as
-            // that name followed by "Update Released".
-            updatesString = string.Format(releaseNotesDocument, aSoftwareVersion, updatesString);
+            // The title reads as the speaker design name followed by "Update Released".
+            updatesString = string.Format(releaseNotesDocument, aSpeakerDesignName, updatesString);
 
             var releaseNotesResource = releaseNotesResourceHead +
-                                       string.Format(releaseNotesResourceBody, aSoftwareVersion, aConfiguration.Date.ToString("MMM dd, yyyy"), updatesString);
+                                       string.Format(releaseNotesResourceBody, aSpeakerDesignName, aConfiguration.Date.ToString("MMM dd, yyyy"), updatesString);
 
             // The page is stored in the iso-8859-1 its head declares on the local resource server,
             // and the returned URI string becomes ReleaseNotesUri in Json.
